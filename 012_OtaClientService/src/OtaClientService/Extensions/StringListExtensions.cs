@@ -1,0 +1,33 @@
+namespace OtaClientService.Extensions
+{
+    using System;
+    using System.Collections.Generic;
+    public static class StringListExtensions
+    {
+        /// <summary>
+        /// Despite the name, this wraps each entry in double quotes in place, adding only the
+        /// missing side: a"b becomes "a"b". Null entries throw.
+        /// </summary>
+        public static void AppendCommas(this List<string> data)
+        {
+            if (data == null || data.Count == 0)
+            {
+                return;
+            }
+
+            for (int i = 0, end = data.Count; i < end; i++)
+            {
+                if (!data[i].StartsWith("\""))
+                {
+                    data[i] = "\"" + data[i];
+                }
+
+                if (!data[i].EndsWith("\""))
+                {
+                    data[i] = data[i] + "\"";
+                }
+            }
+
+        }
+    }
+}

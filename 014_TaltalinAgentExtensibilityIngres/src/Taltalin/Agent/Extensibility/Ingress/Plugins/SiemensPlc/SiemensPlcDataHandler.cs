@@ -1,0 +1,209 @@
+using System;
+using System.Text;
+using Accon.AGLink.AGL4;
+using Taltalin.Agent.Extensibility.CommonPluginHelpers;
+using Taltalin.Agent.Extensibility.Ingress.Plugins.SiemensPlc.AppSettings;
+using Serilog;
+
+namespace Taltalin.Agent.Extensibility.Ingress.Plugins.SiemensPlc
+{
+    public class ParsedAlarm
+    {
+        public uint Id { get; set; }
+        public uint AlarmNumber { get; set; }
+        public DateTime Timestamp { get; set; }
+        public uint State { get; set; }
+        public uint AckState { get; set; }
+        public uint EventState { get; set; }
+        public NCKAlarmFilltext[] Filltexts { get; set; }
+    }
+
+    public static class SiemensPlcDataHandler
+    {
+        /// <summary>
+        /// Maps a raw format code to the value type for the given structure; any unknown structure
+        /// or NCK format falls back to String.
+        /// </summary>
+        private static DynamicTypes GetResolveType(ushort dataType, string structureType, bool isReal = false)
+        {
+            if (structureType == "NckDataRW")
+            {
+                if ((NCK_DDEVarFormat)dataType == NCK_DDEVarFormat.DATA_FORMAT_UCHAR ||
+                    (NCK_DDEVarFormat)dataType == NCK_DDEVarFormat.DATA_FORMAT_CHAR ||
+                    (NCK_DDEVarFormat)dataType == NCK_DDEVarFormat.DATA_FORMAT_FLOAT ||
+                    (NCK_DDEVarFormat)dataType == NCK_DDEVarFormat.DATA_FORMAT_UNUSED1 ||
+                    (NCK_DDEVarFormat)dataType == NCK_DDEVarFormat.DATA_FORMAT_UNUSED2 ||
+                    (NCK_DDEVarFormat)dataType == NCK_DDEVarFormat.DATA_FORMAT_UNUSED3 ||
+                    (NCK_DDEVarFormat)dataType == NCK_DDEVarFormat.DATA_TYPE_UNSIGNED_BYTE ||
+                    (NCK_DDEVarFormat)dataType == NCK_DDEVarFormat.DATA_TYPE_SIGNED_BYTE ||
+                    (NCK_DDEVarFormat)dataType == NCK_DDEVarFormat.DATA_TYPE_REAL ||
+                    (NCK_DDEVarFormat)dataType == NCK_DDEVarFormat.DATA_TYPE_UNSIGNED4_BYTE ||
+                    (NCK_DDEVarFormat)dataType == NCK_DDEVarFormat.DATA_TYPE_SIGNED2_BYTE ||
+                    (NCK_DDEVarFormat)dataType == NCK_DDEVarFormat.DATA_TYPE_LONG_INT)
+                    return DynamicTypes.Int;
+
+                if ((NCK_DDEVarFormat)dataType == NCK_DDEVarFormat.DATA_FORMAT_DOUBLE ||
+                    (NCK_DDEVarFormat)dataType == NCK_DDEVarFormat.DATA_TYPE_LREAL)
+                    return DynamicTypes.Float;
+
+                if ((NCK_DDEVarFormat)dataType == NCK_DDEVarFormat.DATA_FORMAT_LONG ||
+                    (NCK_DDEVarFormat)dataType == NCK_DDEVarFormat.DATA_TYPE_UNSIGNED2_BYTE)
+                    return DynamicTypes.Double;
+
+                if ((NCK_DDEVarFormat)dataType == NCK_DDEVarFormat.DATA_FORMAT_EVENT ||
+                    (NCK_DDEVarFormat)dataType == NCK_DDEVarFormat.DATA_TYPE_STRING)
+                    return DynamicTypes.String;
+
+                if ((NCK_DDEVarFormat)dataType == NCK_DDEVarFormat.DATA_FORMAT_SHORT ||
+                    (NCK_DDEVarFormat)dataType == NCK_DDEVarFormat.DATA_TYPE_BOOLEAN)
+                    return DynamicTypes.Bool;
+
+                return DynamicTypes.String;
+            }
+
+            if (structureType == "DATA_RW40")
+            {
+                // In DATA_RW40 the code 0 means a bit and gives Bool; every other code is Float or
+                // Int, chosen only by isReal.
+                if (dataType == 0)
+                    return DynamicTypes.Bool;
+                else if (isReal)
+                    return DynamicTypes.Float;
+                else
+                    return DynamicTypes.Int;
+            }
+
+            return DynamicTypes.String;
+        }
+
+        private static object ConvertByteArray(byte[] data, ushort dataType)
+        {
+            switch ((NCK_DDEVarFormat)dataType)
+            {
+                case NCK_DDEVarFormat.DATA_FORMAT_UCHAR:
+                case NCK_DDEVarFormat.DATA_TYPE_UNSIGNED_BYTE:
+                    // Copies only the first byte into a zero-padded pair, so the result is 0..255
+                    // whatever the buffer length; a one-byte buffer still works here.
+                    return BitConverter.ToUInt16(new byte[2] { data[0], 0 }, 0);
+                case NCK_DDEVarFormat.DATA_FORMAT_CHAR:
+                case NCK_DDEVarFormat.DATA_TYPE_SIGNED_BYTE:
+                    // Reads two bytes as unsigned, so data needs at least two bytes or this
+                    // throws; no sign extension is applied.
+                    return BitConverter.ToUInt16(data, 0);
+
+                case NCK_DDEVarFormat.DATA_FORMAT_FLOAT:
+                case NCK_DDEVarFormat.DATA_TYPE_REAL:
+                    // Reads four bytes as a signed integer, matching the Int chosen for these
+                    // formats in GetResolveType.
+                    return BitConverter.ToInt32(data, 0);
+
+                case NCK_DDEVarFormat.DATA_FORMAT_DOUBLE:
+                case NCK_DDEVarFormat.DATA_TYPE_LREAL:
+                    // Reads only the first four bytes as a single-precision value, matching the
+                    // Float chosen for these formats in GetResolveType.
+                    return BitConverter.ToSingle(data, 0);
+
+                case NCK_DDEVarFormat.DATA_FORMAT_LONG:
+                case NCK_DDEVarFormat.DATA_TYPE_UNSIGNED2_BYTE:
+                    // Needs eight bytes; shorter input throws.
+                    return BitConverter.ToDouble(data, 0);
+
+                case NCK_DDEVarFormat.DATA_FORMAT_EVENT:
+                case NCK_DDEVarFormat.DATA_TYPE_STRING:
+                    // Decodes with the platform default encoding and strips NUL padding at both
+                    // ends; a buffer of only NULs gives an empty string.
+                    return Encoding.Default.GetString(data).Trim('\0');
+
+                case NCK_DDEVarFormat.DATA_FORMAT_SHORT:
+                case NCK_DDEVarFormat.DATA_TYPE_BOOLEAN:
+                    // True when the first byte is non-zero; later bytes are ignored.
+                    return BitConverter.ToBoolean(data, 0);
+
+                case NCK_DDEVarFormat.DATA_FORMAT_UNUSED1:
+                case NCK_DDEVarFormat.DATA_TYPE_UNSIGNED4_BYTE:
+
+                    // Widens one byte to a short: a zero low nibble keeps the high byte 0x00,
+                    // otherwise 0xFF. Example: 0x10 gives 16, 0x11 gives 0xFF11, which is -239.
+                    return (data[0] & 0x0f) == 0 ? BitConverter.ToInt16(new byte[2] { data[0], 0 }, 0) : BitConverter.ToInt16(new byte[2] { data[0], 0xff }, 0);
+
+                case NCK_DDEVarFormat.DATA_FORMAT_UNUSED2:
+                case NCK_DDEVarFormat.DATA_TYPE_SIGNED2_BYTE:
+                    return BitConverter.ToInt16(data, 0);
+
+                case NCK_DDEVarFormat.DATA_FORMAT_UNUSED3:
+                case NCK_DDEVarFormat.DATA_TYPE_LONG_INT:
+                    return BitConverter.ToUInt32(data, 0);
+
+                default:
+                    // Formats with no case here yield null, so callers must handle a missing
+                    // value.
+                    return null;
+            }
+        }
+
+        /// <summary>
+        /// Picks the union view of the DATA_RW40 buffer by operand type; operand types with no case
+        /// give null.
+        /// </summary>
+        private static object GetValue(DATA_RW40 data, bool isReal)
+        {
+            switch ((AppSettings.AGL4_OpType)data.OpType)
+            {
+                case AppSettings.AGL4_OpType.TYP_BIT:
+                    return BitConverter.ToBoolean(data.B, 0);
+
+                case AppSettings.AGL4_OpType.TYP_BYTE:
+                    return data.B[0];
+
+                case AppSettings.AGL4_OpType.TYP_WORD:
+                case AppSettings.AGL4_OpType.TYP_COUNTER:
+                case AppSettings.AGL4_OpType.TYP_TIMER:
+                case AppSettings.AGL4_OpType.TYP_COUNTER_200:
+                case AppSettings.AGL4_OpType.TYP_TIMER_200:
+                case AppSettings.AGL4_OpType.TYP_HS_COUNTER_200:
+                    return data.W[0];
+
+                case AppSettings.AGL4_OpType.TYP_DWORD:
+                    // A double word is read either as a float or as an integer view of the same
+                    // buffer, so isReal must match how the value was written.
+                    if (isReal)
+                        return data.fValue[0];
+                    else
+                        return data.Value[0];
+
+                default:
+                    return null;
+            }
+        }
+
+        /// <summary>
+        /// Names alarm fill-text kinds 0..7; any other code gives an empty string rather than
+        /// throwing.
+        /// </summary>
+        private static string FillTextTypeToString(int filltexttype)
+        {
+            switch (filltexttype)
+            {
+                case 0:
+                    return "Undefined";
+                case 1:
+                    return "General String";
+                case 2:
+                    return "Axis/Spindle";
+                case 3:
+                    return "Channel";
+                case 4:
+                    return "Block";
+                case 5:
+                    return "System";
+                case 6:
+                    return "Drive";
+                case 7:
+                    return "Index";
+                default:
+                    return String.Empty;
+            }
+        }
+
+    }
+}
