@@ -15,7 +15,7 @@ using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
-using static Taltalin.Agent.Shared.Extensions.SubstituteSpecialPathExtension;
+using static Shared.Extensions.SubstituteSpecialPathExtension;
 
 namespace Taltalin.Agent.Application.Core;
 

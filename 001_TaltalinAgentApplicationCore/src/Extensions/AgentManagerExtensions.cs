@@ -6,7 +6,6 @@ using Taltalin.Agent.Extensibility.Egress.Application.Configuration;
 using Taltalin.Agent.Extensibility.Ingress.Application;
 using Taltalin.Agent.Extensibility.Ingress.Application.Configuration;
 using Taltalin.Agent.Infrastructure.Dataflow;
-using Taltalin.Agent.Infrastructure.Dataflow.Configuration;
 
 namespace Taltalin.Agent.Application.Core.Extensions
 {

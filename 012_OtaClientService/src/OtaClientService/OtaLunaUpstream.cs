@@ -8,7 +8,6 @@ namespace OtaClientService
     using System.Threading.Tasks;
     using DTOs.Tasks.LunaPlugin;
 
-    using Extensibility.CommonPluginHelpers.Interfaces;
 
     using global::OTASignalRDTOs.State;
 

@@ -37,7 +37,12 @@ namespace Taltalin.Agent.Extensibility.CommonPluginHelpers
         Integer,
         Long,
         Boolean,
-        Timestamp
+        Timestamp,
+        Default,
+        Bool,
+        Int,
+        Int64,
+        DateTimeMilliseconds
     }
 
     /// <summary>

@@ -49,7 +49,7 @@ namespace Taltalin.Agent.Infrastructure.Dataflow.MessageBuilder.Translator
                 {
                     // Conditions combine strictly left to right with no precedence, so A or B and
                     // C is evaluated as (A or B) and C; the first condition's Logic is ignored.
-                    result = condition.Logic == Condition.FilterLogic.Or ? result |= subresult : result &= subresult;
+                    result = condition.Logic == Condition.ConditionLogic.Or ? result |= subresult : result &= subresult;
                 }
 
                 first = false;

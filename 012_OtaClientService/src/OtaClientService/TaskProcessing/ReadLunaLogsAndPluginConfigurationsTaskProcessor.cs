@@ -185,7 +185,7 @@ namespace OtaClientService.TaskProcessing
         {
             foreach (var plugin in this.upstream.GetPlugins())
             {
-                var pluginType = plugin.Type == Taltalin.Agent.Application.Core.Enums.PluginType.Input
+                var pluginType = plugin.Type == Taltalin.Agent.Application.Core.Enums.PluginType.Ingress
                     ? "InputPlugins"
                     : "OutputPlugins";
                 var pluginConfigurationDirectory = plugin.ConfigurationFile.Directory;

@@ -10,7 +10,6 @@ using DTOs.Tasks;
 using DTOs.Tasks.Luna;
 using Microsoft.Extensions.Logging;
 using OtaClient.Service.Interfaces;
-using OtaClient.Service.Utilities;
 using OtaClientService.TaskProcessing.Scripts.Updater;
 
 namespace OtaClientService.TaskProcessing

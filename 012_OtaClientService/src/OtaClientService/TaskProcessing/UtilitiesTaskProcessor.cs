@@ -3,6 +3,7 @@ using DTOs.Tasks.Utilities;
 using OtaClient.Service.Interfaces;
 using OtaClientService.TaskProcessing.Security;
 using Taltalin.Agent.Extensibility.CommonPluginHelpers;
+using Shared.Extensions;
 using System;
 using System.IO;
 using System.IO.Compression;

@@ -1,6 +1,6 @@
 namespace OtaClient.Service.Interfaces
 {
-    using Taltalin.Agent.Application.Core.Enums;
+    using static Taltalin.Agent.Application.Core.Enums;
     using System;
     using System.IO;
     using System.Threading.Tasks;
