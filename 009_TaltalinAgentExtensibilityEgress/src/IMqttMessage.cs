@@ -1,6 +1,6 @@
 using System;
 using Newtonsoft.Json.Linq;
-using Taltalin.Paho.Mqtt.C.DotNetCoreWrapper;
+using Taltalin.Agent.Extensibility.Egress.Plugins.MqttNet;
 
 namespace Taltalin.Agent.Extensibility.Egress.Plugins.Mqtt
 {

@@ -3,7 +3,7 @@ using System.Text;
 using Newtonsoft.Json.Linq;
 using Taltalin.Agent.Extensibility.Egress.Interface;
 using Taltalin.Agent.Extensibility.Egress.Plugins.Mqtt.Compression;
-using Taltalin.Paho.Mqtt.C.DotNetCoreWrapper;
+using Taltalin.Agent.Extensibility.Egress.Plugins.MqttNet;
 
 namespace Taltalin.Agent.Extensibility.Egress.Plugins.Mqtt
 {

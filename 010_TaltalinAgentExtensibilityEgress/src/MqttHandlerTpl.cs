@@ -7,7 +7,6 @@ using MQTTnet.Client.Options;
 using MQTTnet.Client.Publishing;
 using MQTTnet.Diagnostics;
 using MQTTnet.Formatter;
-using MQTTnet.Server;
 using MQTTnet.Extensions.ManagedClient;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -689,7 +688,7 @@ namespace Taltalin.Agent.Extensibility.Egress.Plugins.MqttNet
 
         private async Task BatchMessageAsync(JObject message, CancellationToken cancellationToken)
         {
-            if (!message["data"].HasValues)
+            if (message?["data"]?.HasValues != true)
             {
                 return;
             }
