@@ -1,4 +1,4 @@
-namespace Taltalin.Agent.Extensibility.Ingress.Plugins.OpcUa
+namespace Taltalin.Agent.Extensibility.Ingress.Plugins.OpcUa.DataLake
 {
     /// <summary>
     /// The DynamicTypes class holds the classifiers for the different
