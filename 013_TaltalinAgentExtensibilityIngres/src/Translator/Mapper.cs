@@ -318,12 +318,12 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.S7Net.Translator
                         case VarType.Word:
                             {
                                 block.Variables[i].ResolvedType = DynamicTypes.Integer;
-                                // Word is decoded signed like Int, so FF FF gives -1. Near the end
+                                // Word is unsigned, so FF FF gives 65535. Near the end
                                 // Take yields fewer bytes and BitConverter throws.
                                 block.Variables[i].Value = BitConverter.IsLittleEndian
 
-                                    ? (object)BitConverter.ToInt16(byteArray.Skip(byteIndex).Take(2).Reverse().ToArray(), 0)
-                                    : (object)BitConverter.ToInt16(byteArray.Skip(byteIndex).Take(2).ToArray(), 0);
+                                    ? (object)BitConverter.ToUInt16(byteArray.Skip(byteIndex).Take(2).Reverse().ToArray(), 0)
+                                    : (object)BitConverter.ToUInt16(byteArray.Skip(byteIndex).Take(2).ToArray(), 0);
                                 byteIndex += 2;
                             }
                             break;
@@ -331,8 +331,8 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.S7Net.Translator
                             {
                                 block.Variables[i].ResolvedType = DynamicTypes.Integer;
                                 block.Variables[i].Value = BitConverter.IsLittleEndian
-                            ? (object)BitConverter.ToInt32(byteArray.Skip(byteIndex).Take(4).Reverse().ToArray(), 0)
-                            : (object)BitConverter.ToInt32(byteArray.Skip(byteIndex).Take(4).ToArray(), 0);
+                            ? (object)BitConverter.ToUInt32(byteArray.Skip(byteIndex).Take(4).Reverse().ToArray(), 0)
+                            : (object)BitConverter.ToUInt32(byteArray.Skip(byteIndex).Take(4).ToArray(), 0);
                                 byteIndex += 4;
                             }
                             break;

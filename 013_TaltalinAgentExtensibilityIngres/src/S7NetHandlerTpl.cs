@@ -1,0 +1,200 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Threading.Tasks.Dataflow;
+using Microsoft.Extensions.Logging;
+using Newtonsoft.Json.Linq;
+using S7.Net;
+using Serilog.Extensions.Logging;
+using Taltalin.Agent.Extensibility.CommonPluginHelpers;
+using Taltalin.Agent.Extensibility.Ingress.Interface;
+using Taltalin.Agent.Extensibility.Ingress.Plugins.S7Net.Configuration.AppSettings;
+using Taltalin.Agent.Extensibility.Ingress.Plugins.S7Net.Configuration.Mapping;
+using Taltalin.Agent.Extensibility.Ingress.Plugins.S7Net.Translator;
+using Taltalin.Agent.Infrastructure.Logging;
+
+namespace Taltalin.Agent.Extensibility.Ingress.Plugins.S7Net
+{
+    /// <summary>
+    /// S7 ingress plugin: polls every block of the data connections from the PLC, translates the
+    /// bytes read with the mapping file and offers the messages to the agent.
+    /// </summary>
+    public class S7NetHandlerTpl : IIngressPlugin
+    {
+        private readonly CancellationTokenSource internalCancellationTokenSource;
+        private readonly BufferBlock<JObject> outgoingMessagesBlock;
+        private readonly IS7NetConfiguration configuration;
+        private readonly IDataConnectionsConfig dataConnectionsConfig;
+        private readonly IMapper mapper;
+        private readonly ILogger logger;
+        private readonly Serilog.Core.Logger serilogger;
+        private readonly SerilogLoggerFactory loggerFactory;
+        private readonly object stoppedLock = new object();
+        private Plc plc;
+        private Task[] pollingTasks = new Task[0];
+        private bool stopped;
+        private bool disposed;
+
+        public S7NetHandlerTpl(string name, string configurationFile, CancellationToken cancellationToken, bool offline,
+            string applicationConfigurationPath, string logsDirectory)
+        {
+            Name = name;
+            configuration = new S7NetConfiguration().Load(CommonPluginHelper.SubstituteSpecialPath(configurationFile, applicationConfigurationPath));
+
+            var logFilePath = Path.GetFullPath(Path.Combine(logsDirectory, Name, $"{Name}.log"));
+            serilogger = Utils.CreateDefaultLogger(logFilePath, configuration.Logger?.LogLevel ?? LogLevel.Information);
+            loggerFactory = new SerilogLoggerFactory(serilogger);
+            logger = loggerFactory.CreateLogger<S7NetHandlerTpl>();
+            logger.LogInformation("Starting S7 plugin {Name}", Name);
+
+            var dataConnectionsPath = Path.Combine(
+                CommonPluginHelper.SubstituteSpecialPath(configuration.DataConnections.FilePath, applicationConfigurationPath),
+                configuration.DataConnections.FileName);
+            dataConnectionsConfig = new DataConnectionsConfig().Init(dataConnectionsPath);
+
+            mapper = new Mapper(new MappingConfig(), new MessageFilter(loggerFactory.CreateLogger<MessageFilter>()), loggerFactory.CreateLogger<Mapper>());
+            mapper.LoadConfig(Path.Combine(
+                CommonPluginHelper.SubstituteSpecialPath(configuration.Mappings.FilePath, applicationConfigurationPath),
+                configuration.Mappings.FileName));
+
+            internalCancellationTokenSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+            outgoingMessagesBlock = new BufferBlock<JObject>(new DataflowBlockOptions { CancellationToken = internalCancellationTokenSource.Token });
+        }
+
+        public event StateChangedDelegate StateChanged;
+
+        public string Name { get; }
+
+        public Task StartAsync()
+        {
+            StateChanged?.Invoke(PluginStates.Initializing);
+            var plcConfig = configuration.Plc;
+            plc = new Plc(plcConfig.Cpu, plcConfig.IpAddress, plcConfig.Rack, plcConfig.Slot);
+            pollingTasks = dataConnectionsConfig.Blocks.Select(block => Task.Run(() => PollAsync(block))).ToArray();
+            return Task.CompletedTask;
+        }
+
+        public async Task StopAsync()
+        {
+            lock (stoppedLock)
+            {
+                if (stopped)
+                {
+                    return;
+                }
+
+                stopped = true;
+            }
+
+            internalCancellationTokenSource.Cancel();
+            await Task.WhenAll(pollingTasks);
+            if (plc != null)
+            {
+                lock (plc)
+                {
+                    plc.Close();
+                }
+            }
+
+            logger.LogInformation("S7 plugin {Name} stopped", Name);
+            StateChanged?.Invoke(PluginStates.Stopped);
+        }
+
+        /// <summary>
+        /// Reads the block every PollingTimeMs until the plugin stops; a failed open or read is
+        /// reported and tried again at the next poll.
+        /// </summary>
+        private async Task PollAsync(Block block)
+        {
+            List<JObject> lastSentMessages = null;
+            var token = internalCancellationTokenSource.Token;
+            while (!token.IsCancellationRequested)
+            {
+                var pollStart = DateTime.UtcNow;
+                try
+                {
+                    byte[] bytes;
+                    lock (plc)
+                    {
+                        if (!plc.IsConnected)
+                        {
+                            plc.Open();
+                        }
+
+                        bytes = plc.ReadBytes(block.S7MemoryType, block.S7MemoryAddress, block.StartByteAddress, block.ByteCount);
+                    }
+
+                    var timestamp = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+                    foreach (var message in mapper.Translate(bytes, block, timestamp, Name, ref lastSentMessages))
+                    {
+                        if (string.IsNullOrEmpty(message["IngressKey"]?.ToString()))
+                        {
+                            message["IngressKey"] = Name;
+                        }
+
+                        outgoingMessagesBlock.Post(message);
+                    }
+
+                    StateChanged?.Invoke(PluginStates.Operational);
+                }
+                catch (Exception ex)
+                {
+                    logger.LogError(ex, "Reading block {DisplayName} failed; trying again.", block.DisplayName);
+                    StateChanged?.Invoke(PluginStates.Error, ex.Message);
+                }
+
+                try
+                {
+                    // A zero limit always waits without blocking a pool thread, which the
+                    // polling loops of all blocks share.
+                    await CommonPluginHelper.WaitPollingTime(TimeSpan.FromMilliseconds(block.PollingTimeMs) - (DateTime.UtcNow - pollStart),
+                        TimeSpan.Zero, token);
+                }
+                catch (OperationCanceledException)
+                {
+                    // Stopped while waiting.
+                }
+            }
+        }
+
+        #region ISourceBlock
+
+        public Task Completion => outgoingMessagesBlock.Completion;
+
+        public void Complete() => outgoingMessagesBlock.Complete();
+
+        public void Fault(Exception exception) => ((IDataflowBlock)outgoingMessagesBlock).Fault(exception);
+
+        public IDisposable LinkTo(ITargetBlock<JObject> target, DataflowLinkOptions linkOptions) =>
+            outgoingMessagesBlock.LinkTo(target, linkOptions);
+
+        public JObject ConsumeMessage(DataflowMessageHeader messageHeader, ITargetBlock<JObject> target, out bool messageConsumed) =>
+            ((ISourceBlock<JObject>)outgoingMessagesBlock).ConsumeMessage(messageHeader, target, out messageConsumed);
+
+        public bool ReserveMessage(DataflowMessageHeader messageHeader, ITargetBlock<JObject> target) =>
+            ((ISourceBlock<JObject>)outgoingMessagesBlock).ReserveMessage(messageHeader, target);
+
+        public void ReleaseReservation(DataflowMessageHeader messageHeader, ITargetBlock<JObject> target) =>
+            ((ISourceBlock<JObject>)outgoingMessagesBlock).ReleaseReservation(messageHeader, target);
+
+        #endregion
+
+        public void Dispose()
+        {
+            if (disposed)
+            {
+                return;
+            }
+
+            StopAsync().Wait();
+            internalCancellationTokenSource.Dispose();
+            logger.LogInformation("S7 plugin {Name} disposed", Name);
+            loggerFactory.Dispose();
+            serilogger.Dispose();
+            disposed = true;
+        }
+    }
+}

@@ -1,0 +1,180 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Threading.Tasks.Dataflow;
+using Newtonsoft.Json.Linq;
+using S7.Net;
+using Taltalin.Agent.Extensibility.Ingress.Application;
+using Taltalin.Agent.Extensibility.Ingress.Application.Configuration;
+using Taltalin.Agent.Extensibility.Ingress.Interface;
+using Xunit;
+
+namespace S7Net.Tests
+{
+    public class S7NetHandlerTests : IDisposable
+    {
+        private const string DynamicMapping = @"<MessageItem name=""Dynamic"">line1</MessageItem>";
+
+        private readonly string dir = Directory.CreateTempSubdirectory("s7net").FullName;
+        private readonly BufferBlock<JObject> received = new BufferBlock<JObject>();
+        private readonly ConcurrentQueue<string> states = new ConcurrentQueue<string>();
+        private IIngressPlugin plugin;
+
+        public void Dispose()
+        {
+            plugin?.Dispose();
+            Directory.Delete(dir, true);
+        }
+
+        [Fact]
+        public async Task ShippedExampleTurnsMemoryBytesIntoMessages()
+        {
+            var configs = Path.Combine(AppContext.BaseDirectory, "configs");
+            Environment.SetEnvironmentVariable(Plc.MemoryDirectoryVariable, Path.Combine(configs, "configurations", "S7Net", "memory"));
+            await Start("$(LunaAppDataPath)configurations/S7Net/S7Net.xml", configs);
+
+            var messages = await Receive(7);
+
+            var data = messages.ToDictionary(m => (string)m["Key"], m => m["Data"].ToString());
+            Assert.Equal(new Dictionary<string, string>
+            {
+                ["Running"] = "True", ["Fault"] = "False", ["DoorOpen"] = "True", ["Mode"] = "2",
+                ["Speed"] = "500", ["PartCount"] = "100000", ["Temperature"] = "50"
+            }, data);
+            Assert.All(messages, m => Assert.Equal("S7Net", (string)m["IngressKey"]));
+            Assert.All(messages, m => Assert.Equal("machine1", (string)m["Id"]));
+            await plugin.StopAsync();
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => plugin.Completion.WaitAsync(TimeSpan.FromSeconds(5)));
+        }
+
+        [Fact]
+        public async Task OnlySendChangesOfTheBlockSuppressesRepeats()
+        {
+            await Start(Config(
+                Block(1, "00 07", 2, true, "<Variable><Name>Changes</Name><Type>Int</Type><OnlySendChanges>false</OnlySendChanges></Variable>") +
+                Block(2, "00 07", 2, false, "<Variable><Name>Always</Name><Type>Int</Type><OnlySendChanges>false</OnlySendChanges></Variable>")));
+
+            await Receive(ms => ms.Any(m => Key(m) == "Changes"));
+            Assert.DoesNotContain(await Receive(ms => ms.Count(m => Key(m) == "Always") == 3), m => Key(m) == "Changes");
+
+            File.WriteAllText(Path.Combine(dir, "DB1.txt"), "00 08");
+            Assert.Equal(8, (int)(await Receive(ms => ms.Count > 0 && Key(ms.Last()) == "Changes")).Last()["Data"]);
+        }
+
+        [Fact]
+        public async Task FilterAndMathOperationApply()
+        {
+            await Start(Config(Block(1, "01 F4 00 05", 4, false,
+                "<Variable><Name>Speed</Name><Type>Int</Type><MathOperations><MathOperation><Operation>Multiply</Operation><Value>0.5</Value></MathOperation></MathOperations></Variable>" +
+                "<Variable><Name>Mode</Name><Type>Int</Type><Filter><Comparer>Greater</Comparer><Value>10</Value></Filter></Variable>")));
+
+            var message = Assert.Single(await Receive(1));
+            Assert.Equal("Speed", (string)message["Key"]);
+            Assert.Equal(250.0, (double)message["Data"]);
+            await Task.Delay(300);
+            Assert.Equal(0, received.Count);
+        }
+
+        [Fact]
+        public async Task ShortReadEndsDecodingAndMappedMessageKeepsTheGap()
+        {
+            await Start(Config(Block(1, "FF FE 00 00 00 01", 4, false,
+                    "<Variable><Name>Counter</Name><Type>Word</Type></Variable>" +
+                    "<Variable><Name>Total</Name><Type>DInt</Type></Variable>" +
+                    "<Variable><Name>Last</Name><Type>Int</Type></Variable>"),
+                @"<MessageItem name=""Machine"">$(DisplayName)</MessageItem><MessageItem name=""counter"">$(Counter)</MessageItem><MessageItem name=""total"">$(Total)</MessageItem>"));
+
+            var message = Assert.Single(await Receive(1));
+            Assert.Equal(JObject.Parse("{Machine:'Block1', counter:65534, total:null, IngressKey:'S7'}"), message, JToken.EqualityComparer);
+        }
+
+        [Fact]
+        public async Task NoPlcAtTheAddressIsReported()
+        {
+            await Start(Config(Block(1, "00 01", 2, false, "<Variable><Name>A</Name><Type>Int</Type></Variable>"), ip: "plc.invalid"));
+
+            await WaitForState(s => s.StartsWith("Error") && s.Contains("No PLC"));
+            Assert.Equal(0, received.Count);
+        }
+
+        [Fact]
+        public async Task BlockPastTheMemoryIsReportedAndReadAgain()
+        {
+            await Start(Config(Block(1, "00 01", 4, false, "<Variable><Name>A</Name><Type>Int</Type></Variable>")));
+
+            await WaitForState(s => s.StartsWith("Error") && s.Contains("out of range"));
+            Assert.Equal(0, received.Count);
+            File.WriteAllText(Path.Combine(dir, "DB1.txt"), "00 03 00 00");
+            Assert.Equal(3, (int)(await Receive(1))[0]["Data"]);
+        }
+
+        private string Block(int db, string memory, int byteCount, bool onlySendChanges, string variables)
+        {
+            File.WriteAllText(Path.Combine(dir, $"DB{db}.txt"), memory);
+            return $@"<Block><DisplayName>Block{db}</DisplayName><S7MemoryType>DataBlock</S7MemoryType><S7MemoryAddress>{db}</S7MemoryAddress>
+<StartByteAddress>0</StartByteAddress><ByteCount>{byteCount}</ByteCount><PollingTimeMs>50</PollingTimeMs>
+<OnlySendChanges>{onlySendChanges.ToString().ToLower()}</OnlySendChanges><Variables>{variables}</Variables></Block>";
+        }
+
+        private string Config(string blocks, string messageItems = DynamicMapping, string ip = "127.0.0.1")
+        {
+            Environment.SetEnvironmentVariable(Plc.MemoryDirectoryVariable, dir);
+            File.WriteAllText(Path.Combine(dir, "DataConnections.xml"), $"<DataConnectionsConfig><Blocks>{blocks}</Blocks></DataConnectionsConfig>");
+            File.WriteAllText(Path.Combine(dir, "Mappings.xml"),
+                $"<MappingConfig><Mappings><Mapping><Conditions /><MessageItems>{messageItems}</MessageItems></Mapping></Mappings></MappingConfig>");
+            File.WriteAllText(Path.Combine(dir, "S7.xml"), $@"<S7NetConfiguration>
+<Mappings><FilePath>$(LunaAppDataPath)</FilePath><FileName>Mappings.xml</FileName></Mappings>
+<Plc><IpAddress>{ip}</IpAddress><Rack>0</Rack><Slot>1</Slot><Cpu>S71200</Cpu></Plc>
+<DataConnections><FilePath>$(LunaAppDataPath)</FilePath><FileName>DataConnections.xml</FileName></DataConnections>
+</S7NetConfiguration>");
+            return "$(LunaAppDataPath)S7.xml";
+        }
+
+        private async Task Start(string configurationFile, string applicationConfigurationPath = null)
+        {
+            var name = applicationConfigurationPath == null ? "S7" : "S7Net";
+            plugin = new IngressPluginFactory().Load(new IngressPlugins
+            {
+                new IngressPlugin
+                {
+                    Name = name,
+                    FilePath = "$(RuntimePath)Taltalin.Agent.Extensibility.Ingress.Plugins.S7Net.dll",
+                    TypeName = "Taltalin.Agent.Extensibility.Ingress.Plugins.S7Net.S7NetHandlerTpl",
+                    ConfigurationFile = configurationFile
+                }
+            }, CancellationToken.None, false, applicationConfigurationPath ?? dir, dir).Single();
+            plugin.StateChanged += (state, message) => states.Enqueue($"{state} {message}");
+            plugin.LinkTo(received);
+            await plugin.StartAsync();
+        }
+
+        private static string Key(JObject message) => (string)message["Key"];
+
+        private Task<List<JObject>> Receive(int count) => Receive(ms => ms.Count == count);
+
+        private async Task<List<JObject>> Receive(Func<List<JObject>, bool> done)
+        {
+            var messages = new List<JObject>();
+            while (!done(messages))
+            {
+                messages.Add(await received.ReceiveAsync(TimeSpan.FromSeconds(5)));
+            }
+
+            return messages;
+        }
+
+        private async Task WaitForState(Func<string, bool> match)
+        {
+            for (var i = 0; i < 50 && !states.Any(match); i++)
+            {
+                await Task.Delay(100);
+            }
+
+            Assert.Contains(states, s => match(s));
+        }
+    }
+}
