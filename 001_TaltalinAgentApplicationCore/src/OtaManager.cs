@@ -195,7 +195,7 @@ namespace Taltalin.Agent.Application.Core
         /// Mapping definitions path taken from appsettings, with special paths resolved against the
         /// appsettings directory.
         /// </summary>
-        public string EventDefinitionsFilePath => System.IO.Path.Combine(configuration.Mappings.FilePath, configuration.Mappings.FileName).SubstituteSpecialPath(System.IO.Path.GetDirectoryName(appsettingsfilepath));
+        public string EventDefinitionsFilePath => System.IO.Path.Combine(configuration.Mappings.FilePath.SubstituteSpecialPath(System.IO.Path.GetDirectoryName(appsettingsfilepath)), configuration.Mappings.FileName);
 
         /// <summary>
         /// Exposes an ingress or egress plugin to the OTA client with its files, version and

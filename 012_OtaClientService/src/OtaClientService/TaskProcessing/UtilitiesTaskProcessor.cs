@@ -51,7 +51,7 @@ namespace OtaClientService.TaskProcessing
         private ConsoleBeepTask.Result ConsoleBeep(ConsoleBeepTask consoleBeep)
         {
             Console.Beep((int)consoleBeep.Frequency, (int)consoleBeep.Duration);
-            return new ConsoleBeepTask.Result();
+            return new ConsoleBeepTask.Result { Id = consoleBeep.Id };
         }
 
         private UnzipFileTask.Result UnzipFile(UnzipFileTask task)

@@ -27,7 +27,7 @@ namespace OtaClientService.TaskProcessing.Security
             if (_otaClientOptions.EnsureAllFilesystemTasksAreCoreRelative && !CheckDirectoryPermission(directory))
             {
                     throw new InvalidOperationException($"The directory path '{directory.FullName}' can not be used as value for the parameter '{parameter}' because " +
-                                                        $"it is not relative to the core directory '{_downstream.CoreDirectory.FullName}'. In order to use any paths you have to enable " +
+                                                        $"it is not relative to the core directory '{_downstream.CoreDirectory.FullName}'. In order to use any paths you have to disable " +
                                                         $"'{nameof(_otaClientOptions.EnsureAllFilesystemTasksAreCoreRelative)}'");
             }
         }
@@ -42,7 +42,7 @@ namespace OtaClientService.TaskProcessing.Security
             if (_otaClientOptions.EnsureAllFilesystemTasksAreCoreRelative && !CheckDirectoryPermission(fInfo.Directory))
             {
                 throw new InvalidOperationException($"The file path '{fInfo.FullName}' can not be used as value for the parameter '{parameter}' because " +
-                                                    $"it is not relative to the core directory '{_downstream.CoreDirectory.FullName}'. In order to use any paths you have to enable " +
+                                                    $"it is not relative to the core directory '{_downstream.CoreDirectory.FullName}'. In order to use any paths you have to disable " +
                                                     $"'{nameof(_otaClientOptions.EnsureAllFilesystemTasksAreCoreRelative)}'");
             }
         }

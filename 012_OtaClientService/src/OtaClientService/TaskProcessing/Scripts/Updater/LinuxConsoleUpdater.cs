@@ -54,7 +54,7 @@ namespace OtaClientService.TaskProcessing.Scripts.Updater
             yield return "function restoreBackup {";
             yield return "        echo \"restoring backup\"";
             yield return "        cp -r \"$BackupDirectory/.\" \"$BaseDirectory\"";
-            yield return "        dotnet \"$oldStartFile\" \"$oldStartArguments\"";
+            yield return "        dotnet \"$oldStartFile\" " + oldStartArgumentsStr;
             yield return "        exit";
             yield return "}";
 
@@ -136,7 +136,7 @@ namespace OtaClientService.TaskProcessing.Scripts.Updater
             yield return "echo \"\"";
             yield return "echo \"start updated process\"";
             //Execute new application
-            yield return @"dotnet ""$NewStartFile"" ""$newStartArguments""";
+            yield return @"dotnet ""$NewStartFile"" " + newStartArgumentsStr;
 
 
         }

@@ -170,8 +170,8 @@ namespace OtaClientService.TaskProcessing.Scripts.Updater
 
             //Start old exe
             yield return PrintComplete(ref step);
-            yield return "ECHO.    START dotnet %oldStartFile% %oldStartArguments%";
-            yield return "START \"\" dotnet %oldStartFile% %oldStartArguments%";
+            yield return "ECHO.    START %oldStartFile% %oldStartArguments%";
+            yield return "START \"\" %oldStartFile% %oldStartArguments%";
 
 
 
