@@ -44,9 +44,9 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.SiemensPlc.AppSettings
         AREA_TIMER = 0x0004,
 
         /// <summary>
-        /// 4   S7 Counters
+        /// 5   S7 Counters
         /// </summary>
-        AREA_COUNTER = 0x0004,
+        AREA_COUNTER = 0x0005,
 
         /// <summary>
         /// 6   Step7 200 Special Flag

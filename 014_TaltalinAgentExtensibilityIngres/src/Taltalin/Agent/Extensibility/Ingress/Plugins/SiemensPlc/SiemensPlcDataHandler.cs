@@ -1,9 +1,11 @@
 using System;
+using System.Linq;
 using System.Text;
 using Accon.AGLink.AGL4;
 using Taltalin.Agent.Extensibility.CommonPluginHelpers;
 using Taltalin.Agent.Extensibility.Ingress.Plugins.SiemensPlc.AppSettings;
 using Serilog;
+using Newtonsoft.Json.Linq;
 
 namespace Taltalin.Agent.Extensibility.Ingress.Plugins.SiemensPlc
 {
@@ -20,6 +22,47 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.SiemensPlc
 
     public static class SiemensPlcDataHandler
     {
+        /// <summary>
+        /// Puts a PLC operand read into the data object of its variable.
+        /// </summary>
+        public static DataObject ToDataObject(DataObject dataObject, DATA_RW40 data, bool isReal)
+        {
+            dataObject.ResolveType = GetResolveType((ushort)data.OpType, "DATA_RW40", isReal);
+            dataObject.Timestamp = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+            dataObject.Value = GetValue(data, isReal);
+            return dataObject;
+        }
+
+        /// <summary>
+        /// Puts an NC variable buffer of the given NCK_DDEVarFormat into the data object of its
+        /// variable.
+        /// </summary>
+        public static DataObject ToDataObject(DataObject dataObject, byte[] data, ushort dataType)
+        {
+            dataObject.ResolveType = GetResolveType(dataType, "NckDataRW");
+            dataObject.Timestamp = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+            dataObject.Value = ConvertByteArray(data, dataType);
+            return dataObject;
+        }
+
+        /// <summary>
+        /// Turns an alarm into a message; Timestamp is in Unix milliseconds.
+        /// </summary>
+        public static JObject ToMessage(ParsedAlarm alarm, string alarmType)
+        {
+            return JObject.FromObject(new
+            {
+                AlarmType = alarmType,
+                alarm.Id,
+                alarm.AlarmNumber,
+                Timestamp = new DateTimeOffset(alarm.Timestamp).ToUnixTimeMilliseconds(),
+                alarm.State,
+                alarm.AckState,
+                alarm.EventState,
+                Filltexts = alarm.Filltexts?.Select(filltext => new { Type = FillTextTypeToString(filltext.Type), filltext.Text })
+            });
+        }
+
         /// <summary>
         /// Maps a raw format code to the value type for the given structure; any unknown structure
         /// or NCK format falls back to String.
