@@ -25,9 +25,8 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.OpcUa
     /// The OPC UA ingress plugin: connects a session to the configured endpoint, subscribes to the
     /// variables and events of the subscriptions file and posts their mapped messages.
     /// </summary>
-    public class OpcUaHandlerTpl : IIngressPlugin
+    public class OpcUaHandlerTpl : IngressPluginSourceBlock, IIngressPlugin
     {
-        private readonly BufferBlock<JObject> outputBlock;
         private readonly IOpcUaConfiguration configuration;
         private readonly string applicationConfigurationPath;
         private readonly Serilog.Core.Logger serilogger;
@@ -42,10 +41,10 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.OpcUa
 
         public OpcUaHandlerTpl(string name, string configurationFile, CancellationToken cancellationToken, bool offline,
             string applicationConfigurationPath, string logsDirectory)
+            : base(cancellationToken)
         {
             Name = name;
             this.applicationConfigurationPath = applicationConfigurationPath;
-            outputBlock = new BufferBlock<JObject>(new DataflowBlockOptions { CancellationToken = cancellationToken });
             configuration = new OpcUaConfiguration().Load(CommonPluginHelper.SubstituteSpecialPath(configurationFile, applicationConfigurationPath));
 
             serilogger = Utils.CreateDefaultLogger(Path.GetFullPath(Path.Combine(logsDirectory, Name, $"{Name}.log")),
@@ -78,8 +77,6 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.OpcUa
         public event StateChangedDelegate StateChanged;
 
         public string Name { get; }
-
-        public Task Completion => outputBlock.Completion;
 
         /// <summary>
         /// Loads the application configuration, connects the session and creates the subscriptions.
@@ -158,21 +155,6 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.OpcUa
             serilogger.Dispose();
         }
 
-        public IDisposable LinkTo(ITargetBlock<JObject> target, DataflowLinkOptions linkOptions) => outputBlock.LinkTo(target, linkOptions);
-
-        public JObject ConsumeMessage(DataflowMessageHeader messageHeader, ITargetBlock<JObject> target, out bool messageConsumed) =>
-            ((ISourceBlock<JObject>)outputBlock).ConsumeMessage(messageHeader, target, out messageConsumed);
-
-        public bool ReserveMessage(DataflowMessageHeader messageHeader, ITargetBlock<JObject> target) =>
-            ((ISourceBlock<JObject>)outputBlock).ReserveMessage(messageHeader, target);
-
-        public void ReleaseReservation(DataflowMessageHeader messageHeader, ITargetBlock<JObject> target) =>
-            ((ISourceBlock<JObject>)outputBlock).ReleaseReservation(messageHeader, target);
-
-        public void Complete() => outputBlock.Complete();
-
-        public void Fault(Exception exception) => ((IDataflowBlock)outputBlock).Fault(exception);
-
         private string GetPath(string filePath, string fileName) =>
             Path.Combine(CommonPluginHelper.SubstituteSpecialPath(filePath, applicationConfigurationPath), fileName);
 
@@ -225,7 +207,7 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.OpcUa
                 }
 
                 logger.LogDebug("Message: {Message}", message);
-                outputBlock.Post(message);
+                OutputBlock.Post(message);
             }
         }
     }

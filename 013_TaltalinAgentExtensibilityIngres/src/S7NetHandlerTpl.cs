@@ -22,10 +22,9 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.S7Net
     /// S7 ingress plugin: polls every block of the data connections from the PLC, translates the
     /// bytes read with the mapping file and offers the messages to the agent.
     /// </summary>
-    public class S7NetHandlerTpl : IIngressPlugin
+    public class S7NetHandlerTpl : IngressPluginSourceBlock, IIngressPlugin
     {
         private readonly CancellationTokenSource internalCancellationTokenSource;
-        private readonly BufferBlock<JObject> outgoingMessagesBlock;
         private readonly IS7NetConfiguration configuration;
         private readonly IDataConnectionsConfig dataConnectionsConfig;
         private readonly IMapper mapper;
@@ -40,6 +39,7 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.S7Net
 
         public S7NetHandlerTpl(string name, string configurationFile, CancellationToken cancellationToken, bool offline,
             string applicationConfigurationPath, string logsDirectory)
+            : base(cancellationToken)
         {
             Name = name;
             configuration = new S7NetConfiguration().Load(CommonPluginHelper.SubstituteSpecialPath(configurationFile, applicationConfigurationPath));
@@ -61,7 +61,6 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.S7Net
                 configuration.Mappings.FileName));
 
             internalCancellationTokenSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
-            outgoingMessagesBlock = new BufferBlock<JObject>(new DataflowBlockOptions { CancellationToken = internalCancellationTokenSource.Token });
         }
 
         public event StateChangedDelegate StateChanged;
@@ -135,7 +134,7 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.S7Net
                             message["IngressKey"] = Name;
                         }
 
-                        outgoingMessagesBlock.Post(message);
+                        OutputBlock.Post(message);
                     }
 
                     StateChanged?.Invoke(PluginStates.Operational);
@@ -160,27 +159,6 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.S7Net
             }
         }
 
-        #region ISourceBlock
-
-        public Task Completion => outgoingMessagesBlock.Completion;
-
-        public void Complete() => outgoingMessagesBlock.Complete();
-
-        public void Fault(Exception exception) => ((IDataflowBlock)outgoingMessagesBlock).Fault(exception);
-
-        public IDisposable LinkTo(ITargetBlock<JObject> target, DataflowLinkOptions linkOptions) =>
-            outgoingMessagesBlock.LinkTo(target, linkOptions);
-
-        public JObject ConsumeMessage(DataflowMessageHeader messageHeader, ITargetBlock<JObject> target, out bool messageConsumed) =>
-            ((ISourceBlock<JObject>)outgoingMessagesBlock).ConsumeMessage(messageHeader, target, out messageConsumed);
-
-        public bool ReserveMessage(DataflowMessageHeader messageHeader, ITargetBlock<JObject> target) =>
-            ((ISourceBlock<JObject>)outgoingMessagesBlock).ReserveMessage(messageHeader, target);
-
-        public void ReleaseReservation(DataflowMessageHeader messageHeader, ITargetBlock<JObject> target) =>
-            ((ISourceBlock<JObject>)outgoingMessagesBlock).ReleaseReservation(messageHeader, target);
-
-        #endregion
 
         public void Dispose()
         {

@@ -22,9 +22,8 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.Sqlite
     /// Polls the tables of the data connections for new rows and posts each row, translated by the
     /// plugin's mapping file, as JSON messages.
     /// </summary>
-    public class SqliteHandlerTpl : IIngressPlugin
+    public class SqliteHandlerTpl : IngressPluginSourceBlock, IIngressPlugin
     {
-        private readonly BufferBlock<JObject> outputBlock = new BufferBlock<JObject>();
         private readonly CancellationToken cancellationToken;
         private readonly bool offline;
         private readonly string applicationConfigurationPath;
@@ -41,6 +40,7 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.Sqlite
 
         public SqliteHandlerTpl(string name, string configurationFile, CancellationToken cancellationToken, bool offline,
             string applicationConfigurationPath, string logsDirectory)
+            : base(cancellationToken)
         {
             Name = name;
             this.cancellationToken = cancellationToken;
@@ -76,17 +76,11 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.Sqlite
                     configuration.SqliteServer.FileName),
                 Mode = SqliteOpenMode.ReadOnly
             }.ToString();
-
-            // The agent ends all plugins through its token; the block's completion then tells it
-            // that this plugin has ended.
-            cancellationToken.Register(() => outputBlock.Complete());
         }
 
         public event StateChangedDelegate StateChanged;
 
         public string Name { get; }
-
-        public Task Completion => outputBlock.Completion;
 
         public Task StartAsync()
         {
@@ -195,9 +189,9 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.Sqlite
                             message["IngressKey"] = Name;
                         }
 
-                        // Once the block is completed (the agent stops) the row is not taken, so
-                        // its id is not kept and it is read again at the next start.
-                        if (!messages.All(outputBlock.Post)) break;
+                        // Once the block has ended (the agent stops) the row is not taken, so its
+                        // id is not kept and it is read again at the next start.
+                        if (!messages.All(OutputBlock.Post)) break;
                         lastId = reader.GetInt64(idOrdinal);
                         CommonPluginHelper.PersistLastReadId(table.PersistLastId.FilePath, table.PersistLastId.FileName, lastId, offline, applicationConfigurationPath);
                     }
@@ -233,25 +227,6 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.Sqlite
             }
         }
 
-        #region ISourceBlock
-
-        public IDisposable LinkTo(ITargetBlock<JObject> target, DataflowLinkOptions linkOptions) => outputBlock.LinkTo(target, linkOptions);
-
-        public void Complete() => outputBlock.Complete();
-
-        public void Fault(Exception exception) => ((IDataflowBlock)outputBlock).Fault(exception);
-
-        public JObject ConsumeMessage(DataflowMessageHeader messageHeader, ITargetBlock<JObject> target, out bool messageConsumed) =>
-            ((ISourceBlock<JObject>)outputBlock).ConsumeMessage(messageHeader, target, out messageConsumed);
-
-        public bool ReserveMessage(DataflowMessageHeader messageHeader, ITargetBlock<JObject> target) =>
-            ((ISourceBlock<JObject>)outputBlock).ReserveMessage(messageHeader, target);
-
-        public void ReleaseReservation(DataflowMessageHeader messageHeader, ITargetBlock<JObject> target) =>
-            ((ISourceBlock<JObject>)outputBlock).ReleaseReservation(messageHeader, target);
-
-        #endregion
-
         public void Dispose()
         {
             if (disposed) return;
@@ -261,7 +236,7 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.Sqlite
                 pollingCancellationTokenSource?.Cancel();
                 pollingCancellationTokenSource = null;
             }
-            outputBlock.Complete();
+            Complete();
             serviceProvider.Dispose();
             serilogger.Dispose();
         }

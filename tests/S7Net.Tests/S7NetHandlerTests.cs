@@ -48,7 +48,8 @@ namespace S7Net.Tests
             Assert.All(messages, m => Assert.Equal("S7Net", (string)m["IngressKey"]));
             Assert.All(messages, m => Assert.Equal("machine1", (string)m["Id"]));
             await plugin.StopAsync();
-            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => plugin.Completion.WaitAsync(TimeSpan.FromSeconds(5)));
+            // Stopping the plugin must not end its block, which would end the agent's ingress multiplexer.
+            Assert.False(plugin.Completion.IsCompleted);
         }
 
         [Fact]

@@ -56,11 +56,11 @@ namespace Taltalin.Agent.Tests
             var egress = new TestEgressPlugin("mqtt");
 
             var completion = await factory.BuildAsync(new List<IIngressPlugin> { ingress }, new List<IEgressPluginTpl> { egress }, mappingConfig, CancellationToken.None);
-            ingress.Buffer.Post(JObject.Parse("{IngressKey:'machine', Timestamp:1000, Machine:'M1', Temperature:25}"));
-            ingress.Buffer.Post(JObject.Parse("{IngressKey:'machine', Timestamp:1001, Machine:'M2', Temperature:25}"));
-            ingress.Buffer.Post(JObject.Parse("{IngressKey:'machine', Timestamp:1002, Machine:'M2', Temperature:5, Forced:true}"));
-            ingress.Buffer.Post(JObject.Parse("{IngressKey:'other', Timestamp:1003, Machine:'M1', Temperature:25}"));
-            ingress.Buffer.Post(JObject.Parse("{IngressKey:'dynamic', Timestamp:7, Source:'plc', Name:'Speed', Data:3.5}"));
+            ingress.Post(JObject.Parse("{IngressKey:'machine', Timestamp:1000, Machine:'M1', Temperature:25}"));
+            ingress.Post(JObject.Parse("{IngressKey:'machine', Timestamp:1001, Machine:'M2', Temperature:25}"));
+            ingress.Post(JObject.Parse("{IngressKey:'machine', Timestamp:1002, Machine:'M2', Temperature:5, Forced:true}"));
+            ingress.Post(JObject.Parse("{IngressKey:'other', Timestamp:1003, Machine:'M1', Temperature:25}"));
+            ingress.Post(JObject.Parse("{IngressKey:'dynamic', Timestamp:7, Source:'plc', Name:'Speed', Data:3.5}"));
             // Each mapping completes the shared egress plugin when its chain ends, so the messages
             // are awaited before the chain is completed.
             for (var wait = 0; egress.Received.Count < 4 && wait < 100; wait++)

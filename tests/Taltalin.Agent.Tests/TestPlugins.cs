@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Threading.Tasks.Dataflow;
 using Newtonsoft.Json.Linq;
@@ -12,24 +13,16 @@ namespace Taltalin.Agent.Tests
     /// <summary>
     /// An ingress plugin whose messages the test posts.
     /// </summary>
-    internal sealed class TestIngressPlugin : IIngressPlugin
+    internal sealed class TestIngressPlugin : IngressPluginSourceBlock, IIngressPlugin
     {
-        public readonly BufferBlock<JObject> Buffer = new BufferBlock<JObject>();
-
-        public TestIngressPlugin(string name) => Name = name;
+        public TestIngressPlugin(string name) : base(CancellationToken.None) => Name = name;
 
         public string Name { get; }
         public event StateChangedDelegate StateChanged;
-        public Task Completion => Buffer.Completion;
+        public bool Post(JObject message) => OutputBlock.Post(message);
         public Task StartAsync() => Task.CompletedTask;
         public Task StopAsync() => Task.CompletedTask;
-        public void Complete() => Buffer.Complete();
-        public void Fault(Exception exception) => ((IDataflowBlock)Buffer).Fault(exception);
         public void Dispose() { }
-        public IDisposable LinkTo(ITargetBlock<JObject> target, DataflowLinkOptions linkOptions) => Buffer.LinkTo(target, linkOptions);
-        public JObject ConsumeMessage(DataflowMessageHeader header, ITargetBlock<JObject> target, out bool consumed) => ((ISourceBlock<JObject>)Buffer).ConsumeMessage(header, target, out consumed);
-        public bool ReserveMessage(DataflowMessageHeader header, ITargetBlock<JObject> target) => ((ISourceBlock<JObject>)Buffer).ReserveMessage(header, target);
-        public void ReleaseReservation(DataflowMessageHeader header, ITargetBlock<JObject> target) => ((ISourceBlock<JObject>)Buffer).ReleaseReservation(header, target);
     }
 
     /// <summary>

@@ -24,9 +24,8 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.SiemensPlc
     /// interval and posts the values, mapped by the plugin's mapping file, and the new alarms as
     /// messages stamped with the plugin name as IngressKey.
     /// </summary>
-    public class SiemensPlcHandlerTpl : IIngressPlugin
+    public class SiemensPlcHandlerTpl : IngressPluginSourceBlock, IIngressPlugin
     {
-        private readonly BufferBlock<JObject> outputBlock;
         private readonly CancellationTokenSource cancellationTokenSource;
         private readonly ISiemensPlcConfig config;
         private readonly string aglinkConfigFilePath;
@@ -42,6 +41,7 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.SiemensPlc
 
         public SiemensPlcHandlerTpl(string name, string configurationFile, CancellationToken cancellationToken,
             bool offline, string applicationConfigurationPath, string logsDirectory)
+            : base(cancellationToken)
         {
             Name = name;
             config = CommonPluginHelper.LoadConfig<ISiemensPlcConfig, SiemensPlcConfig>(
@@ -56,9 +56,7 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.SiemensPlc
             aglinkConfigFilePath = CommonPluginHelper.SubstituteSpecialPath(config.Operationsettings.AGLinkConfigFilePath, applicationConfigurationPath);
 
             cancellationTokenSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
-            // Cancellation ends the output, dropping the messages not yet taken, and the polling;
-            // the connections close after the polling.
-            outputBlock = new BufferBlock<JObject>(new DataflowBlockOptions { CancellationToken = cancellationTokenSource.Token });
+            // Cancellation ends the polling; the connections close after the polling.
             cancellationTokenSource.Token.Register(() => Task.WhenAll(pollingTasks).ContinueWith(_ =>
             {
                 if (plcConnection != 0) AGL4.Disconnect(plcConnection);
@@ -69,8 +67,6 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.SiemensPlc
         public string Name { get; }
 
         public event StateChangedDelegate StateChanged;
-
-        public Task Completion => outputBlock.Completion;
 
         public Task StartAsync()
         {
@@ -121,25 +117,6 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.SiemensPlc
             cancellationTokenSource.Dispose();
             loggerFactory.Dispose();
         }
-
-        #region ISourceBlock
-
-        public void Complete() => outputBlock.Complete();
-
-        public void Fault(Exception exception) => ((IDataflowBlock)outputBlock).Fault(exception);
-
-        public IDisposable LinkTo(ITargetBlock<JObject> target, DataflowLinkOptions linkOptions) => outputBlock.LinkTo(target, linkOptions);
-
-        public JObject ConsumeMessage(DataflowMessageHeader messageHeader, ITargetBlock<JObject> target, out bool messageConsumed) =>
-            ((ISourceBlock<JObject>)outputBlock).ConsumeMessage(messageHeader, target, out messageConsumed);
-
-        public bool ReserveMessage(DataflowMessageHeader messageHeader, ITargetBlock<JObject> target) =>
-            ((ISourceBlock<JObject>)outputBlock).ReserveMessage(messageHeader, target);
-
-        public void ReleaseReservation(DataflowMessageHeader messageHeader, ITargetBlock<JObject> target) =>
-            ((ISourceBlock<JObject>)outputBlock).ReleaseReservation(messageHeader, target);
-
-        #endregion
 
         private Action ReadPlc(PLCDataBlock block)
         {
@@ -293,7 +270,7 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.SiemensPlc
                 return;
             if (string.IsNullOrEmpty(message["IngressKey"]?.ToString()))
                 message["IngressKey"] = Name;
-            outputBlock.Post(message);
+            OutputBlock.Post(message);
         }
 
         private void SetState(PluginStates newState, string message = null)
