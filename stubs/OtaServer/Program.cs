@@ -1,6 +1,6 @@
 // Stand-in for the OTA server: a SignalR hub that accepts the agent's OTA client, prints what the
-// agent sends and, once the agent is connected, delivers the tasks of the JSON file named on the
-// command line. The address and hub path come from appsettings.json (or --Urls / --HubPath).
+// agent sends and, once the agent reports that it is running, delivers the tasks of the JSON file
+// named on the command line. The address and hub path come from appsettings.json (or --Urls / --HubPath).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -55,15 +55,28 @@ namespace OtaServer
 
         public static string TaskFile { get; set; }
 
-        public override async Task OnConnectedAsync()
+        public override Task OnConnectedAsync()
         {
             var headers = Context.GetHttpContext().Request.Headers;
             Print("Welcome", typeof(WelcomeMessage).GetProperties().ToDictionary(p => p.Name, p => headers[p.Name].ToString()));
             Print("Credentials", typeof(SignalRUser).GetProperties().ToDictionary(p => p.Name, p => headers[p.Name].ToString()));
+            return Task.CompletedTask;
+        }
 
-            // The tasks go out once per server run, so an agent that reconnects (e.g. after an
-            // update) does not get them again.
-            if (TaskFile != null && Interlocked.Exchange(ref delivered, 1) == 0)
+        public override Task OnDisconnectedAsync(Exception exception)
+        {
+            Console.WriteLine($"Disconnected: {exception?.Message}");
+            return Task.CompletedTask;
+        }
+
+        /// <summary>
+        /// The tasks go out once the agent reports that it is running, once per server run, so an
+        /// agent that starts again (e.g. after an update) does not get them again.
+        /// </summary>
+        public async Task UpdateState(List<StateUpdate> updates)
+        {
+            Print(nameof(UpdateState), updates);
+            if (TaskFile != null && updates.Any(update => update.Key == "AgentManager" && update.Value == "Running") && Interlocked.Exchange(ref delivered, 1) == 0)
             {
                 var request = new Vehicle<Request>
                 {
@@ -74,14 +87,6 @@ namespace OtaServer
                 await Clients.Caller.SendAsync("DeliverRequest", request);
             }
         }
-
-        public override Task OnDisconnectedAsync(Exception exception)
-        {
-            Console.WriteLine($"Disconnected: {exception?.Message}");
-            return Task.CompletedTask;
-        }
-
-        public void UpdateState(List<StateUpdate> updates) => Print(nameof(UpdateState), updates);
 
         public void AgentManagerInitialized(AgentManagerInitializedMessage message) => Print(nameof(AgentManagerInitialized), message);
 

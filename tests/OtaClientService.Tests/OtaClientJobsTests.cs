@@ -13,6 +13,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
+using OTASignalRDTOs.State;
 using OtaClient.Service.Interfaces;
 using OtaClientService.TaskProcessing.Scripts.Updater;
 using Xunit;
@@ -237,6 +238,7 @@ namespace OtaClientService.Tests
             using var cancellation = new CancellationTokenSource();
             var connection = new ServiceCollection().AddLogging().AddSingleton(run.Manager.OtaClientOptions).AddSingleton<IOtaClientConnection, OtaClientConnection>()
                 .BuildServiceProvider().GetRequiredService<IOtaClientConnection>();
+            connection.SendStateUpdatesAsync(new StateUpdate("AgentManager", "Running"));
             connection.RunAsync(cancellation.Token);
 
             Assert.Contains("There is no processor", (string)Result(run.Results(), "unprocessed")["Exception"]);

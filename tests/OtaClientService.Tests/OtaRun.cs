@@ -65,6 +65,8 @@ namespace OtaClientService.Tests
             var upstream = Services.GetRequiredService<IOtaLunaUpstream>();
             foreach (var plugin in plugins)
                 upstream.RegisterPlugin(plugin);
+            // As OtaManager reports a running agent; the stand-in then sends its tasks.
+            upstream.UpdateServerState(nameof(AgentManager), AgentManager.States.Running.ToString());
             upstream.RunAsync(cancellation.Token);
             return upstream;
         }
