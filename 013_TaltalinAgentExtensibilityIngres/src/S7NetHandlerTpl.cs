@@ -109,6 +109,7 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.S7Net
         private async Task PollAsync(Block block)
         {
             List<JObject> lastSentMessages = null;
+            var failed = true;
             var token = internalCancellationTokenSource.Token;
             while (!token.IsCancellationRequested)
             {
@@ -137,12 +138,14 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.S7Net
                         OutputBlock.Post(message);
                     }
 
-                    StateChanged?.Invoke(PluginStates.Operational);
+                    if (failed) StateChanged?.Invoke(PluginStates.Operational);
+                    failed = false;
                 }
                 catch (Exception ex)
                 {
                     logger.LogError(ex, "Reading block {DisplayName} failed; trying again.", block.DisplayName);
                     StateChanged?.Invoke(PluginStates.Error, ex.Message);
+                    failed = true;
                 }
 
                 try
