@@ -144,8 +144,8 @@ namespace Sqlite.Tests
         }
 
         [Theory]
-        [InlineData(false, new[] { "Id", "Name", "Value", "Id", "Name", "Value" })]
-        [InlineData(true, new[] { "Id", "Name", "Value", "Id", "Value" })]
+        [InlineData(false, new[] { "Id=1", "Name=a", "Value=5", "Id=2", "Name=a", "Value=6" })]
+        [InlineData(true, new[] { "Id=1", "Name=a", "Value=5", "Id=2", "Value=6" })]
         public async Task DynamicMappingSendsOneMessagePerColumn(bool onlySendChanges, string[] keys)
         {
             Sql("INSERT INTO Rows (Name, Value) VALUES ('a', 5), ('a', 6)");
@@ -153,8 +153,7 @@ namespace Sqlite.Tests
                 $"<OnlySendChanges>{onlySendChanges.ToString().ToLower()}</OnlySendChanges>");
 
             var messages = await Receive(keys.Length);
-            Assert.Equal(keys, messages.Select(message => (string)message["Key"]));
-            Assert.Equal(new JValue(6L), messages.Last()["Data"]);
+            Assert.Equal(keys, messages.Select(message => $"{message["Key"]}={message["Data"]}"));
             Assert.All(messages, message => Assert.Equal("machine1", (string)message["Id"]));
         }
 

@@ -135,7 +135,7 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.Sqlite.Translator
                 lastMessage["Data"] = message["Data"];
                 return;
             }
-            lastSentMessages.Add(message);
+            lastSentMessages.Add((JObject)message.DeepClone());
         }
 
         /// <summary>
