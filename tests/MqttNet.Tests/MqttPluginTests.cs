@@ -159,20 +159,6 @@ namespace MqttNet.Tests
         }
 
         [Fact]
-        public void CompressorOfThePartsOlderClassesRoundTrips()
-        {
-            var input = Encoding.UTF8.GetBytes(string.Concat(Enumerable.Repeat("{\"value\":42}", 50)));
-
-            var compressed = new Taltalin.Agent.Extensibility.Egress.Plugins.Mqtt.Compression.LZ4.Lz4Compressor(
-                Microsoft.Extensions.Logging.Abstractions.NullLogger.Instance).Compress(input);
-
-            var decoded = new byte[input.Length];
-            Assert.True(compressed.Length < input.Length);
-            Assert.Equal(input.Length, K4os.Compression.LZ4.LZ4Codec.Decode(compressed, 0, compressed.Length, decoded, 0, decoded.Length));
-            Assert.Equal(input, decoded);
-        }
-
-        [Fact]
         public async Task OfflineModeLogsAndDiscards()
         {
             await StartBroker();

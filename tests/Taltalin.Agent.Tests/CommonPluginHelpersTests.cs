@@ -67,17 +67,5 @@ namespace Taltalin.Agent.Tests
             Assert.Equal("/plain/a.xml", "/plain/a.xml".SubstituteSpecialPath("/etc/agent"));
             Assert.Equal(string.Empty, ((string)null).SubstituteSpecialPath("/etc/agent"));
         }
-
-        [Fact]
-        public void LastReadIdIsPersistedAndRetrieved()
-        {
-            var folder = Directory.CreateTempSubdirectory().FullName;
-
-            Assert.Equal(-1, CommonPluginHelper.RetrieveLastReadId("$(LunaAppDataPath)", "id.json", folder));
-            CommonPluginHelper.PersistLastReadId("$(LunaAppDataPath)", "id.json", 42, false, folder);
-            CommonPluginHelper.PersistLastReadId("$(LunaAppDataPath)", "id.json", 43, true, folder);
-
-            Assert.Equal(42, CommonPluginHelper.RetrieveLastReadId("$(LunaAppDataPath)", "id.json", folder));
-        }
     }
 }

@@ -12,11 +12,5 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.Sqlite.Configuration.Mapp
         public ConditionItem PluginName { get; set; }
         [XmlElement]
         public ConditionItem Name { get; set; }
-
-        public override string ToString()
-        {
-            return $"PluginName: {PluginName} " +
-                   $"Name: {Name}";
-        }
     }
 }

@@ -12,10 +12,5 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.Sqlite.Configuration.Mapp
         public string Name { get; set; }
         [XmlText]
         public string Value { get; set; }
-
-        public override string ToString()
-        {
-            return $"MessageItem: Name: '{Name}' Value: '{Value}'";
-        }
     }
 }
