@@ -8,8 +8,10 @@
 //   NCDDE <ItemName> <text>
 //   PLCALARM <alarm type number> <Id> <AlarmNumber> <Timestamp> <State> <AckState> <EventState> [<type>=<text> ...]
 //   NCALARM <Id> <AlarmNumber> <Timestamp> <State> <AckState> <EventState> [<type>=<text> ...]
-// A value is stored as bytes: an integer as 8 bytes, a number with a trailing f as a 4-byte float,
-// any other number as an 8-byte double, anything else as UTF-8 text (little endian throughout).
+// A PLC value is stored as bytes: an integer as 8 bytes, a number with a trailing f as a 4-byte
+// float, any other number as an 8-byte double, anything else as UTF-8 text. An NC value is stored
+// in the width and sign of its format (1, 2 or 4 byte integer, 4-byte float, 8-byte double; a
+// boolean 0 or 1 as one byte), text formats as UTF-8 text. Little endian throughout.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -83,7 +85,7 @@ namespace Accon.AGLink.AGL4
             format = entry == null ? (ushort)0 : (ushort)Enum.Parse<NCK_DDEVarFormat>(entry[6]);
             if (entry == null)
                 return null;
-            var bytes = Encode(entry[7]);
+            var bytes = Encode((NCK_DDEVarFormat)format, entry[7]);
             if (bufferLength > 0)
                 Array.Resize(ref bytes, bufferLength);
             return bytes;
@@ -143,6 +145,28 @@ namespace Accon.AGLink.AGL4
             if (double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var number))
                 return BitConverter.GetBytes(number);
             return Encoding.UTF8.GetBytes(value);
+        }
+
+        private static byte[] Encode(NCK_DDEVarFormat format, string value)
+        {
+            switch (format)
+            {
+                case NCK_DDEVarFormat.DATA_FORMAT_FLOAT:
+                case NCK_DDEVarFormat.DATA_TYPE_REAL:
+                    return BitConverter.GetBytes(float.Parse(value, CultureInfo.InvariantCulture));
+                case NCK_DDEVarFormat.DATA_FORMAT_DOUBLE:
+                case NCK_DDEVarFormat.DATA_TYPE_LREAL:
+                    return BitConverter.GetBytes(double.Parse(value, CultureInfo.InvariantCulture));
+                case NCK_DDEVarFormat.DATA_FORMAT_EVENT:
+                case NCK_DDEVarFormat.DATA_TYPE_STRING:
+                    return Encoding.UTF8.GetBytes(value);
+            }
+            // An integer keeps the low bytes of its two's complement, as many as its format holds.
+            var width = format is NCK_DDEVarFormat.DATA_FORMAT_UCHAR or NCK_DDEVarFormat.DATA_FORMAT_CHAR or NCK_DDEVarFormat.DATA_TYPE_BOOLEAN
+                or NCK_DDEVarFormat.DATA_TYPE_UNSIGNED_BYTE or NCK_DDEVarFormat.DATA_TYPE_SIGNED_BYTE ? 1
+                : format is NCK_DDEVarFormat.DATA_FORMAT_SHORT or NCK_DDEVarFormat.DATA_FORMAT_UNUSED2
+                or NCK_DDEVarFormat.DATA_TYPE_UNSIGNED2_BYTE or NCK_DDEVarFormat.DATA_TYPE_SIGNED2_BYTE ? 2 : 4;
+            return BitConverter.GetBytes(long.Parse(value, CultureInfo.InvariantCulture))[..width];
         }
     }
 }

@@ -119,11 +119,17 @@ namespace SiemensPlc.Tests
         [Fact]
         public async Task NcVariables_AreConvertedByTheirFormat()
         {
+            var variables = new[]
+            {
+                ("Flag", "DATA_TYPE_BOOLEAN", 1, "1"), ("Program", "DATA_TYPE_STRING", 16, "Part1"), ("Tool", "DATA_TYPE_UNSIGNED_BYTE", 1, "200"),
+                ("Offset", "DATA_FORMAT_CHAR", 1, "-5"), ("Override", "DATA_FORMAT_SHORT", 2, "-300"), ("Speed", "DATA_TYPE_UNSIGNED2_BYTE", 2, "65000"),
+                ("Counter", "DATA_FORMAT_LONG", 4, "-70000"), ("Cycles", "DATA_TYPE_UNSIGNED4_BYTE", 4, "4000000000"), ("Feed", "DATA_TYPE_REAL", 4, "2.5")
+            };
             using var run = new PluginRun(
-                "NC NC_DDE DDEConnection 0 1 1 DATA_TYPE_STRING Part1\nNC NC_DDE DDEConnection 0 1 2 DATA_TYPE_STRING -5\n" +
-                "NC NC_DDE DDEConnection 0 1 3 DATA_TYPE_STRING 1\nNC NC_REAL Axis 1 1 1 DATA_FORMAT_LONG 125.25\nNCDDE /Channel/feed 500.5",
+                string.Concat(variables.Select((v, i) => $"NC NC_DDE DDEConnection 0 1 {i} {v.Item2} {v.Item4}\n")) +
+                "NC NC_REAL Axis 1 1 1 DATA_FORMAT_DOUBLE 1234.5678\nNCDDE /Channel/feed 500.5",
                 "<NCKDataBlocks><NCKDataBlock><PollingIntervalMilliseconds>100</PollingIntervalMilliseconds><NCKDataList>" +
-                NcDde("Program", 1, "DATA_TYPE_STRING", 16) + NcDde("Override", 2, "DATA_TYPE_SIGNED2_BYTE", 2) + NcDde("Flag", 3, "DATA_TYPE_BOOLEAN", 1) +
+                string.Concat(variables.Select((v, i) => NcDde(v.Item1, i, v.Item2, v.Item3))) +
                 "<NCKData><Name>Position</Name><Area>NC_REAL</Area><Block>Axis</Block><Unit>1</Unit><Row>1</Row><Column>1</Column></NCKData>" +
                 "</NCKDataList></NCKDataBlock></NCKDataBlocks>" +
                 "<NCDDEDataBlocks><NCDDEDataBlock><PollingIntervalMilliseconds>100</PollingIntervalMilliseconds><NCDDEDataList>" +
@@ -133,10 +139,9 @@ namespace SiemensPlc.Tests
             var message = await run.Receive();
             message.Merge(await run.Receive());
 
-            Assert.Equal("Part1", (string)message["Program"]);
-            Assert.Equal(-5, (int)message["Override"]);
             Assert.True((bool)message["Flag"]);
-            Assert.Equal(125.25, (double)message["Position"]);
+            Assert.All(variables.Skip(1), v => Assert.Equal(v.Item4, (string)message[v.Item1]));
+            Assert.Equal(1234.5678, (double)message["Position"]);
             Assert.Equal(500.5, (double)message["/Channel/feed"]);
         }
 

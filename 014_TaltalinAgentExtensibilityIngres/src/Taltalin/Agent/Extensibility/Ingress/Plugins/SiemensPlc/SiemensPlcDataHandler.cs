@@ -73,32 +73,34 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.SiemensPlc
             {
                 if ((NCK_DDEVarFormat)dataType == NCK_DDEVarFormat.DATA_FORMAT_UCHAR ||
                     (NCK_DDEVarFormat)dataType == NCK_DDEVarFormat.DATA_FORMAT_CHAR ||
-                    (NCK_DDEVarFormat)dataType == NCK_DDEVarFormat.DATA_FORMAT_FLOAT ||
-                    (NCK_DDEVarFormat)dataType == NCK_DDEVarFormat.DATA_FORMAT_UNUSED1 ||
+                    (NCK_DDEVarFormat)dataType == NCK_DDEVarFormat.DATA_FORMAT_SHORT ||
+                    (NCK_DDEVarFormat)dataType == NCK_DDEVarFormat.DATA_FORMAT_LONG ||
                     (NCK_DDEVarFormat)dataType == NCK_DDEVarFormat.DATA_FORMAT_UNUSED2 ||
                     (NCK_DDEVarFormat)dataType == NCK_DDEVarFormat.DATA_FORMAT_UNUSED3 ||
                     (NCK_DDEVarFormat)dataType == NCK_DDEVarFormat.DATA_TYPE_UNSIGNED_BYTE ||
                     (NCK_DDEVarFormat)dataType == NCK_DDEVarFormat.DATA_TYPE_SIGNED_BYTE ||
-                    (NCK_DDEVarFormat)dataType == NCK_DDEVarFormat.DATA_TYPE_REAL ||
-                    (NCK_DDEVarFormat)dataType == NCK_DDEVarFormat.DATA_TYPE_UNSIGNED4_BYTE ||
+                    (NCK_DDEVarFormat)dataType == NCK_DDEVarFormat.DATA_TYPE_UNSIGNED2_BYTE ||
                     (NCK_DDEVarFormat)dataType == NCK_DDEVarFormat.DATA_TYPE_SIGNED2_BYTE ||
                     (NCK_DDEVarFormat)dataType == NCK_DDEVarFormat.DATA_TYPE_LONG_INT)
                     return DynamicTypes.Int;
 
-                if ((NCK_DDEVarFormat)dataType == NCK_DDEVarFormat.DATA_FORMAT_DOUBLE ||
-                    (NCK_DDEVarFormat)dataType == NCK_DDEVarFormat.DATA_TYPE_LREAL)
+                if ((NCK_DDEVarFormat)dataType == NCK_DDEVarFormat.DATA_FORMAT_UNUSED1 ||
+                    (NCK_DDEVarFormat)dataType == NCK_DDEVarFormat.DATA_TYPE_UNSIGNED4_BYTE)
+                    return DynamicTypes.Long;
+
+                if ((NCK_DDEVarFormat)dataType == NCK_DDEVarFormat.DATA_FORMAT_FLOAT ||
+                    (NCK_DDEVarFormat)dataType == NCK_DDEVarFormat.DATA_TYPE_REAL)
                     return DynamicTypes.Float;
 
-                if ((NCK_DDEVarFormat)dataType == NCK_DDEVarFormat.DATA_FORMAT_LONG ||
-                    (NCK_DDEVarFormat)dataType == NCK_DDEVarFormat.DATA_TYPE_UNSIGNED2_BYTE)
+                if ((NCK_DDEVarFormat)dataType == NCK_DDEVarFormat.DATA_FORMAT_DOUBLE ||
+                    (NCK_DDEVarFormat)dataType == NCK_DDEVarFormat.DATA_TYPE_LREAL)
                     return DynamicTypes.Double;
 
                 if ((NCK_DDEVarFormat)dataType == NCK_DDEVarFormat.DATA_FORMAT_EVENT ||
                     (NCK_DDEVarFormat)dataType == NCK_DDEVarFormat.DATA_TYPE_STRING)
                     return DynamicTypes.String;
 
-                if ((NCK_DDEVarFormat)dataType == NCK_DDEVarFormat.DATA_FORMAT_SHORT ||
-                    (NCK_DDEVarFormat)dataType == NCK_DDEVarFormat.DATA_TYPE_BOOLEAN)
+                if ((NCK_DDEVarFormat)dataType == NCK_DDEVarFormat.DATA_TYPE_BOOLEAN)
                     return DynamicTypes.Bool;
 
                 return DynamicTypes.String;
@@ -130,26 +132,20 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.SiemensPlc
                     return BitConverter.ToUInt16(new byte[2] { data[0], 0 }, 0);
                 case NCK_DDEVarFormat.DATA_FORMAT_CHAR:
                 case NCK_DDEVarFormat.DATA_TYPE_SIGNED_BYTE:
-                    // Reads two bytes as unsigned, so data needs at least two bytes or this
-                    // throws; no sign extension is applied.
-                    return BitConverter.ToUInt16(data, 0);
+                    // Reads one byte, signed.
+                    return (sbyte)data[0];
 
                 case NCK_DDEVarFormat.DATA_FORMAT_FLOAT:
                 case NCK_DDEVarFormat.DATA_TYPE_REAL:
-                    // Reads four bytes as a signed integer, matching the Int chosen for these
-                    // formats in GetResolveType.
-                    return BitConverter.ToInt32(data, 0);
+                    return BitConverter.ToSingle(data, 0);
 
                 case NCK_DDEVarFormat.DATA_FORMAT_DOUBLE:
                 case NCK_DDEVarFormat.DATA_TYPE_LREAL:
-                    // Reads only the first four bytes as a single-precision value, matching the
-                    // Float chosen for these formats in GetResolveType.
-                    return BitConverter.ToSingle(data, 0);
-
-                case NCK_DDEVarFormat.DATA_FORMAT_LONG:
-                case NCK_DDEVarFormat.DATA_TYPE_UNSIGNED2_BYTE:
                     // Needs eight bytes; shorter input throws.
                     return BitConverter.ToDouble(data, 0);
+
+                case NCK_DDEVarFormat.DATA_TYPE_UNSIGNED2_BYTE:
+                    return BitConverter.ToUInt16(data, 0);
 
                 case NCK_DDEVarFormat.DATA_FORMAT_EVENT:
                 case NCK_DDEVarFormat.DATA_TYPE_STRING:
@@ -157,25 +153,23 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.SiemensPlc
                     // ends; a buffer of only NULs gives an empty string.
                     return Encoding.Default.GetString(data).Trim('\0');
 
-                case NCK_DDEVarFormat.DATA_FORMAT_SHORT:
                 case NCK_DDEVarFormat.DATA_TYPE_BOOLEAN:
                     // True when the first byte is non-zero; later bytes are ignored.
                     return BitConverter.ToBoolean(data, 0);
 
                 case NCK_DDEVarFormat.DATA_FORMAT_UNUSED1:
                 case NCK_DDEVarFormat.DATA_TYPE_UNSIGNED4_BYTE:
+                    return BitConverter.ToUInt32(data, 0);
 
-                    // Widens one byte to a short: a zero low nibble keeps the high byte 0x00,
-                    // otherwise 0xFF. Example: 0x10 gives 16, 0x11 gives 0xFF11, which is -239.
-                    return (data[0] & 0x0f) == 0 ? BitConverter.ToInt16(new byte[2] { data[0], 0 }, 0) : BitConverter.ToInt16(new byte[2] { data[0], 0xff }, 0);
-
+                case NCK_DDEVarFormat.DATA_FORMAT_SHORT:
                 case NCK_DDEVarFormat.DATA_FORMAT_UNUSED2:
                 case NCK_DDEVarFormat.DATA_TYPE_SIGNED2_BYTE:
                     return BitConverter.ToInt16(data, 0);
 
+                case NCK_DDEVarFormat.DATA_FORMAT_LONG:
                 case NCK_DDEVarFormat.DATA_FORMAT_UNUSED3:
                 case NCK_DDEVarFormat.DATA_TYPE_LONG_INT:
-                    return BitConverter.ToUInt32(data, 0);
+                    return BitConverter.ToInt32(data, 0);
 
                 default:
                     // Formats with no case here yield null, so callers must handle a missing
