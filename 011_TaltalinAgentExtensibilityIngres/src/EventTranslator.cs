@@ -66,10 +66,12 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.OpcUa
             var relatedAlert = new JObject();
             foreach (var mappingItem in mapping.MessageItems)
             {
-                // A "$(*)" item for both name and value copies every event field and ends the
+                // A "$(*)" item for both name and value copies the start node id (as a data
+                // change's "$(*)" copies its StartNodeId point) and every event field and ends the
                 // message; mapping items after it are ignored.
                 if (mappingItem.Name == Variables.Wildcard && mappingItem.Value == Variables.Wildcard) 
                 {
+                    relatedAlert["StartNodeId"] = item.StartNodeId;
                     for (int i = 0; i < value.EventFields.Count; i++)
                     {
                         string propertyName = string.Empty;

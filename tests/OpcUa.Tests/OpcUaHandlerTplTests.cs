@@ -73,13 +73,16 @@ namespace OpcUa.Tests
         {
             await StartAsync();
             Edit(AddressSpace, text => text.Replace("\"Events\": [", "\"Events\": [ { \"Notifier\": \"i=2253\", \"Fields\": { " +
-                "\"Message\": { \"DataType\": \"LocalizedText\", \"Value\": \"Tool broken\" }, \"Severity\": { \"DataType\": \"UInt16\", \"Value\": 900 } } },"));
+                "\"Message\": { \"DataType\": \"LocalizedText\", \"Value\": \"Tool broken\" }, \"Severity\": { \"DataType\": \"UInt16\", \"Value\": 900 }, " +
+                "\"Time\": { \"DataType\": \"DateTime\", \"Value\": \"2025-03-04T05:06:07Z\" } } },"));
 
             var message = await NextAsync(m => m["Message"] != null);
             Assert.Equal("Tool broken", message.Value<string>("Message"));
             Assert.Equal(900, message.Value<int>("Severity"));
             Assert.Null(message["SourceName"]);
             Assert.Equal("OpcUa", message.Value<string>("IngressKey"));
+            Assert.Equal(new DateTimeOffset(2025, 3, 4, 5, 6, 7, TimeSpan.Zero).ToUnixTimeMilliseconds(), message.Value<long>("Timestamp"));
+            Assert.Equal("2253", message.Value<string>("StartNodeId"));
         }
 
         [Fact]
