@@ -6,11 +6,11 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Threading.Tasks.Dataflow;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json.Linq;
 using Opc.Ua;
 using Opc.Ua.Client;
-using Serilog;
 using Taltalin.Agent.Extensibility.CommonPluginHelpers;
 using Taltalin.Agent.Extensibility.CommonPluginHelpers.Mapper;
 using Taltalin.Agent.Extensibility.CommonPluginHelpers.Mapper.Mapping;
@@ -30,6 +30,7 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.OpcUa
         private readonly IOpcUaConfiguration configuration;
         private readonly string applicationConfigurationPath;
         private readonly Serilog.Core.Logger serilogger;
+        private readonly ServiceProvider serviceProvider;
         private readonly ILogger logger;
         private readonly Mapper mapper;
         private readonly SubscriptionConfig subscriptionConfig;
@@ -47,9 +48,12 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.OpcUa
             this.applicationConfigurationPath = applicationConfigurationPath;
             configuration = new OpcUaConfiguration().Load(CommonPluginHelper.SubstituteSpecialPath(configurationFile, applicationConfigurationPath));
 
+            serviceProvider = new ServiceCollection()
+                .AddLogging(builder => builder.SetMinimumLevel(LogLevel.Trace))
+                .BuildServiceProvider();
             serilogger = Utils.CreateDefaultLogger(Path.GetFullPath(Path.Combine(logsDirectory, Name, $"{Name}.log")),
                 configuration.Logger?.LogLevel ?? LogLevel.Information);
-            var loggerFactory = LoggerFactory.Create(builder => builder.SetMinimumLevel(LogLevel.Trace).AddSerilog(serilogger));
+            var loggerFactory = Serilog.SerilogLoggerFactoryExtensions.AddSerilog(serviceProvider.GetService<ILoggerFactory>(), serilogger);
             logger = loggerFactory.CreateLogger<OpcUaHandlerTpl>();
             logger.LogInformation("Starting OPC UA plugin {Name}", Name);
 
@@ -152,6 +156,7 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.OpcUa
         public void Dispose()
         {
             CloseSession();
+            serviceProvider.Dispose();
             serilogger.Dispose();
         }
 
