@@ -5,10 +5,10 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Threading.Tasks.Dataflow;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json.Linq;
 using S7.Net;
-using Serilog.Extensions.Logging;
 using Taltalin.Agent.Extensibility.CommonPluginHelpers;
 using Taltalin.Agent.Extensibility.Ingress.Interface;
 using Taltalin.Agent.Extensibility.Ingress.Plugins.S7Net.Configuration.AppSettings;
@@ -30,7 +30,7 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.S7Net
         private readonly IMapper mapper;
         private readonly ILogger logger;
         private readonly Serilog.Core.Logger serilogger;
-        private readonly SerilogLoggerFactory loggerFactory;
+        private readonly ServiceProvider serviceProvider;
         private readonly object stoppedLock = new object();
         private Plc plc;
         private Task[] pollingTasks = new Task[0];
@@ -45,8 +45,11 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.S7Net
             configuration = new S7NetConfiguration().Load(CommonPluginHelper.SubstituteSpecialPath(configurationFile, applicationConfigurationPath));
 
             var logFilePath = Path.GetFullPath(Path.Combine(logsDirectory, Name, $"{Name}.log"));
+            serviceProvider = new ServiceCollection()
+                .AddLogging(builder => builder.SetMinimumLevel(LogLevel.Trace))
+                .BuildServiceProvider();
             serilogger = Utils.CreateDefaultLogger(logFilePath, configuration.Logger?.LogLevel ?? LogLevel.Information);
-            loggerFactory = new SerilogLoggerFactory(serilogger);
+            var loggerFactory = Serilog.SerilogLoggerFactoryExtensions.AddSerilog(serviceProvider.GetService<ILoggerFactory>(), serilogger);
             logger = loggerFactory.CreateLogger<S7NetHandlerTpl>();
             logger.LogInformation("Starting S7 plugin {Name}", Name);
 
@@ -173,8 +176,8 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.S7Net
             StopAsync().Wait();
             internalCancellationTokenSource.Dispose();
             logger.LogInformation("S7 plugin {Name} disposed", Name);
-            loggerFactory.Dispose();
             serilogger.Dispose();
+            serviceProvider.Dispose();
             disposed = true;
         }
     }

@@ -7,9 +7,9 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Threading.Tasks.Dataflow;
 using Accon.AGLink.AGL4;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json.Linq;
-using Serilog.Extensions.Logging;
 using Taltalin.Agent.Extensibility.CommonPluginHelpers;
 using Taltalin.Agent.Extensibility.CommonPluginHelpers.Mapper;
 using Taltalin.Agent.Extensibility.CommonPluginHelpers.Mapper.Mapping;
@@ -29,7 +29,8 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.SiemensPlc
         private readonly CancellationTokenSource cancellationTokenSource;
         private readonly ISiemensPlcConfig config;
         private readonly string aglinkConfigFilePath;
-        private readonly SerilogLoggerFactory loggerFactory;
+        private readonly Serilog.Core.Logger serilogger;
+        private readonly ServiceProvider serviceProvider;
         private readonly ILogger logger;
         private readonly IMapper mapper;
         private readonly List<Task> pollingTasks = new List<Task>();
@@ -48,7 +49,11 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.SiemensPlc
                 CommonPluginHelper.SubstituteSpecialPath(configurationFile, applicationConfigurationPath));
 
             var logFilePath = Path.GetFullPath(Path.Combine(logsDirectory, Name, $"{Name}.log"));
-            loggerFactory = new SerilogLoggerFactory(Utils.CreateDefaultLogger(logFilePath, config.Logger.LogLevel), true);
+            serviceProvider = new ServiceCollection()
+                .AddLogging(builder => builder.SetMinimumLevel(LogLevel.Trace))
+                .BuildServiceProvider();
+            serilogger = Utils.CreateDefaultLogger(logFilePath, config.Logger.LogLevel);
+            var loggerFactory = Serilog.SerilogLoggerFactoryExtensions.AddSerilog(serviceProvider.GetService<ILoggerFactory>(), serilogger);
             logger = loggerFactory.CreateLogger<SiemensPlcHandlerTpl>();
 
             var mappingsPath = Path.Combine(CommonPluginHelper.SubstituteSpecialPath(config.Mappings.FilePath, applicationConfigurationPath), config.Mappings.FileName);
@@ -115,7 +120,8 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.SiemensPlc
             cancellationTokenSource.Cancel();
             Task.WhenAll(pollingTasks).Wait(TimeSpan.FromSeconds(10));
             cancellationTokenSource.Dispose();
-            loggerFactory.Dispose();
+            serilogger.Dispose();
+            serviceProvider.Dispose();
         }
 
         private Action ReadPlc(PLCDataBlock block)
