@@ -24,7 +24,7 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.S7Net
     /// </summary>
     public class S7NetHandlerTpl : IngressPluginSourceBlock, IIngressPlugin
     {
-        private readonly CancellationTokenSource internalCancellationTokenSource;
+        private readonly CancellationToken cancellationToken;
         private readonly IS7NetConfiguration configuration;
         private readonly IDataConnectionsConfig dataConnectionsConfig;
         private readonly IMapper mapper;
@@ -32,9 +32,9 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.S7Net
         private readonly Serilog.Core.Logger serilogger;
         private readonly ServiceProvider serviceProvider;
         private readonly object stoppedLock = new object();
+        private CancellationTokenSource internalCancellationTokenSource;
         private Plc plc;
         private Task[] pollingTasks = new Task[0];
-        private bool stopped;
         private bool disposed;
 
         public S7NetHandlerTpl(string name, string configurationFile, CancellationToken cancellationToken, bool offline,
@@ -42,6 +42,7 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.S7Net
             : base(cancellationToken)
         {
             Name = name;
+            this.cancellationToken = cancellationToken;
             configuration = new S7NetConfiguration().Load(CommonPluginHelper.SubstituteSpecialPath(configurationFile, applicationConfigurationPath));
 
             var logFilePath = Path.GetFullPath(Path.Combine(logsDirectory, Name, $"{Name}.log"));
@@ -62,8 +63,6 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.S7Net
             mapper.LoadConfig(Path.Combine(
                 CommonPluginHelper.SubstituteSpecialPath(configuration.Mappings.FilePath, applicationConfigurationPath),
                 configuration.Mappings.FileName));
-
-            internalCancellationTokenSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
         }
 
         public event StateChangedDelegate StateChanged;
@@ -72,10 +71,17 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.S7Net
 
         public Task StartAsync()
         {
-            StateChanged?.Invoke(PluginStates.Initializing);
-            var plcConfig = configuration.Plc;
-            plc = new Plc(plcConfig.Cpu, plcConfig.IpAddress, plcConfig.Rack, plcConfig.Slot);
-            pollingTasks = dataConnectionsConfig.Blocks.Select(block => Task.Run(() => PollAsync(block))).ToArray();
+            lock (stoppedLock)
+            {
+                if (internalCancellationTokenSource != null) return Task.CompletedTask;
+                StateChanged?.Invoke(PluginStates.Initializing);
+                internalCancellationTokenSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+                var token = internalCancellationTokenSource.Token;
+                var plcConfig = configuration.Plc;
+                plc = new Plc(plcConfig.Cpu, plcConfig.IpAddress, plcConfig.Rack, plcConfig.Slot);
+                pollingTasks = dataConnectionsConfig.Blocks.Select(block => Task.Run(() => PollAsync(block, token))).ToArray();
+            }
+
             return Task.CompletedTask;
         }
 
@@ -83,15 +89,15 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.S7Net
         {
             lock (stoppedLock)
             {
-                if (stopped)
+                if (internalCancellationTokenSource == null)
                 {
                     return;
                 }
 
-                stopped = true;
+                internalCancellationTokenSource.Cancel();
+                internalCancellationTokenSource = null;
             }
 
-            internalCancellationTokenSource.Cancel();
             await Task.WhenAll(pollingTasks);
             if (plc != null)
             {
@@ -109,11 +115,10 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.S7Net
         /// Reads the block every PollingTimeMs until the plugin stops; a failed open or read is
         /// reported and tried again at the next poll.
         /// </summary>
-        private async Task PollAsync(Block block)
+        private async Task PollAsync(Block block, CancellationToken token)
         {
             List<JObject> lastSentMessages = null;
             var failed = true;
-            var token = internalCancellationTokenSource.Token;
             while (!token.IsCancellationRequested)
             {
                 var pollStart = DateTime.UtcNow;
@@ -174,7 +179,6 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.S7Net
             }
 
             StopAsync().Wait();
-            internalCancellationTokenSource.Dispose();
             logger.LogInformation("S7 plugin {Name} disposed", Name);
             serilogger.Dispose();
             serviceProvider.Dispose();

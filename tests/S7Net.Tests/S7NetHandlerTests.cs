@@ -34,7 +34,8 @@ namespace S7Net.Tests
         public async Task ShippedExampleTurnsMemoryBytesIntoMessages()
         {
             var configs = Path.Combine(AppContext.BaseDirectory, "configs");
-            Environment.SetEnvironmentVariable(Plc.MemoryDirectoryVariable, Path.Combine(configs, "configurations", "S7Net", "memory"));
+            File.Copy(Path.Combine(configs, "configurations", "S7Net", "memory", "DB1.txt"), Path.Combine(dir, "DB1.txt"));
+            Environment.SetEnvironmentVariable(Plc.MemoryDirectoryVariable, dir);
             await Start("$(LunaAppDataPath)configurations/S7Net/S7Net.xml", configs);
 
             var messages = await Receive(7);
@@ -50,6 +51,10 @@ namespace S7Net.Tests
             await plugin.StopAsync();
             // Stopping the plugin must not end its block, which would end the agent's ingress multiplexer.
             Assert.False(plugin.Completion.IsCompleted);
+
+            File.WriteAllText(Path.Combine(dir, "DB1.txt"), "05 03 01 F4 00 01 86 A0 42 48 00 00");
+            await plugin.StartAsync();
+            await Receive(ms => ms.Any(m => Key(m) == "Mode" && (int)m["Data"] == 3));
         }
 
         [Fact]

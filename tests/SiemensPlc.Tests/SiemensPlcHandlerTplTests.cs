@@ -114,6 +114,10 @@ namespace SiemensPlc.Tests
 
             await run.Plugin.StopAsync();
             Assert.Equal(PluginStates.Stopped, run.LastState);
+
+            run.WriteDevice("PLC 3 1 1 201");
+            await run.Plugin.StartAsync();
+            while ((int?)(await run.Receive())["Byte"] != 201) { }
         }
 
         [Fact]

@@ -26,7 +26,7 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.SiemensPlc
     /// </summary>
     public class SiemensPlcHandlerTpl : IngressPluginSourceBlock, IIngressPlugin
     {
-        private readonly CancellationTokenSource cancellationTokenSource;
+        private readonly CancellationToken cancellationToken;
         private readonly ISiemensPlcConfig config;
         private readonly string aglinkConfigFilePath;
         private readonly Serilog.Core.Logger serilogger;
@@ -36,6 +36,7 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.SiemensPlc
         private readonly List<Task> pollingTasks = new List<Task>();
         private readonly object stateLock = new object();
         private PluginStates state = PluginStates.Initializing;
+        private CancellationTokenSource cancellationTokenSource;
         private int plcConnection;
         private int nckConnection;
         private bool disposed;
@@ -45,6 +46,7 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.SiemensPlc
             : base(cancellationToken)
         {
             Name = name;
+            this.cancellationToken = cancellationToken;
             config = CommonPluginHelper.LoadConfig<ISiemensPlcConfig, SiemensPlcConfig>(
                 CommonPluginHelper.SubstituteSpecialPath(configurationFile, applicationConfigurationPath));
 
@@ -59,14 +61,6 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.SiemensPlc
             var mappingsPath = Path.Combine(CommonPluginHelper.SubstituteSpecialPath(config.Mappings.FilePath, applicationConfigurationPath), config.Mappings.FileName);
             mapper = new Mapper(new MappingConfig().Load(mappingsPath), loggerFactory.CreateLogger<Mapper>());
             aglinkConfigFilePath = CommonPluginHelper.SubstituteSpecialPath(config.Operationsettings.AGLinkConfigFilePath, applicationConfigurationPath);
-
-            cancellationTokenSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
-            // Cancellation ends the polling; the connections close after the polling.
-            cancellationTokenSource.Token.Register(() => Task.WhenAll(pollingTasks).ContinueWith(_ =>
-            {
-                if (plcConnection != 0) AGL4.Disconnect(plcConnection);
-                if (nckConnection != 0) AGL4.Disconnect(nckConnection);
-            }));
         }
 
         public string Name { get; }
@@ -76,6 +70,8 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.SiemensPlc
         public Task StartAsync()
         {
             var settings = config.Operationsettings;
+            cancellationTokenSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+            pollingTasks.Clear();
             try
             {
                 if (config.PLCDataBlocks?.Count > 0 || config.PLCAlarmBlocks?.Count > 0)
@@ -108,8 +104,12 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.SiemensPlc
 
         public async Task StopAsync()
         {
-            cancellationTokenSource.Cancel();
+            cancellationTokenSource?.Cancel();
             await Task.WhenAll(pollingTasks);
+            // The connections close after the polling.
+            if (plcConnection != 0) AGL4.Disconnect(plcConnection);
+            if (nckConnection != 0) AGL4.Disconnect(nckConnection);
+            plcConnection = nckConnection = 0;
             SetState(PluginStates.Stopped);
         }
 
@@ -117,9 +117,8 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.SiemensPlc
         {
             if (disposed) return;
             disposed = true;
-            cancellationTokenSource.Cancel();
-            Task.WhenAll(pollingTasks).Wait(TimeSpan.FromSeconds(10));
-            cancellationTokenSource.Dispose();
+            StopAsync().Wait(TimeSpan.FromSeconds(10));
+            cancellationTokenSource?.Dispose();
             serilogger.Dispose();
             serviceProvider.Dispose();
         }
