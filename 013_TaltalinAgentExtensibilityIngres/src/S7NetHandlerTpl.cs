@@ -5,10 +5,10 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Threading.Tasks.Dataflow;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json.Linq;
 using S7.Net;
-using Serilog.Extensions.Logging;
 using Taltalin.Agent.Extensibility.CommonPluginHelpers;
 using Taltalin.Agent.Extensibility.Ingress.Interface;
 using Taltalin.Agent.Extensibility.Ingress.Plugins.S7Net.Configuration.AppSettings;
@@ -24,17 +24,17 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.S7Net
     /// </summary>
     public class S7NetHandlerTpl : IngressPluginSourceBlock, IIngressPlugin
     {
-        private readonly CancellationTokenSource internalCancellationTokenSource;
+        private readonly CancellationToken cancellationToken;
         private readonly IS7NetConfiguration configuration;
         private readonly IDataConnectionsConfig dataConnectionsConfig;
         private readonly IMapper mapper;
         private readonly ILogger logger;
         private readonly Serilog.Core.Logger serilogger;
-        private readonly SerilogLoggerFactory loggerFactory;
+        private readonly ServiceProvider serviceProvider;
         private readonly object stoppedLock = new object();
+        private CancellationTokenSource internalCancellationTokenSource;
         private Plc plc;
         private Task[] pollingTasks = new Task[0];
-        private bool stopped;
         private bool disposed;
 
         public S7NetHandlerTpl(string name, string configurationFile, CancellationToken cancellationToken, bool offline,
@@ -42,11 +42,15 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.S7Net
             : base(cancellationToken)
         {
             Name = name;
+            this.cancellationToken = cancellationToken;
             configuration = new S7NetConfiguration().Load(CommonPluginHelper.SubstituteSpecialPath(configurationFile, applicationConfigurationPath));
 
             var logFilePath = Path.GetFullPath(Path.Combine(logsDirectory, Name, $"{Name}.log"));
+            serviceProvider = new ServiceCollection()
+                .AddLogging(builder => builder.SetMinimumLevel(LogLevel.Trace))
+                .BuildServiceProvider();
             serilogger = Utils.CreateDefaultLogger(logFilePath, configuration.Logger?.LogLevel ?? LogLevel.Information);
-            loggerFactory = new SerilogLoggerFactory(serilogger);
+            var loggerFactory = Serilog.SerilogLoggerFactoryExtensions.AddSerilog(serviceProvider.GetService<ILoggerFactory>(), serilogger);
             logger = loggerFactory.CreateLogger<S7NetHandlerTpl>();
             logger.LogInformation("Starting S7 plugin {Name}", Name);
 
@@ -59,8 +63,6 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.S7Net
             mapper.LoadConfig(Path.Combine(
                 CommonPluginHelper.SubstituteSpecialPath(configuration.Mappings.FilePath, applicationConfigurationPath),
                 configuration.Mappings.FileName));
-
-            internalCancellationTokenSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
         }
 
         public event StateChangedDelegate StateChanged;
@@ -69,10 +71,17 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.S7Net
 
         public Task StartAsync()
         {
-            StateChanged?.Invoke(PluginStates.Initializing);
-            var plcConfig = configuration.Plc;
-            plc = new Plc(plcConfig.Cpu, plcConfig.IpAddress, plcConfig.Rack, plcConfig.Slot);
-            pollingTasks = dataConnectionsConfig.Blocks.Select(block => Task.Run(() => PollAsync(block))).ToArray();
+            lock (stoppedLock)
+            {
+                if (internalCancellationTokenSource != null) return Task.CompletedTask;
+                StateChanged?.Invoke(PluginStates.Initializing);
+                internalCancellationTokenSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+                var token = internalCancellationTokenSource.Token;
+                var plcConfig = configuration.Plc;
+                plc = new Plc(plcConfig.Cpu, plcConfig.IpAddress, plcConfig.Rack, plcConfig.Slot);
+                pollingTasks = dataConnectionsConfig.Blocks.Select(block => Task.Run(() => PollAsync(block, token))).ToArray();
+            }
+
             return Task.CompletedTask;
         }
 
@@ -80,15 +89,15 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.S7Net
         {
             lock (stoppedLock)
             {
-                if (stopped)
+                if (internalCancellationTokenSource == null)
                 {
                     return;
                 }
 
-                stopped = true;
+                internalCancellationTokenSource.Cancel();
+                internalCancellationTokenSource = null;
             }
 
-            internalCancellationTokenSource.Cancel();
             await Task.WhenAll(pollingTasks);
             if (plc != null)
             {
@@ -106,11 +115,10 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.S7Net
         /// Reads the block every PollingTimeMs until the plugin stops; a failed open or read is
         /// reported and tried again at the next poll.
         /// </summary>
-        private async Task PollAsync(Block block)
+        private async Task PollAsync(Block block, CancellationToken token)
         {
             List<JObject> lastSentMessages = null;
             var failed = true;
-            var token = internalCancellationTokenSource.Token;
             while (!token.IsCancellationRequested)
             {
                 var pollStart = DateTime.UtcNow;
@@ -171,10 +179,9 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.S7Net
             }
 
             StopAsync().Wait();
-            internalCancellationTokenSource.Dispose();
             logger.LogInformation("S7 plugin {Name} disposed", Name);
-            loggerFactory.Dispose();
             serilogger.Dispose();
+            serviceProvider.Dispose();
             disposed = true;
         }
     }

@@ -7,9 +7,9 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Threading.Tasks.Dataflow;
 using Accon.AGLink.AGL4;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json.Linq;
-using Serilog.Extensions.Logging;
 using Taltalin.Agent.Extensibility.CommonPluginHelpers;
 using Taltalin.Agent.Extensibility.CommonPluginHelpers.Mapper;
 using Taltalin.Agent.Extensibility.CommonPluginHelpers.Mapper.Mapping;
@@ -26,15 +26,17 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.SiemensPlc
     /// </summary>
     public class SiemensPlcHandlerTpl : IngressPluginSourceBlock, IIngressPlugin
     {
-        private readonly CancellationTokenSource cancellationTokenSource;
+        private readonly CancellationToken cancellationToken;
         private readonly ISiemensPlcConfig config;
         private readonly string aglinkConfigFilePath;
-        private readonly SerilogLoggerFactory loggerFactory;
+        private readonly Serilog.Core.Logger serilogger;
+        private readonly ServiceProvider serviceProvider;
         private readonly ILogger logger;
         private readonly IMapper mapper;
         private readonly List<Task> pollingTasks = new List<Task>();
         private readonly object stateLock = new object();
         private PluginStates state = PluginStates.Initializing;
+        private CancellationTokenSource cancellationTokenSource;
         private int plcConnection;
         private int nckConnection;
         private bool disposed;
@@ -44,24 +46,21 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.SiemensPlc
             : base(cancellationToken)
         {
             Name = name;
+            this.cancellationToken = cancellationToken;
             config = CommonPluginHelper.LoadConfig<ISiemensPlcConfig, SiemensPlcConfig>(
                 CommonPluginHelper.SubstituteSpecialPath(configurationFile, applicationConfigurationPath));
 
             var logFilePath = Path.GetFullPath(Path.Combine(logsDirectory, Name, $"{Name}.log"));
-            loggerFactory = new SerilogLoggerFactory(Utils.CreateDefaultLogger(logFilePath, config.Logger.LogLevel), true);
+            serviceProvider = new ServiceCollection()
+                .AddLogging(builder => builder.SetMinimumLevel(LogLevel.Trace))
+                .BuildServiceProvider();
+            serilogger = Utils.CreateDefaultLogger(logFilePath, config.Logger.LogLevel);
+            var loggerFactory = Serilog.SerilogLoggerFactoryExtensions.AddSerilog(serviceProvider.GetService<ILoggerFactory>(), serilogger);
             logger = loggerFactory.CreateLogger<SiemensPlcHandlerTpl>();
 
             var mappingsPath = Path.Combine(CommonPluginHelper.SubstituteSpecialPath(config.Mappings.FilePath, applicationConfigurationPath), config.Mappings.FileName);
             mapper = new Mapper(new MappingConfig().Load(mappingsPath), loggerFactory.CreateLogger<Mapper>());
             aglinkConfigFilePath = CommonPluginHelper.SubstituteSpecialPath(config.Operationsettings.AGLinkConfigFilePath, applicationConfigurationPath);
-
-            cancellationTokenSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
-            // Cancellation ends the polling; the connections close after the polling.
-            cancellationTokenSource.Token.Register(() => Task.WhenAll(pollingTasks).ContinueWith(_ =>
-            {
-                if (plcConnection != 0) AGL4.Disconnect(plcConnection);
-                if (nckConnection != 0) AGL4.Disconnect(nckConnection);
-            }));
         }
 
         public string Name { get; }
@@ -71,6 +70,8 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.SiemensPlc
         public Task StartAsync()
         {
             var settings = config.Operationsettings;
+            cancellationTokenSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+            pollingTasks.Clear();
             try
             {
                 if (config.PLCDataBlocks?.Count > 0 || config.PLCAlarmBlocks?.Count > 0)
@@ -103,8 +104,12 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.SiemensPlc
 
         public async Task StopAsync()
         {
-            cancellationTokenSource.Cancel();
+            cancellationTokenSource?.Cancel();
             await Task.WhenAll(pollingTasks);
+            // The connections close after the polling.
+            if (plcConnection != 0) AGL4.Disconnect(plcConnection);
+            if (nckConnection != 0) AGL4.Disconnect(nckConnection);
+            plcConnection = nckConnection = 0;
             SetState(PluginStates.Stopped);
         }
 
@@ -112,10 +117,10 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.SiemensPlc
         {
             if (disposed) return;
             disposed = true;
-            cancellationTokenSource.Cancel();
-            Task.WhenAll(pollingTasks).Wait(TimeSpan.FromSeconds(10));
-            cancellationTokenSource.Dispose();
-            loggerFactory.Dispose();
+            StopAsync().Wait(TimeSpan.FromSeconds(10));
+            cancellationTokenSource?.Dispose();
+            serilogger.Dispose();
+            serviceProvider.Dispose();
         }
 
         private Action ReadPlc(PLCDataBlock block)
