@@ -159,6 +159,10 @@ namespace Taltalin.Agent.Application.Core
 
         public async System.Threading.Tasks.Task StartAgentManager()
         {
+            // A start while the agent is starting or running leaves it as it is; a stopped agent
+            // cannot start again, so a new one is made.
+            if (agentManager?.State is AgentManager.States.Starting or AgentManager.States.Running)
+                return;
             agentManager = new AgentManager(appsettingsfilepath);
             // Every agent state change is pushed to the OTA client as a string.
             agentManager.StateChanged += states =>

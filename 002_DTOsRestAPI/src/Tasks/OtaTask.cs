@@ -36,8 +36,16 @@ namespace DTOs.Tasks
         }
 
         /// <summary>
-        /// Writes tasks and results with their concrete type name in "Type" and reads them back as
-        /// that type.
+        /// A task whose type is unknown; Type keeps the name it was sent with.
+        /// </summary>
+        public class Unknown : OtaTask
+        {
+            public string Type { get; set; }
+        }
+
+        /// <summary>
+        /// Writes tasks and results with their concrete type name in "Type" (an Unknown task with
+        /// the name it keeps) and reads them back as that type.
         /// </summary>
         public class PolymorphicJsonConverter : JsonConverter
         {
@@ -49,7 +57,8 @@ namespace DTOs.Tasks
             public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
             {
                 var json = JObject.FromObject(value);
-                json.AddFirst(new JProperty(TypeProperty, value.GetType().FullName));
+                if (json[TypeProperty] == null)
+                    json.AddFirst(new JProperty(TypeProperty, value.GetType().FullName));
                 json.WriteTo(writer);
             }
 
@@ -65,7 +74,11 @@ namespace DTOs.Tasks
                 var type = typeof(OtaTask).Assembly.GetType(typeName ?? string.Empty);
                 if (type == null || !objectType.IsAssignableFrom(type))
                 {
-                    throw new JsonSerializationException($"Unknown {objectType.Name} type '{typeName}'.");
+                    // A task of a type this side does not know is read as Unknown with its Id, so
+                    // the client answers it with an Error and still runs the other tasks.
+                    if (objectType != typeof(OtaTask))
+                        throw new JsonSerializationException($"Unknown {objectType.Name} type '{typeName}'.");
+                    type = typeof(Unknown);
                 }
 
                 var result = Activator.CreateInstance(type);

@@ -234,10 +234,10 @@ namespace OtaClientService
             foreach (OtaTask task in request.Value.Tasks)
             {
                 // A task flagged this way starts only after all earlier tasks in the request have
-                // finished.
+                // finished; they are awaited, so the connection keeps receiving meanwhile.
                 if (task.WaitForCompletion)
                 {
-                    Task.WaitAll(tasks.ToArray());
+                    await Task.WhenAll(tasks);
                 }
 
                 Task<OtaTask.Result> taskResult = ProcessTask(task);

@@ -55,18 +55,19 @@ namespace OtaClientService.Extensions
             int bytesRead = 0;
             using (FileStream stream = File.Open(file.FullName, FileMode.Open, FileAccess.Read, FileShare.Read))
             {
-                // Without a length the buffer is the full file size even when an offset is given,
-                // so with a 100-byte file and offset 40 only 60 bytes are filled and the last 40
-                // stay zero. Files over int.MaxValue bytes throw OverflowException here.
+                // Without a length the buffer is the full file size even when an offset is given;
+                // only the bytes read are returned. Files over int.MaxValue bytes throw
+                // OverflowException here.
                 byte[] content = new byte[length ?? checked((int)stream.Length)];
                 stream.Seek(offset ?? 0, SeekOrigin.Begin);
                 int tmp;
-                // Reads repeat until the buffer is full or the stream ends; the returned array
-                // keeps its requested size even when fewer bytes were read.
+                // Reads repeat until the buffer is full or the stream ends; the returned array is
+                // cut to the bytes read, e.g. a read past the end returns only the file's rest.
                 while ((tmp = await stream.ReadAsync(content, bytesRead, (content.Length - bytesRead))) > 0)
                 {
                     bytesRead += tmp;
                 }
+                Array.Resize(ref content, bytesRead);
                 return content;
             }
         }

@@ -137,7 +137,6 @@ namespace OtaClientService.TaskProcessing
                 {
                     throw new InvalidOperationException($"File {nameof(DownloadFileTask)}.{nameof(DownloadFileTask.TargetPath)} already exist. If you want to override use {nameof(DownloadFileTask)}.{nameof(DownloadFileTask.Overwrite)} = true.");
                 }
-                targetFile.Delete();
             }
 
             if (targetFile.Directory != null && !targetFile.Directory.Exists)
@@ -161,10 +160,10 @@ namespace OtaClientService.TaskProcessing
             }
 
             using var httpClient = new HttpClient(handler);
-            using var fs = new FileStream(task.TargetPath, FileMode.Create, FileAccess.Write);
-            using var downloadStream = await httpClient.GetStreamAsync(task.Url);
-
-            await downloadStream.CopyToAsync(fs);
+            // The file is written only once the whole download has arrived, so a failed download
+            // leaves the target as it was.
+            var content = await httpClient.GetByteArrayAsync(task.Url);
+            await File.WriteAllBytesAsync(task.TargetPath, content);
 
             return new DownloadFileTask.Result()
             {

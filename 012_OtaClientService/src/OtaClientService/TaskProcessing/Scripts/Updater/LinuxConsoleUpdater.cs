@@ -59,15 +59,16 @@ namespace OtaClientService.TaskProcessing.Scripts.Updater
             yield return "}";
 
 
-            //Variable set
+            //Variable set; the start arguments are already quoted one by one, so they are kept as
+            //they are in single quotes and the lines only assign
             yield return "BaseDirectory=\"" + updateSettings.BaseDirectory + "\"";
             yield return "BackupDirectory=\"" + updateSettings.BackupDirectory + "\"";
             yield return "UpdateDirectory=\"" + updateSettings.UpdateDirectory + "\"";
             yield return "InstallDirectory=\"" + updateSettings.InstallDirectory + "\"";
             yield return "oldStartFile=\"" + oldStartFile + "\"";
-            yield return "oldStartArguments=\"" + oldStartArgumentsStr + "\"";
+            yield return "oldStartArguments='" + oldStartArgumentsStr + "'";
             yield return "NewStartFile=\"" + updateSettings.NewStartFile + "\"";
-            yield return "newStartArguments=\"" + newStartArgumentsStr + "\"";
+            yield return "newStartArguments='" + newStartArgumentsStr + "'";
             yield return $"{nameof(updateSettings.ProcessId)}={updateSettings.ProcessId}";
             yield return $"{nameof(updateSettings.StartDelay)}={updateSettings.StartDelay}";
             yield return "updateDirectoryName=\"update\"";
