@@ -50,7 +50,7 @@ namespace OtaClientService.Tests
             using var run = new OtaRun(Tasks(
                 Task("FileSystem.WriteFileTask", "write", ", \"Path\": \"$(LunaAppDataPath)a/f.txt\", \"Content\": \"aGVsbG8=\""),
                 Task("FileSystem.WriteFileTask", "write-again", ", \"Path\": \"$(LunaAppDataPath)a/f.txt\", \"Content\": \"aGVsbG8=\""),
-                Task("FileSystem.ReadFileTask", "read", ", \"Path\": \"$(LunaAppDataPath)a/f.txt\", \"Offset\": 1, \"Bytes\": 3"),
+                Task("FileSystem.ReadFileTask", "read", ", \"Path\": \"$(LunaAppDataPath)a/f.txt\", \"Offset\": 1"),
                 Task("FileSystem.CopyFileTask", "copy-file", ", \"SourcePath\": \"$(LunaAppDataPath)a/f.txt\", \"TargetPath\": \"$(LunaAppDataPath)a/b/g.txt\""),
                 Task("FileSystem.CopyDirectoryTask", "copy-dir", ", \"SourcePath\": \"$(LunaAppDataPath)a\", \"TargetPath\": \"$(LunaAppDataPath)c\""),
                 Task("FileSystem.ListDirectoryContentTask", "list", ", \"Path\": \"$(LunaAppDataPath)c\", \"Depth\": 1"),
@@ -62,7 +62,7 @@ namespace OtaClientService.Tests
             var results = run.Results();
 
             Assert.Equal("System.InvalidOperationException", (string)Result(results, "write-again")["ExceptionType"]);
-            Assert.Equal("ell", Encoding.ASCII.GetString((byte[])Result(results, "read")["Content"]));
+            Assert.Equal("ello", Encoding.ASCII.GetString((byte[])Result(results, "read")["Content"]));
             var listed = Result(results, "list")["Directory"];
             Assert.Equal("b", (string)listed["Directories"][0]["Name"]);
             Assert.True((bool)listed["Directories"][0]["CanBeExpanded"]);
@@ -75,39 +75,39 @@ namespace OtaClientService.Tests
         }
 
         [Fact]
-        public void PluginTasks_ReportStatesStartStopAndFiles()
+        public async Task PluginTasks_ReportStatesStartStopAndFiles()
         {
             using var run = new OtaRun(Tasks(
                 Task("LunaPlugin.GetAllPluginStatesTask", "all"),
                 Task("LunaPlugin.StopPluginTask", "stop", ", \"PluginName\": \"Fake\""),
                 Task("LunaPlugin.GetPluginStateTask", "state", ", \"PluginName\": \"Fake\""),
                 Task("LunaPlugin.StartPluginTask", "start", ", \"PluginName\": \"Fake\""),
-                Task("LunaConfig.WriteLunaPluginConfigurationTask", "write-config", ", \"PluginName\": \"Fake\", \"Content\": \"PE5ldyAvPg==\""),
-                Task("LunaConfig.ReadLunaPluginConfigurationTask", "read-config", ", \"PluginName\": \"Fake\""),
                 Task("LunaConfig.WriteLunaPluginMappingTask", "write-mapping", ", \"PluginName\": \"Fake\", \"Content\": \"PE1hcCAvPg==\""),
                 Task("LunaConfig.ReadLunaPluginMappingTask", "read-mapping", ", \"PluginName\": \"Fake\""),
-                Task("LunaPlugin.GetPluginStateTask", "unknown", ", \"PluginName\": \"Nobody\"")));
-            run.Connect(new FakePlugin(run.Dir));
+                Task("LunaConfig.WriteLunaPluginConfigurationTask", "write-config", ", \"PluginName\": \"Fake\", \"Content\": \"PE5ldyAvPg==\""),
+                Task("LunaConfig.ReadLunaPluginConfigurationTask", "read-config", ", \"PluginName\": \"Fake\""),
+                Task("LunaPlugin.GetPluginStateTask", "unknown", ", \"PluginName\": \"Nobody\"")), active: true);
+            await run.Manager.StartAgentManager();
             var results = run.Results();
 
-            Assert.Equal("Registered", (string)Result(results, "all")["PluginStates"][0]["State"]);
+            Assert.Equal("Operational", (string)Result(results, "all")["PluginStates"][0]["State"]);
             Assert.Equal("Stopped", (string)Result(results, "state")["PluginState"]["State"]);
-            run.Line("UpdateState: ", "\"Key\":\"Plugin-Fake\",\"Value\":\"{\\\"State\\\":\\\"Operational\\\"");
-            Assert.Equal("<New />", Encoding.UTF8.GetString((byte[])Result(results, "read-config")["Content"]));
+            Assert.Equal(new[] { "Stopped", "Operational" }, run.States("Plugin-Fake").Select(state => (string)JObject.Parse(state)["State"]).SkipWhile(state => state != "Stopped"));
+            Assert.Equal("<Map />", File.ReadAllText(Path.Combine(run.Dir, "configurations", "Fake", "FakeMappings.xml")));
             Assert.Equal("<Map />", Encoding.UTF8.GetString((byte[])Result(results, "read-mapping")["Content"]));
+            Assert.Equal("<New />", Encoding.UTF8.GetString((byte[])Result(results, "read-config")["Content"]));
             Assert.Equal(Error, (string)Result(results, "unknown")["Type"]);
+            await run.Manager.StopAgentManager();
         }
 
         [Fact]
         public async Task AgentTasks_StopAndStartTheAgent()
         {
-            using var run = new OtaRun(Tasks(Task("Luna.StopLunaAgentTask", "stop"), Task("Luna.StartLunaAgentTask", "start")));
+            using var run = new OtaRun(Tasks(Task("Luna.StartLunaAgentTask", "start-running"), Task("Luna.StopLunaAgentTask", "stop"), Task("Luna.StartLunaAgentTask", "start")), active: true);
             await run.Manager.StartAgentManager();
-            run.Connect();
-            var results = run.Results();
+            run.Results();
 
-            Assert.Equal("DTOs.Tasks.Luna.StopLunaAgentTask+Result", (string)Result(results, "stop")["Type"]);
-            Assert.Equal("DTOs.Tasks.Luna.StartLunaAgentTask+Result", (string)Result(results, "start")["Type"]);
+            Assert.Equal(new[] { "Stopped", "Starting", "Running" }, run.States("AgentManager").SkipWhile(state => state != "Running").Skip(1));
             await run.Manager.StopAgentManager();
         }
 
@@ -154,12 +154,14 @@ namespace OtaClientService.Tests
             };
             var script = Path.Combine(baseDirectory, "update", "updater.sh");
             File.WriteAllLines(script, new LinuxConsoleUpdater().GetBatchCommands(settings, null));
+            string output;
             using (var bash = Process.Start(new ProcessStartInfo("bash", script) { RedirectStandardOutput = true, RedirectStandardError = true }))
             {
-                bash.StandardOutput.ReadToEnd();
+                output = bash.StandardOutput.ReadToEnd();
                 bash.WaitForExit();
             }
 
+            Assert.Contains("newStartArguments=\"a b\" \"--noinput\"", output);
             Assert.Contains("dotnet \"$NewStartFile\" \"a b\" \"--noinput\"", File.ReadAllText(script));
             Assert.Equal("new", File.ReadAllText(Path.Combine(baseDirectory, "new.txt")));
             Assert.False(File.Exists(Path.Combine(baseDirectory, "old.txt")));
@@ -200,12 +202,12 @@ namespace OtaClientService.Tests
         }
 
         [Fact]
-        public void ReadLogsAndPluginConfigurations_ZipsSettingsPluginFilesAndLogsWhenAsked()
+        public async Task ReadLogsAndPluginConfigurations_ZipsSettingsPluginFilesAndLogsWhenAsked()
         {
             using var run = new OtaRun(Tasks(
                 Task("LunaConfig.ReadLunaLogsAndPluginConfigurationsTask", "configs"),
-                Task("LunaConfig.ReadLunaLogsAndPluginConfigurationsTask", "logs", ", \"ReadLogs\": true")));
-            run.Connect(new FakePlugin(run.Dir));
+                Task("LunaConfig.ReadLunaLogsAndPluginConfigurationsTask", "logs", ", \"ReadLogs\": true")), active: true);
+            await run.Manager.StartAgentManager();
             var results = run.Results();
             string[] Entries(string id) => new ZipArchive(new MemoryStream((byte[])Result(results, id)["Content"])).Entries.Select(e => e.FullName).ToArray();
 
@@ -214,6 +216,7 @@ namespace OtaClientService.Tests
             Assert.Contains("Configs/configurations/mappings.xml", Entries("configs"));
             Assert.DoesNotContain(Entries("configs"), e => e.StartsWith("Logs/"));
             Assert.Contains("Logs/OTA.log", Entries("logs"));
+            await run.Manager.StopAgentManager();
         }
 
         [Fact]
@@ -221,14 +224,16 @@ namespace OtaClientService.Tests
         {
             using var run = new OtaRun(Tasks(
                 Task("Utilities.GetPerformanceIndicatorTask", "forbidden"),
+                Task("Utilities.NoSuchTask", "unknown-type"),
                 Task("FileSystem.ReadFileTask", "fails", ", \"Path\": \"$(LunaAppDataPath)missing.txt\", \"TerminateRequestOnFailure\": true"),
                 Task("FileSystem.ListDirectoryContentTask", "skipped", ", \"Path\": \"$(LunaAppDataPath)\"")), forbiddenTasks: "ConsoleBeepTask, getperformanceindicatortask");
             run.Connect();
             var results = run.Results();
 
             Assert.Contains("forbidden by configuration", (string)Result(results, "forbidden")["Exception"]);
+            Assert.Contains("There is no processor", (string)Result(results, "unknown-type")["Exception"]);
             Assert.Equal(Error, (string)Result(results, "fails")["Type"]);
-            Assert.Equal(2, results.Count);
+            Assert.Equal(3, results.Count);
         }
 
         [Fact]

@@ -10,7 +10,9 @@ using Newtonsoft.Json.Linq;
 using OtaClient.Service.Interfaces;
 using OtaClientService.Extensions;
 using Taltalin.Agent.Application.Core;
-using static Taltalin.Agent.Application.Core.Enums;
+using Taltalin.Agent.Extensibility.CommonPluginHelpers;
+using Taltalin.Agent.Extensibility.Ingress.Interface;
+using StateChangedDelegate = Taltalin.Agent.Extensibility.CommonPluginHelpers.StateChangedDelegate;
 
 namespace OtaClientService.Tests
 {
@@ -39,7 +41,11 @@ namespace OtaClientService.Tests
             server.OutputDataReceived += (sender, e) => { lock (lines) if (e.Data != null) lines.Add(e.Data); };
             server.BeginOutputReadLine();
 
-            File.WriteAllText(AppSettingsPath, "<AgentConfiguration><IngressPlugins /><EgressPlugins /><Mappings><FilePath>$(LunaAppDataPath)</FilePath><FileName>mappings.xml</FileName></Mappings>" +
+            Directory.CreateDirectory(Path.Combine(Dir, "configurations", "Fake"));
+            File.WriteAllText(Path.Combine(Dir, "configurations", "Fake", "Fake.xml"), "<Fake><Mappings><FilePath>$(LunaAppDataPath)configurations/Fake</FilePath><FileName>FakeMappings.xml</FileName></Mappings></Fake>");
+            File.WriteAllText(AppSettingsPath, "<AgentConfiguration><IngressPlugins><IngressPlugin><Name>Fake</Name><FilePath>$(RuntimePath)OtaClientService.Tests.dll</FilePath>" +
+                "<TypeName>OtaClientService.Tests.FakePlugin</TypeName><ConfigurationFile>$(LunaAppDataPath)configurations/Fake/Fake.xml</ConfigurationFile></IngressPlugin></IngressPlugins>" +
+                "<EgressPlugins /><Mappings><FilePath>$(LunaAppDataPath)</FilePath><FileName>mappings.xml</FileName></Mappings>" +
                 "<Logger><FilePath>$(LunaAppDataPath)logs</FilePath><FileName>agent.log</FileName><LogLevel>Information</LogLevel></Logger><Mode>Live</Mode></AgentConfiguration>");
             File.WriteAllText(Path.Combine(Dir, "mappings.xml"), "<MappingConfig><Mappings /></MappingConfig>");
             File.WriteAllText(Path.Combine(Dir, "otasettings.xml"), $"<OtaSettings><IsActive>{active.ToString().ToLower()}</IsActive><ServerUrl>{Line("Listening: ")}</ServerUrl>" +
@@ -57,14 +63,12 @@ namespace OtaClientService.Tests
         public ServiceProvider Services { get; private set; }
 
         /// <summary>
-        /// Builds the OTA client services on the manager, registers the plugins and connects.
+        /// Builds the OTA client services on the manager and connects.
         /// </summary>
-        public IOtaLunaUpstream Connect(params IOtaPlugin[] plugins)
+        public IOtaLunaUpstream Connect()
         {
             Services = new ServiceCollection().AddLogging().AddOtaClientServices(Manager, AppSettingsPath).BuildServiceProvider();
             var upstream = Services.GetRequiredService<IOtaLunaUpstream>();
-            foreach (var plugin in plugins)
-                upstream.RegisterPlugin(plugin);
             // As OtaManager reports a running agent; the stand-in then sends its tasks.
             upstream.UpdateServerState(nameof(AgentManager), AgentManager.States.Running.ToString());
             upstream.RunAsync(cancellation.Token);
@@ -89,6 +93,16 @@ namespace OtaClientService.Tests
             throw new TimeoutException($"The server printed no line '{prefix}' with '{contains}'.");
         }
 
+        /// <summary>
+        /// The values that the agent reported for the key, in order.
+        /// </summary>
+        public string[] States(string key)
+        {
+            lock (lines)
+                return lines.Where(l => l.StartsWith("UpdateState: ")).SelectMany(l => JArray.Parse(l.Substring("UpdateState: ".Length)))
+                    .Where(update => (string)update["Key"] == key).Select(update => (string)update["Value"]).ToArray();
+        }
+
         public JArray Results() => (JArray)JObject.Parse(Line("DeliverResponse: "))["Value"]["TaskResults"];
 
         public void Dispose()
@@ -103,32 +117,22 @@ namespace OtaClientService.Tests
     }
 
     /// <summary>
-    /// A plugin whose configuration and mapping files lie under configurations/Fake of the settings
-    /// folder; start and stop report the states Operational and Stopped.
+    /// An ingress plugin that the agent loads from its settings (OtaRun writes them); start and
+    /// stop report the states Operational and Stopped.
     /// </summary>
-    internal sealed class FakePlugin : IOtaPlugin
+    internal sealed class FakePlugin : IngressPluginSourceBlock, IIngressPlugin
     {
-        public FakePlugin(string settingsDirectory)
-        {
-            var directory = Directory.CreateDirectory(Path.Combine(settingsDirectory, "configurations", "Fake")).FullName;
-            ConfigurationFile = new FileInfo(Path.Combine(directory, "Fake.xml"));
-            MappingFile = new FileInfo(Path.Combine(directory, "FakeMappings.xml"));
-            File.WriteAllText(ConfigurationFile.FullName, "<Fake />");
-        }
+        public FakePlugin(string name, string configurationFile, CancellationToken cancellationToken, bool offline, string applicationConfigurationPath, string logsDirectory)
+            : base(cancellationToken) => Name = name;
 
         public event StateChangedDelegate StateChanged;
 
-        public string Name => "Fake";
-        public FileInfo FilePath => ConfigurationFile;
-        public FileInfo ConfigurationFile { get; }
-        public FileInfo MappingFile { get; }
-        public PluginType Type => PluginType.Ingress;
-        public string Version => "1.2.3";
-        public DateTime? ConfigurationFileLastWriteUtc => null;
-        public DateTime? MappingFileLastWriteUtc => null;
+        public string Name { get; }
 
-        public Task StartAsync() => StateChanged(this, "Operational");
+        public Task StartAsync() => Task.Run(() => StateChanged?.Invoke(PluginStates.Operational));
 
-        public Task StopAsync() => StateChanged(this, "Stopped");
+        public Task StopAsync() => Task.Run(() => StateChanged?.Invoke(PluginStates.Stopped));
+
+        public void Dispose() { }
     }
 }
