@@ -212,8 +212,8 @@ namespace Taltalin.Agent.Application.Core
             }
             catch (Exception ex)
             {
-                // On cancellation or failure the method returns without starting ingress plugins,
-                // and the caller still gets the pipeline completion task.
+                // On cancellation the method returns without starting ingress plugins, and the
+                // caller still gets the pipeline completion task; a failure fails the build.
                 if (egressPluginsStarted.IsCanceled)
                 {
                     logger.LogInformation("Egress plugins were cancelled while waiting for them to start.");
@@ -223,7 +223,7 @@ namespace Taltalin.Agent.Application.Core
                 if (egressPluginsStarted.IsFaulted)
                 {
                     logger.LogError(egressPluginsStarted.Exception, "Egress plugins failed to start.");
-                    return Task.WhenAll(completionTasks);
+                    throw;
                 }
 
                 logger.LogError(ex, "Egress plugins failed to start, but starting was neither cancelled, nor faulted. This is unexpected behaviour.");
@@ -237,18 +237,21 @@ namespace Taltalin.Agent.Application.Core
                 logger.LogDebug(
                     "Linking ingress plugin {Name} to ingress multiplexer (1)",
                     plugin.Name);
-                // Linking with PropagateCompletion means the first ingress plugin to complete also
-                // completes the shared ingress multiplexer for all the others.
-                plugin.LinkTo(ingressMux, new System.Threading.Tasks.Dataflow.DataflowLinkOptions
-                {
-                    PropagateCompletion = true
-                });
+                // Linked without PropagateCompletion: the shared ingress multiplexer completes
+                // only once every ingress plugin has completed (below).
+                plugin.LinkTo(ingressMux, new System.Threading.Tasks.Dataflow.DataflowLinkOptions());
 
                 logger.LogInformation("Starting ingress plugin: {PluginName}", plugin.Name);
                 ingressPluginsStartTasks.Add(Task.Run(
                     async () => await plugin.StartAsync(),
                     cancellationToken));
             }
+
+            if (ingressPlugins.Any())
+                _ = Task.WhenAll(ingressPlugins.Select(plugin => plugin.Completion)).ContinueWith(all =>
+                {
+                    if (all.IsFaulted) ingressMux.Fault(all.Exception); else ingressMux.Complete();
+                });
 
             var ingressPluginsStarted = Task.WhenAll(ingressPluginsStartTasks);
 

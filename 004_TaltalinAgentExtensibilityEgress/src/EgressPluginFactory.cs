@@ -27,14 +27,14 @@ namespace Taltalin.Agent.Extensibility.Egress.Application
                 if (filePath.StartsWith("$(RuntimePath)"))
                 {
                     // Replace removes every occurrence of the token, not only the leading one.
-                    filePath = filePath.Replace("$(RuntimePath)", string.Empty);
+                    filePath = filePath.Replace("$(RuntimePath)", string.Empty).TrimStart(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
                     filePath = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location), filePath));
                 }
 
                 var configurationFilePath = currentEgressPlugin.ConfigurationFile;
                 if (configurationFilePath.StartsWith("$(RuntimePath)"))
                 {
-                    configurationFilePath = configurationFilePath.Replace("$(RuntimePath)", string.Empty);
+                    configurationFilePath = configurationFilePath.Replace("$(RuntimePath)", string.Empty).TrimStart(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
                     configurationFilePath = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location), configurationFilePath));
                 }
 

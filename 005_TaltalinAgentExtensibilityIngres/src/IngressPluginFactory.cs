@@ -24,7 +24,7 @@ namespace Taltalin.Agent.Extensibility.Ingress.Application
                 // folder; any other path goes to the resolver unchanged.
                 if (path.StartsWith("$(RuntimePath)"))
                 {
-                    path = path.Replace("$(RuntimePath)", string.Empty);
+                    path = path.Replace("$(RuntimePath)", string.Empty).TrimStart(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
                     path = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location), path));
                 }
 

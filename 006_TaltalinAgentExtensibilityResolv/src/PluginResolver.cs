@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Runtime.Loader;
 using JetBrains.Annotations;
 using Microsoft.Extensions.DependencyModel;
@@ -95,7 +96,7 @@ namespace Taltalin.Agent.Extensibility.Resolver
     [NotNull]
     [ItemNotNull]
     private static string[] GetFilesInSubfolders([NotNull] string path) =>
-      Directory.GetFileSystemEntries(path, "*.dll", SearchOption.AllDirectories);
+      Directory.Exists(path) ? Directory.GetFileSystemEntries(path, "*.dll", SearchOption.AllDirectories) : Array.Empty<string>();
 
     /// <summary>
     ///   Called when the resolving process was triggered. Used to return the resolved assembly
@@ -108,12 +109,11 @@ namespace Taltalin.Agent.Extensibility.Resolver
     [UsedImplicitly]
     private Assembly OnResolving(AssemblyLoadContext context, AssemblyName name)
     {
-      // The first library whose runtime asset path contains the requested name is taken, so a
-      // short name that is a substring of another asset path can select that other library.
+      // The first library with a runtime asset of the requested name is taken.
       RuntimeLibrary runtime = dependencyContext.RuntimeLibraries.FirstOrDefault
       (runtime => runtime.RuntimeAssemblyGroups.Any(asset =>
         // Find the assembly within the common library path ../lib/
-        asset.AssetPaths.FirstOrDefault(x => x.Contains(name.Name)) != null));
+        asset.AssetPaths.FirstOrDefault(x => Path.GetFileNameWithoutExtension(x).Equals(name.Name, StringComparison.OrdinalIgnoreCase)) != null));
 
       // OR
       runtime ??= dependencyContext.RuntimeLibraries.FirstOrDefault(
@@ -137,10 +137,11 @@ namespace Taltalin.Agent.Extensibility.Resolver
         assemblyResolver.TryResolveAssemblyPaths(library, assemblies);
         if (assemblies.Any())
         {
-          // Picks the first resolved path containing the requested name; a library can resolve to
-          // several assemblies.
-          return loadContext.LoadFromAssemblyPath(assemblies
-            .FirstOrDefault(asm => asm.Contains(name.Name)));
+          // Picks the resolved path of the requested name; a library can resolve to several
+          // assemblies, and none of them may carry it.
+          var assemblyPath = assemblies
+            .FirstOrDefault(asm => Path.GetFileNameWithoutExtension(asm).Equals(name.Name, StringComparison.OrdinalIgnoreCase));
+          return assemblyPath == null ? null : loadContext.LoadFromAssemblyPath(assemblyPath);
         }
 
         // Only reached when the manifest knows the library but neither the reference-assembly nor
@@ -150,17 +151,18 @@ namespace Taltalin.Agent.Extensibility.Resolver
           .Where(file => file.Contains(Path.DirectorySeparatorChar + name.Name + ".dll"));
 
         IList<string> files = subfolderFiles as IList<string> ?? subfolderFiles.ToList();
-        // The host's first runtime graph entry names the current platform, so a file under that
-        // platform's folder wins over any other match.
+        // The host's first runtime graph entry names the current platform (a portable host has
+        // none, and the runtime's identifier names it), so a file under that platform's folder
+        // wins over any other match.
         var file = files.FirstOrDefault(file =>
-          file.Contains(DependencyContext.Default.RuntimeGraph.First().Runtime));
+          file.Contains(DependencyContext.Default.RuntimeGraph.FirstOrDefault()?.Runtime ?? RuntimeInformation.RuntimeIdentifier));
 
         if (file == null)
         {
           // Fallbacks are tried only when no file sits under the exact platform folder; the first
           // file containing any fallback name is taken, in file-system order rather than fallback
           // order.
-          IReadOnlyList<string> fallbacks = DependencyContext.Default.RuntimeGraph.First().Fallbacks;
+          IReadOnlyList<string> fallbacks = DependencyContext.Default.RuntimeGraph.FirstOrDefault()?.Fallbacks ?? Array.Empty<string>();
           file = files.FirstOrDefault(file => fallbacks.Any(file.Contains));
         }
 

@@ -21,16 +21,15 @@ namespace Shared.Extensions
                 }
 
                 // Replace removes every occurrence of the token, not just the prefix. A leading
-                // separator left after removal would make Combine treat the rest as rooted and
-                // drop directoryName.
-                path = path.Replace("$(RuntimePath)", string.Empty);
+                // separator left after removal is trimmed, so Combine keeps directoryName.
+                path = path.Replace("$(RuntimePath)", string.Empty).TrimStart(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
                 // GetFullPath resolves ".." segments against the program folder; a null location
                 // falls back to an empty base, giving a path relative to the current directory.
                 path = Path.GetFullPath(Path.Combine(directoryName, path));
             }
             else if (path.StartsWith("$(LunaAppDataPath)"))
             {
-                path = path.Replace("$(LunaAppDataPath)", string.Empty);
+                path = path.Replace("$(LunaAppDataPath)", string.Empty).TrimStart(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
                 if (!string.IsNullOrEmpty(applicationConfigurationPath))
                 {
                     // With no configuration folder, the path keeps only its stripped remainder.
@@ -39,7 +38,7 @@ namespace Shared.Extensions
             }
             else if (path.StartsWith("$(LocalAppData)"))
             {
-                path = path.Replace("$(LocalAppData)", string.Empty);
+                path = path.Replace("$(LocalAppData)", string.Empty).TrimStart(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
                 path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), path);
             }
             return path;

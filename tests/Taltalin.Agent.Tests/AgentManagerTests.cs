@@ -1,7 +1,10 @@
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
+using System.Runtime.Loader;
 using System.Threading.Tasks;
 using Taltalin.Agent.Application.Core;
+using Taltalin.Agent.Extensibility.Resolver;
 using Xunit;
 
 namespace Taltalin.Agent.Tests
@@ -34,6 +37,16 @@ namespace Taltalin.Agent.Tests
 
             Assert.Equal(new[] { AgentManager.States.Starting, AgentManager.States.Running, AgentManager.States.Stopped }, states);
             Assert.Contains("Luna startup complete", File.ReadAllText(Path.Combine(folder, "logs", "agent.log")));
+        }
+
+        [Fact]
+        public void PluginResolverLoadsOnlyTheAssemblyAskedFor()
+        {
+            // The test's own manifest knows "xunit" (no assembly of its own, listed after
+            // xunit.abstractions) and its folder has no runtimes subfolder.
+            new PluginResolver(typeof(AgentManagerTests).Assembly.Location);
+
+            Assert.Throws<FileNotFoundException>(() => AssemblyLoadContext.Default.LoadFromAssemblyName(new AssemblyName("xunit")));
         }
 
         [Fact]

@@ -41,6 +41,10 @@ namespace Taltalin.Agent.Tests
             };
             Assert.Equal(new object[] { 36.0 }, Push(dataObject, 10.0));
 
+            // Changes are measured on the results: the same raw reading is not sent again.
+            var scaled = new DataObject { OnlySendChanges = true, MathOperations = new List<MathOperation> { new MathOperation { Operation = MathOperation.OperationEnum.Multiply, Value = 2 } } };
+            Assert.Equal(new object[] { 20.0, null, 22.0 }, Push(scaled, 10.0, 10.0, 11.0));
+
             dataObject.InitializeAggregation(2, MovingAggregatorType.Maximum);
             Assert.Equal(new object[] { null, 18.0 }, Push(dataObject, 4.0, 1.0));
         }
@@ -64,6 +68,9 @@ namespace Taltalin.Agent.Tests
             Assert.Equal(Path.Combine(runtimePath, "configs", "a.xml"), "$(RuntimePath)configs/a.xml".SubstituteSpecialPath("/etc/agent"));
             Assert.Equal("/etc/agent/configurations/a.xml", "$(LunaAppDataPath)configurations/a.xml".SubstituteSpecialPath("/etc/agent"));
             Assert.Equal(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "a"), "$(LocalAppData)a".SubstituteSpecialPath(null));
+            Assert.Equal(Path.Combine(runtimePath, "configs", "a.xml"), "$(RuntimePath)/configs/a.xml".SubstituteSpecialPath("/etc/agent"));
+            Assert.Equal("/etc/agent/configurations/a.xml", "$(LunaAppDataPath)/configurations/a.xml".SubstituteSpecialPath("/etc/agent"));
+            Assert.Equal(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "a"), "$(LocalAppData)/a".SubstituteSpecialPath(null));
             Assert.Equal("/plain/a.xml", "/plain/a.xml".SubstituteSpecialPath("/etc/agent"));
             Assert.Equal(string.Empty, ((string)null).SubstituteSpecialPath("/etc/agent"));
         }

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -12,6 +13,7 @@ using Taltalin.Agent.Application.Core.Extensions;
 using Taltalin.Agent.Extensibility.Egress.Interface;
 using Taltalin.Agent.Extensibility.Ingress.Interface;
 using Taltalin.Agent.Infrastructure.Dataflow;
+using Taltalin.Agent.Infrastructure.Dataflow.MessageBuilder.Translator;
 using Xunit;
 
 namespace Taltalin.Agent.Tests
@@ -53,9 +55,13 @@ namespace Taltalin.Agent.Tests
             mappingConfig.Load(file);
             var factory = new ServiceCollection().AddLogging().AddAgentManager().BuildServiceProvider().GetRequiredService<InfrastructureFactory>();
             var ingress = new TestIngressPlugin("in");
+            var finished = new TestIngressPlugin("finished");
             var egress = new TestEgressPlugin("mqtt");
 
-            var completion = await factory.BuildAsync(new List<IIngressPlugin> { ingress }, new List<IEgressPluginTpl> { egress }, mappingConfig, CancellationToken.None);
+            var completion = await factory.BuildAsync(new List<IIngressPlugin> { finished, ingress }, new List<IEgressPluginTpl> { egress }, mappingConfig, CancellationToken.None);
+            // An ingress plugin that ends early leaves the others routing.
+            finished.Complete();
+            await finished.Completion;
             ingress.Post(JObject.Parse("{IngressKey:'machine', Timestamp:1000, Machine:'M1', Temperature:25}"));
             ingress.Post(JObject.Parse("{IngressKey:'machine', Timestamp:1001, Machine:'M2', Temperature:25}"));
             ingress.Post(JObject.Parse("{IngressKey:'machine', Timestamp:1002, Machine:'M2', Temperature:5, Forced:true}"));
@@ -81,6 +87,40 @@ namespace Taltalin.Agent.Tests
             Assert.Equal(1002, (long)events[2]["timestamp"]);
             Assert.Equal(JObject.Parse("{timestamp:7, version:'dynamic', type:'plc', key:'speed', data:{speed:'3.5'}}"), events[0]);
             Assert.True(egress.Completion.IsCompleted);
+        }
+
+        [Fact]
+        public async Task AnEgressPluginThatFailsToStartFailsTheBuild()
+        {
+            var file = Path.GetTempFileName();
+            File.WriteAllText(file, Mappings);
+            var mappingConfig = new MappingConfig();
+            mappingConfig.Load(file);
+            var factory = new ServiceCollection().AddLogging().AddAgentManager().BuildServiceProvider().GetRequiredService<InfrastructureFactory>();
+            var egress = new TestEgressPlugin("mqtt") { Start = () => throw new IOException("broker settings") };
+
+            await Assert.ThrowsAsync<IOException>(() => factory.BuildAsync(new List<IIngressPlugin> { new TestIngressPlugin("in") }, new List<IEgressPluginTpl> { egress }, mappingConfig, CancellationToken.None));
+        }
+
+        [Fact]
+        public void ConditionValuesAreReadInTheInvariantCulture()
+        {
+            var file = Path.GetTempFileName();
+            File.WriteAllText(file, Mappings.Replace(">20<", ">20.5<"));
+            var mappingConfig = new MappingConfig();
+            mappingConfig.Load(file);
+            var mapper = new ServiceCollection().AddLogging().AddAgentManager().BuildServiceProvider().GetRequiredService<IMapper>();
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Assert.NotNull(mapper.Translate(JObject.Parse("{IngressKey:'machine', Machine:'M1', Temperature:25.5}"), mappingConfig.Mappings[0]));
+                Assert.Null(mapper.Translate(JObject.Parse("{IngressKey:'machine', Machine:'M1', Temperature:20.25}"), mappingConfig.Mappings[0]));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
 
         [Fact]

@@ -42,7 +42,8 @@ namespace Taltalin.Agent.Tests
         public string Name { get; }
         public event StateChangedDelegate StateChanged;
         public Task Completion => block.Completion;
-        public Task StartAsync() => Task.CompletedTask;
+        public Func<Task> Start = () => Task.CompletedTask;
+        public Task StartAsync() => Start();
         public Task StopAsync() => Task.CompletedTask;
         public void Complete() => block.Complete();
         public void Fault(Exception exception) => ((IDataflowBlock)block).Fault(exception);

@@ -76,9 +76,8 @@ namespace Taltalin.Agent.Infrastructure.Dataflow.MessageBuilder.Translator
                 {
                     if (mappingValue == $"$({jProperty.Name})")
                     {
-                        // Assumes the matched property is a scalar; an object or array value
-                        // throws an InvalidCastException here.
-                        return ((JValue)jProperty.Value).Value;
+                        // A scalar yields its raw value; an object or array is returned as it is.
+                        return jProperty.Value is JValue value ? value.Value : jProperty.Value;
                     }
                 }
                 mappingValue = null;

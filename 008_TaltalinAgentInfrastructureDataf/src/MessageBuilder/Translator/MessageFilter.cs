@@ -79,7 +79,7 @@ namespace Taltalin.Agent.Infrastructure.Dataflow.MessageBuilder.Translator
                     // The configured string is converted to the message value's runtime type, so
                     // "5" compares numerically against a long; a failed conversion makes the item
                     // fail.
-                    var configValue = Convert.ChangeType(conditionItem.Value, value.GetType());
+                    var configValue = Convert.ChangeType(conditionItem.Value, value.GetType(), CultureInfo.InvariantCulture);
                     return CheckConditionValue(comparable, conditionItem.Condition, (IComparable)configValue);
                 }
                 catch (Exception e)

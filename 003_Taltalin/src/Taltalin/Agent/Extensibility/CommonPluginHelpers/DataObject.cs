@@ -105,8 +105,9 @@ namespace Taltalin.Agent.Extensibility.CommonPluginHelpers
                 if (value != null && MathOperations != null && MathOperations.Any() && isNumericCast)
                 {
                     // Math operates on the parsed or aggregated double, so the stored value
-                    // becomes a double even if a string came in.
-                    value = CommonPluginHelper.ApplyOperationToNumeric(newValue, MathOperations, logger);
+                    // becomes a double even if a string came in; the delta below compares the
+                    // result with the last value, which holds a result too.
+                    value = newValue = CommonPluginHelper.ApplyOperationToNumeric(newValue, MathOperations, logger);
                 }
 
                 var lastValueIsNumericCast = double.TryParse(LastValue?.ToString(), out var tmpLastValue);
