@@ -46,13 +46,19 @@ namespace Taltalin.Agent.Tests
   </Mapping>
 </Mappings></MappingConfig>";
 
+        private static MappingConfig Load(string mappings)
+        {
+            var file = Path.GetTempFileName();
+            File.WriteAllText(file, mappings);
+            var mappingConfig = new MappingConfig();
+            mappingConfig.Load(file);
+            return mappingConfig;
+        }
+
         [Fact]
         public async Task MessagesAreRoutedByIngressKeyThroughTheirMapping()
         {
-            var file = Path.GetTempFileName();
-            File.WriteAllText(file, Mappings);
-            var mappingConfig = new MappingConfig();
-            mappingConfig.Load(file);
+            var mappingConfig = Load(Mappings);
             var factory = new ServiceCollection().AddLogging().AddAgentManager().BuildServiceProvider().GetRequiredService<InfrastructureFactory>();
             var ingress = new TestIngressPlugin("in");
             var finished = new TestIngressPlugin("finished");
@@ -92,10 +98,7 @@ namespace Taltalin.Agent.Tests
         [Fact]
         public async Task AnEgressPluginThatFailsToStartFailsTheBuild()
         {
-            var file = Path.GetTempFileName();
-            File.WriteAllText(file, Mappings);
-            var mappingConfig = new MappingConfig();
-            mappingConfig.Load(file);
+            var mappingConfig = Load(Mappings);
             var factory = new ServiceCollection().AddLogging().AddAgentManager().BuildServiceProvider().GetRequiredService<InfrastructureFactory>();
             var egress = new TestEgressPlugin("mqtt") { Start = () => throw new IOException("broker settings") };
 
@@ -105,10 +108,7 @@ namespace Taltalin.Agent.Tests
         [Fact]
         public void ConditionValuesAreReadInTheInvariantCulture()
         {
-            var file = Path.GetTempFileName();
-            File.WriteAllText(file, Mappings.Replace(">20<", ">20.5<"));
-            var mappingConfig = new MappingConfig();
-            mappingConfig.Load(file);
+            var mappingConfig = Load(Mappings.Replace(">20<", ">20.5<"));
             var mapper = new ServiceCollection().AddLogging().AddAgentManager().BuildServiceProvider().GetRequiredService<IMapper>();
             var culture = CultureInfo.CurrentCulture;
             CultureInfo.CurrentCulture = new CultureInfo("de-DE");
