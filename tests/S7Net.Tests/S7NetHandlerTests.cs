@@ -6,11 +6,15 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Threading.Tasks.Dataflow;
+using Microsoft.Extensions.Logging.Abstractions;
 using Newtonsoft.Json.Linq;
 using S7.Net;
 using Taltalin.Agent.Extensibility.Ingress.Application;
 using Taltalin.Agent.Extensibility.Ingress.Application.Configuration;
 using Taltalin.Agent.Extensibility.Ingress.Interface;
+using Taltalin.Agent.Extensibility.Ingress.Plugins.S7Net.Configuration.AppSettings;
+using Taltalin.Agent.Extensibility.Ingress.Plugins.S7Net.Configuration.Mapping;
+using Taltalin.Agent.Extensibility.Ingress.Plugins.S7Net.Translator;
 using Xunit;
 
 namespace S7Net.Tests
@@ -72,6 +76,17 @@ namespace S7Net.Tests
         }
 
         [Fact]
+        public async Task EachDynamicMappingSendsItsOwnChanges()
+        {
+            await Start(Config(Block(1, "00 07", 2, true, "<Variable><Name>Changes</Name><Type>Int</Type><OnlySendChanges>false</OnlySendChanges></Variable>"),
+                DynamicMapping + "</MessageItems></Mapping><Mapping><Conditions /><MessageItems>" + DynamicMapping.Replace("line1", "line2")));
+
+            Assert.Equal(new[] { "line1 7", "line2 7" }, (await Receive(2)).Select(m => $"{m["Id"]} {m["Data"]}"));
+            File.WriteAllText(Path.Combine(dir, "DB1.txt"), "00 08");
+            Assert.Equal(new[] { "line1 8", "line2 8" }, (await Receive(2)).Select(m => $"{m["Id"]} {m["Data"]}"));
+        }
+
+        [Fact]
         public async Task FilterAndMathOperationApply()
         {
             await Start(Config(Block(1, "01 F4 00 05", 4, false,
@@ -96,6 +111,30 @@ namespace S7Net.Tests
 
             var message = Assert.Single(await Receive(1));
             Assert.Equal(JObject.Parse("{Machine:'Block1', counter:65534, total:null, IngressKey:'S7'}"), message, JToken.EqualityComparer);
+        }
+
+        [Fact]
+        public void UnsignedValuesAndDataShorterThanTheVariablesOnALaterRead()
+        {
+            File.WriteAllText(Path.Combine(dir, "Mappings.xml"),
+                $"<MappingConfig><Mappings><Mapping><Conditions /><MessageItems>{DynamicMapping}</MessageItems></Mapping></Mappings></MappingConfig>");
+            var mapper = new Mapper(new MappingConfig(), new MessageFilter(NullLogger<MessageFilter>.Instance), NullLogger<Mapper>.Instance);
+            mapper.LoadConfig(Path.Combine(dir, "Mappings.xml"));
+            var block = new Block
+            {
+                DisplayName = "Block1",
+                Variables = new List<Variable>
+                {
+                    new Variable { Name = "Counter", Type = VarType.Word }, new Variable { Name = "Flag", Type = VarType.Bit },
+                    new Variable { Name = "Total", Type = VarType.DWord }
+                }
+            };
+            List<JObject> lastSentMessages = null;
+            string Sent(params byte[] bytes) =>
+                string.Join(" ", mapper.Translate(bytes, block, 1, "S7", ref lastSentMessages).Select(m => $"{m["Key"]}={m["Data"]}"));
+
+            Assert.Equal("Counter=65534 Flag=True Total=4294967295", Sent(0xFF, 0xFE, 0x01, 0x00, 0xFF, 0xFF, 0xFF, 0xFF));
+            Assert.Equal("Counter=65533", Sent(0xFF, 0xFD));
         }
 
         [Fact]

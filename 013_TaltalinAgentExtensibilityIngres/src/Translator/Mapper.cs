@@ -174,9 +174,9 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.S7Net.Translator
         }
 
         /// <summary>
-        /// Keeps one stored message per Key and compares Data by value. The first message for a key
-        /// is stored as the same JObject that is sent. Only "dynamic" messages are tracked, and a
-        /// message without Type throws here.
+        /// Keeps one stored message per Id and Key, so each mapping tracks its own messages, and
+        /// compares Data by value. The first message for an Id and Key is stored as the same JObject
+        /// that is sent. Only "dynamic" messages are tracked, and a message without Type throws here.
         /// </summary>
         private void CheckForChangesInMessage(JObject message, ref List<JObject> lastSentMessages)
         {
@@ -193,7 +193,7 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.S7Net.Translator
                 if (!string.IsNullOrEmpty(msgKey))
                 {
                     JObject lastMessage = null;
-                    if ((lastMessage = lastSentMessages.FirstOrDefault(msg => Convert.ToString(msg["Key"]).Equals(msgKey))) != null)
+                    if ((lastMessage = lastSentMessages.FirstOrDefault(msg => Convert.ToString(msg["Key"]).Equals(msgKey) && Convert.ToString(msg["Id"]) == Convert.ToString(message["Id"]))) != null)
                     {
                         // An empty stored Data never counts as unchanged, so the new value goes
                         // out.
@@ -209,8 +209,8 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.S7Net.Translator
                         return;
                     }
                 }
-                // Reached for a key seen for the first time, and for every message with an empty
-                // Key.
+                // Reached for an Id and Key seen for the first time, and for every message with an
+                // empty Key.
                 lastSentMessages.Add(message);
             }
         }
@@ -242,8 +242,8 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.S7Net.Translator
                         case VarType.Bit:
                             {
                                 block.Variables[i].ResolvedType = DynamicTypes.Boolean;
-                                // Reading past the end gives false instead of throwing.
-                                block.Variables[i].Value = Conversion.SelectBit( byteArray.Skip(byteIndex).FirstOrDefault(), bitIndex<8?bitIndex:(bitIndex-8));
+                                // First() throws past the end of the data, which ends decoding.
+                                block.Variables[i].Value = Conversion.SelectBit( byteArray.Skip(byteIndex).First(), bitIndex<8?bitIndex:(bitIndex-8));
                                 if(i < block.Variables.Count - 1)
                                 {
                                     // A bit run always fills a whole word before a word-sized
@@ -374,7 +374,11 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.S7Net.Translator
                     logger.LogWarning("dataConnections-Configuration invalid. Number of bytes read does not match the specified Variables and Types");
                     logger.LogWarning("Exception Details:" + e);
                     // Decoding stops at the first failure. The failing variable and all later ones
-                    // keep the Value from the previous call.
+                    // get no Value, so no value of an earlier call is sent as current.
+                    for (var j = i; j < block.Variables.Count; j++)
+                    {
+                        block.Variables[j].Value = null;
+                    }
                     break; // no return message because of missing informations;
                 }
             }

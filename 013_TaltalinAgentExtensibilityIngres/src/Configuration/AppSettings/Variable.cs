@@ -61,8 +61,8 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.S7Net.Configuration.AppSe
                     if (MathOperations.Any())
                     {
                         double tmpValue;
-                        // Throws if value is null while MathOperations has items.
-                        if (double.TryParse(value.ToString(), out tmpValue))
+                        // A null value does not parse and stays null.
+                        if (double.TryParse(value?.ToString(), out tmpValue))
                         {
                             value = CommonPluginHelper.ApplyOperationToNumeric(tmpValue, MathOperations, logger);
                         }
