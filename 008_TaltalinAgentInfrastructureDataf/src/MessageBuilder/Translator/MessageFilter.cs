@@ -66,8 +66,8 @@ namespace Taltalin.Agent.Infrastructure.Dataflow.MessageBuilder.Translator
 
         private bool CheckConditionItem(JProperty property, ConditionItem conditionItem)
         {
-            // Assumes scalar property values; nested objects or arrays throw here.
-            return property.Name == conditionItem.Name && CheckConditionItem(((JValue)property.Value).Value, conditionItem);
+            // A scalar is checked by its raw value; a nested object or array is not comparable.
+            return property.Name == conditionItem.Name && CheckConditionItem(property.Value is JValue value ? value.Value : property.Value, conditionItem);
         }
 
         private bool CheckConditionItem(object value, ConditionItem conditionItem)
