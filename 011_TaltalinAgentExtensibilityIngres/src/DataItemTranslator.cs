@@ -33,6 +33,13 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.OpcUa
             foreach (var dataValue in item.DataValues)
             {
                 var valueCollection = new Dictionary<string, object>();
+                // A null value, for example one with a bad status code, is skipped and produces no
+                // group.
+                if (dataValue.Value == null)
+                {
+                    continue;
+                }
+
                 // Array values are split into one entry per element, keyed by display name plus a
                 // zero-based index, for example "Temp_0", "Temp_1" for a two-element array.
                 if (dataValue.Value.GetType().IsArray)
@@ -48,8 +55,7 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.OpcUa
                 }
                 else
                 {
-                    // A null value here throws on GetType above, so only non-null values reach
-                    // this branch.
+                    // Null values are skipped above, so only non-null values reach this branch.
                     valueCollection.Add(item.DisplayName, dataValue.WrappedValue.Value);
                 }
 
