@@ -294,10 +294,11 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.OpcUa
             if (displayName != null)
             {
                 // Strips a trailing " <clientHandle>" suffix, for example "Pressure 17" with
-                // handle 17 becomes "Pressure". Index 0 is not stripped, so a name that is only
-                // the suffix stays as it is.
+                // handle 17 becomes "Pressure", while "Pressure 170" or "Pressure 17_0" stay as
+                // they are. Index 0 is not stripped, so a name that is only the suffix stays as it
+                // is.
                 int index = displayName.LastIndexOf(" " + clientHandle, StringComparison.Ordinal); 
-                return index > 0 ? displayName.Substring(0, index) : displayName;
+                return index > 0 && displayName.EndsWith(" " + clientHandle, StringComparison.Ordinal) ? displayName.Substring(0, index) : displayName;
             }
 
             return string.Empty;

@@ -22,9 +22,9 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.OpcUa
 			if (monitoredItem.DisplayName != null)
 			{
 				// Same suffix stripping as the data point display name: "Pressure 17" with handle
-				// 17 becomes "Pressure".
+				// 17 becomes "Pressure", "Pressure 170" stays as it is.
 				int index = monitoredItem.DisplayName.LastIndexOf(" " + monitoredItem.ClientHandle, StringComparison.Ordinal);
-				DisplayName = index > 0 ? monitoredItem.DisplayName.Substring(0, index) : monitoredItem.DisplayName;
+				DisplayName = index > 0 && monitoredItem.DisplayName.EndsWith(" " + monitoredItem.ClientHandle, StringComparison.Ordinal) ? monitoredItem.DisplayName.Substring(0, index) : monitoredItem.DisplayName;
 			}
 			RelativePath = monitoredItem.RelativePath;
 			StartNodeId = monitoredItem.StartNodeId.Identifier.ToString();
