@@ -173,6 +173,9 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.OpcUa
                     // the descriptive points below describe that entry.
                     if (dataObject?.Value != null)
                     {
+                        // The type is taken once: for a DateTime value it replaces the queued value
+                        // by its epoch milliseconds, which the Data point then carries.
+                        var dataType = GetDataType(dataValue);
                         dataObjectList.AddRange(new List<DataObject>
                         {
                             new DataObject
@@ -197,17 +200,17 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.OpcUa
                             new DataObject()
                             {
                                 Name = "Data",
-                                ResolveType = GetDataType(dataValue),
+                                ResolveType = dataType,
                                 Timestamp = (long) (dataValue.SourceTimestamp - new DateTime(1970, 1, 1, 0, 0, 0))
                                     .TotalMilliseconds,
-                                Value = dataObject.Value
+                                Value = dataType == DynamicTypes.DateTimeMilliseconds ? dataValue.Value : dataObject.Value
                             },
                             new DataObject
                             {
                                 Name = "DataType",
                                 ResolveType = DynamicTypes.Default,
                                 Timestamp = (long)(dataValue.SourceTimestamp - new DateTime(1970, 1, 1, 0, 0, 0)).TotalMilliseconds,
-                                Value = GetDataType(dataValue)
+                                Value = dataType
                             },
                             new DataObject
                             {
@@ -349,8 +352,9 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.OpcUa
                 case BuiltInType.String:
                     return DynamicTypes.Default;
                 case BuiltInType.DateTime:
-                    // Mutates the passed value: a DateTime is replaced by epoch milliseconds, or
-                    // by its string when it cannot be parsed, and that replaced value is then
+                    // Mutates the passed value: a whole number is kept as a number, a DateTime is
+                    // replaced by its epoch milliseconds (by its kind, so a UTC value is not
+                    // shifted), anything else, such as an array, by its string, which is then
                     // reported as Default.
                     if (long.TryParse(value.Value.ToString(), out long result))
                     {
@@ -358,9 +362,7 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.OpcUa
                     }
                     else
                     {
-                        // DateTime.TryParse uses the current culture, so parsing of the string
-                        // form depends on the host locale.
-                        if (DateTime.TryParse(value.Value.ToString(), out var resultDateTime) && resultDateTime <= DateTime.MaxValue && resultDateTime >= DateTime.MinValue )
+                        if (value.Value is DateTime resultDateTime && resultDateTime <= DateTime.MaxValue && resultDateTime >= DateTime.MinValue )
                         {
                             value.Value = new DateTimeOffset(resultDateTime).ToUnixTimeMilliseconds();
                         }
