@@ -130,7 +130,7 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.OpcUa
                                     }
                                     else
                                     {
-                                        if (DateTime.TryParse(variant.Value.ToString(), out var resultDateTime) && resultDateTime <= DateTime.MaxValue && resultDateTime >= DateTime.MinValue )
+                                        if (variant.Value is DateTime resultDateTime && resultDateTime <= DateTime.MaxValue && resultDateTime >= DateTime.MinValue )
                                         {
                                             // Dates before 1970 are dropped rather than given
                                             // negative epoch milliseconds.
@@ -277,7 +277,7 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.OpcUa
                         }
                         else 
                         {
-                            if (DateTime.TryParse(variant.Value.ToString(), out var resultDateTime) && resultDateTime <= DateTime.MaxValue && resultDateTime >= DateTime.MinValue )
+                            if (variant.Value is DateTime resultDateTime && resultDateTime <= DateTime.MaxValue && resultDateTime >= DateTime.MinValue )
                             {
                                 if (resultDateTime.Year < 1970)
                                 {
