@@ -1,11 +1,14 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Threading.Tasks.Dataflow;
 using Newtonsoft.Json.Linq;
+using Opc.Ua;
 using Taltalin.Agent.Extensibility.CommonPluginHelpers;
+using Taltalin.Agent.Extensibility.Ingress.Plugins.OpcUa;
 using Taltalin.Agent.Extensibility.Ingress.Application;
 using Taltalin.Agent.Extensibility.Ingress.Application.Configuration;
 using Taltalin.Agent.Extensibility.Ingress.Interface;
@@ -86,6 +89,48 @@ namespace OpcUa.Tests
         }
 
         [Fact]
+        public void NullValueIsSkippedAndNamesKeepANonTrailingHandle()
+        {
+            // A bad value without data, then a good one, in one notification.
+            var points = Translate("Pressure", 1, (null, BuiltInType.Double), (4.5, BuiltInType.Double));
+            Assert.Equal(4.5, Assert.Single(points).Single(p => p.Name == "Pressure").Value);
+
+            // The handle 3 is followed by the element index, 1 by more digits.
+            Assert.Equal(new[] { "Pump 3_0", "Pump 3_1" }, Translate("Pump 3", 3, (new[] { 1.0, 2.0 }, BuiltInType.Double)).Select(p => p[0].Name));
+            Assert.Equal("Line 12", Translate("Line 12", 1, (7.0, BuiltInType.Double))[0][0].Name);
+        }
+
+        [Fact]
+        public async Task DateTimesBecomeUtcEpochMillisecondsInAnyTimeZone()
+        {
+            var zone = Environment.GetEnvironmentVariable("TZ");
+            Environment.SetEnvironmentVariable("TZ", "Europe/Berlin");
+            TimeZoneInfo.ClearCachedData();
+            try
+            {
+                var value = new DateTime(2025, 5, 6, 7, 8, 9, 123, DateTimeKind.Utc);
+                var data = Translate("LastService", 1, (value, BuiltInType.DateTime))[0].Single(p => p.Name == "Data");
+                Assert.Equal(new DateTimeOffset(value).ToUnixTimeMilliseconds(), data.Value);
+                Assert.Equal(DynamicTypes.DateTimeMilliseconds, data.ResolveType);
+
+                await StartAsync();
+                Edit(AddressSpace, text => text.Replace("\"Events\": [", "\"Events\": [ { \"Notifier\": \"i=2253\", \"Fields\": { " +
+                    "\"Message\": { \"DataType\": \"LocalizedText\", \"Value\": \"Tool worn\" }, " +
+                    "\"Time\": { \"DataType\": \"DateTime\", \"Value\": \"2025-03-04T05:06:07.890Z\" } } },"));
+
+                var message = await NextAsync(m => m["Message"] != null);
+                var expected = new DateTimeOffset(2025, 3, 4, 5, 6, 7, 890, TimeSpan.Zero).ToUnixTimeMilliseconds();
+                Assert.Equal(expected, message.Value<long>("Timestamp"));
+                Assert.Equal(expected, message.Value<long>("Time"));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TZ", zone);
+                TimeZoneInfo.ClearCachedData();
+            }
+        }
+
+        [Fact]
         public async Task RegexesNameVariableAndNodeId()
         {
             await StartAsync(settings => settings
@@ -144,6 +189,18 @@ namespace OpcUa.Tests
             }, CancellationToken.None, false, directory, Path.Combine(directory, "logs"))[0];
             plugin.StateChanged += (state, message) => states.Add(state);
             await plugin.StartAsync();
+        }
+
+        /// <summary>
+        /// Translates values queued for one monitored item into its groups of data points.
+        /// </summary>
+        private static List<List<DataObject>> Translate(string displayName, uint clientHandle, params (object Value, BuiltInType Type)[] values)
+        {
+            List<DataObject> reference = null;
+            var dataValues = values.Select(v => new DataValue(new Variant(v.Value, new TypeInfo(v.Type, v.Value is Array ? 1 : -1)),
+                new StatusCode(v.Value == null ? 0x80000000 : 0), DateTime.UtcNow, DateTime.UtcNow)).ToList();
+            return DataItemTranslator.TranslateToDataObjects(new OpcUaMonitoredItem(displayName, clientHandle, "Machine1." + displayName, dataValues),
+                null, ref reference, null, null);
         }
 
         private static void Edit(string path, Func<string, string> edit)
