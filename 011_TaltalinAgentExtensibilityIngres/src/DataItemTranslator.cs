@@ -33,6 +33,13 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.OpcUa
             foreach (var dataValue in item.DataValues)
             {
                 var valueCollection = new Dictionary<string, object>();
+                // A null value, for example one with a bad status code, is skipped and produces no
+                // group.
+                if (dataValue.Value == null)
+                {
+                    continue;
+                }
+
                 // Array values are split into one entry per element, keyed by display name plus a
                 // zero-based index, for example "Temp_0", "Temp_1" for a two-element array.
                 if (dataValue.Value.GetType().IsArray)
@@ -48,8 +55,7 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.OpcUa
                 }
                 else
                 {
-                    // A null value here throws on GetType above, so only non-null values reach
-                    // this branch.
+                    // Null values are skipped above, so only non-null values reach this branch.
                     valueCollection.Add(item.DisplayName, dataValue.WrappedValue.Value);
                 }
 
@@ -167,6 +173,9 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.OpcUa
                     // the descriptive points below describe that entry.
                     if (dataObject?.Value != null)
                     {
+                        // The type is taken once: for a DateTime value it replaces the queued value
+                        // by its epoch milliseconds, which the Data point then carries.
+                        var dataType = GetDataType(dataValue);
                         dataObjectList.AddRange(new List<DataObject>
                         {
                             new DataObject
@@ -191,17 +200,17 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.OpcUa
                             new DataObject()
                             {
                                 Name = "Data",
-                                ResolveType = GetDataType(dataValue),
+                                ResolveType = dataType,
                                 Timestamp = (long) (dataValue.SourceTimestamp - new DateTime(1970, 1, 1, 0, 0, 0))
                                     .TotalMilliseconds,
-                                Value = dataObject.Value
+                                Value = dataType == DynamicTypes.DateTimeMilliseconds ? dataValue.Value : dataObject.Value
                             },
                             new DataObject
                             {
                                 Name = "DataType",
                                 ResolveType = DynamicTypes.Default,
                                 Timestamp = (long)(dataValue.SourceTimestamp - new DateTime(1970, 1, 1, 0, 0, 0)).TotalMilliseconds,
-                                Value = GetDataType(dataValue)
+                                Value = dataType
                             },
                             new DataObject
                             {
@@ -288,10 +297,11 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.OpcUa
             if (displayName != null)
             {
                 // Strips a trailing " <clientHandle>" suffix, for example "Pressure 17" with
-                // handle 17 becomes "Pressure". Index 0 is not stripped, so a name that is only
-                // the suffix stays as it is.
+                // handle 17 becomes "Pressure", while "Pressure 170" or "Pressure 17_0" stay as
+                // they are. Index 0 is not stripped, so a name that is only the suffix stays as it
+                // is.
                 int index = displayName.LastIndexOf(" " + clientHandle, StringComparison.Ordinal); 
-                return index > 0 ? displayName.Substring(0, index) : displayName;
+                return index > 0 && displayName.EndsWith(" " + clientHandle, StringComparison.Ordinal) ? displayName.Substring(0, index) : displayName;
             }
 
             return string.Empty;
@@ -342,8 +352,9 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.OpcUa
                 case BuiltInType.String:
                     return DynamicTypes.Default;
                 case BuiltInType.DateTime:
-                    // Mutates the passed value: a DateTime is replaced by epoch milliseconds, or
-                    // by its string when it cannot be parsed, and that replaced value is then
+                    // Mutates the passed value: a whole number is kept as a number, a DateTime is
+                    // replaced by its epoch milliseconds (by its kind, so a UTC value is not
+                    // shifted), anything else, such as an array, by its string, which is then
                     // reported as Default.
                     if (long.TryParse(value.Value.ToString(), out long result))
                     {
@@ -351,9 +362,7 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.OpcUa
                     }
                     else
                     {
-                        // DateTime.TryParse uses the current culture, so parsing of the string
-                        // form depends on the host locale.
-                        if (DateTime.TryParse(value.Value.ToString(), out var resultDateTime) && resultDateTime <= DateTime.MaxValue && resultDateTime >= DateTime.MinValue )
+                        if (value.Value is DateTime resultDateTime && resultDateTime <= DateTime.MaxValue && resultDateTime >= DateTime.MinValue )
                         {
                             value.Value = new DateTimeOffset(resultDateTime).ToUnixTimeMilliseconds();
                         }

@@ -115,13 +115,13 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.OpcUa
                                     finalValue = variant.Value;
                                     break;
                                 case BuiltInType.UInt64:
-                                    // UInt64 fields are never copied here; values above
-                                    // Int64.MaxValue are also logged.
+                                    // UInt64 fields are copied up to Int64.MaxValue, as a named
+                                    // field is; larger values are logged and left out.
                                     if (Convert.ToUInt64(variant.Value) > Int64.MaxValue)
                                     {
                                         logger.LogInformation("Unsupported UInt64 conversion detected for {0}", propertyName);
                                     }
-                                    finalValue = null;
+                                    finalValue = Convert.ToUInt64(variant.Value) > Int64.MaxValue ? null : variant.Value;
                                     break;
                                 case BuiltInType.DateTime:
                                     if (long.TryParse(variant.Value.ToString(), out long result))
@@ -130,7 +130,7 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.OpcUa
                                     }
                                     else
                                     {
-                                        if (DateTime.TryParse(variant.Value.ToString(), out var resultDateTime) && resultDateTime <= DateTime.MaxValue && resultDateTime >= DateTime.MinValue )
+                                        if (variant.Value is DateTime resultDateTime && resultDateTime <= DateTime.MaxValue && resultDateTime >= DateTime.MinValue )
                                         {
                                             // Dates before 1970 are dropped rather than given
                                             // negative epoch milliseconds.
@@ -277,7 +277,7 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.OpcUa
                         }
                         else 
                         {
-                            if (DateTime.TryParse(variant.Value.ToString(), out var resultDateTime) && resultDateTime <= DateTime.MaxValue && resultDateTime >= DateTime.MinValue )
+                            if (variant.Value is DateTime resultDateTime && resultDateTime <= DateTime.MaxValue && resultDateTime >= DateTime.MinValue )
                             {
                                 if (resultDateTime.Year < 1970)
                                 {
