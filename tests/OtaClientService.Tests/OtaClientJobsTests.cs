@@ -170,6 +170,44 @@ namespace OtaClientService.Tests
         }
 
         [Fact]
+        public void LinuxUpdater_RestoresTheBackupAndStartsTheOldProgramWhenTheCopyFails()
+        {
+            if (!RuntimeInformation.IsOSPlatform(OSPlatform.Linux))
+                return;
+            var baseDirectory = Directory.CreateTempSubdirectory("ota-base").FullName;
+            var update = Directory.CreateDirectory(Path.Combine(baseDirectory, "update")).FullName;
+            File.WriteAllText(Path.Combine(baseDirectory, "old.txt"), "old");
+            // Stands in for dotnet: prints what it would start.
+            File.WriteAllText(Path.Combine(update, "dotnet"), "#!/bin/bash\necho \"started $1\"\n");
+            File.SetUnixFileMode(Path.Combine(update, "dotnet"), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+            var settings = new UpdateSettings
+            {
+                BaseDirectory = baseDirectory,
+                UpdateDirectory = update,
+                BackupDirectory = Path.Combine(update, "backup"),
+                InstallDirectory = Path.Combine(update, "install"),
+                ExcludedDirectories = new List<string> { "update" },
+                Clean = true,
+                NewStartFile = "new.dll"
+            };
+            var script = Path.Combine(update, "updater.sh");
+            File.WriteAllLines(script, new LinuxConsoleUpdater().GetBatchCommands(settings, null));
+            var start = new ProcessStartInfo("bash", script) { RedirectStandardOutput = true };
+            start.Environment["PATH"] = update + ":" + start.Environment["PATH"];
+            string output;
+            using (var bash = Process.Start(start))
+            {
+                output = bash.StandardOutput.ReadToEnd();
+                bash.WaitForExit();
+            }
+
+            Assert.Equal("old", File.ReadAllText(Path.Combine(baseDirectory, "old.txt")));
+            Assert.Contains("started " + Environment.GetCommandLineArgs()[0], output);
+            Assert.DoesNotContain("started new.dll", output);
+            Directory.Delete(baseDirectory, true);
+        }
+
+        [Fact]
         public void UtilityTasks_DownloadUnzipAndRefuseEscapingEntries()
         {
             var zip = new MemoryStream();

@@ -129,7 +129,7 @@ namespace OtaClientService.TaskProcessing.Scripts.Updater
             yield return "echo \"\"";
             yield return "echo \"copy new binaries to process folder '$BaseDirectory'\"";
             //Copy new files to base directory
-            yield return @"rsync -r " + CreateExcludeCopyText(updateSettings.ExcludedDirectories) + @"""$InstallDirectory/."" ""$BaseDirectory/."" || { echo 'failed to copy actual files to backup directory' ; exit 1; }";
+            yield return @"rsync -r " + CreateExcludeCopyText(updateSettings.ExcludedDirectories) + @"""$InstallDirectory/."" ""$BaseDirectory/."" || { echo 'failed to copy new files to process folder' ; restoreBackup; }";
 
 
             //Execute new files
