@@ -124,12 +124,20 @@ namespace OtaClientService.Tests
         }
 
         [Fact]
-        public void Update_RefusesAnInstallFolderOutsideTheUpdateFolder()
+        public void Update_TakesTheInstallFolderBelowTheProgramFolderOnly()
         {
-            using var run = new OtaRun(Tasks(Task("Luna.UpdateLunaTask", "update", ", \"InstallDirectory\": \"" + Path.GetTempPath().Replace("\\", "\\\\") + "\", \"UseSameSettings\": true")));
+            var install = Directory.CreateDirectory(Path.Combine(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location), "update", "install")).FullName;
+            using var run = new OtaRun(Tasks(Task("Luna.UpdateLunaTask", "update", ", \"InstallDirectory\": \"" + Path.GetTempPath().Replace("\\", "\\\\") + "\", \"UseSameSettings\": true"),
+                Task("Luna.UpdateLunaTask", "relative", ", \"InstallDirectory\": \"update/install\", \"NewStartFile\": \"missing.dll\"")));
+            // A working directory other than the program folder, as for a service.
+            var workingDirectory = Directory.GetCurrentDirectory();
+            Directory.SetCurrentDirectory(run.Dir);
             run.Connect();
+            var results = run.Results();
+            Directory.SetCurrentDirectory(workingDirectory);
 
-            Assert.Contains("is not a subdirectory of", (string)Result(run.Results(), "update")["Exception"]);
+            Assert.Contains("is not a subdirectory of", (string)Result(results, "update")["Exception"]);
+            Assert.Contains(Path.Combine(install, "missing.dll") + " does not exist", (string)Result(results, "relative")["Exception"]);
         }
 
         [Fact]

@@ -133,7 +133,7 @@ namespace OtaClientService.TaskProcessing
                 NewStartFile = task.NewStartFile,
                 StartDelay = task.UpdaterStartupDelay,
                 ProcessId = System.Diagnostics.Process.GetCurrentProcess().Id,
-                InstallDirectory = task.InstallDirectory,
+                InstallDirectory = Path.Combine(localDirectory, task.InstallDirectory),
                 UseSameSettings = task.UseSameSettings
             };
 
@@ -231,18 +231,20 @@ namespace OtaClientService.TaskProcessing
                 throw new ArgumentNullException(nameof(task.InstallDirectory));
             }
 
-            var installDirectory = new DirectoryInfo(task.InstallDirectory);
+            // Relative paths are taken from the program folder, as the updater resolves them.
+            var localDirectory = new FileInfo(Assembly.GetEntryAssembly().Location).DirectoryName;
+            var installDirectory = new DirectoryInfo(Path.Combine(localDirectory, task.InstallDirectory));
             if(!installDirectory.Exists)
             {
                 throw new DirectoryNotFoundException("InstallDirectory " + installDirectory.FullName + " does not exist. Make sure the directory exists or change the path to the " + installDirectory.FullName);
             }
 
-            var allowedUpdateDirectory = new DirectoryInfo(updateDirectoryName);
+            var allowedUpdateDirectory = new DirectoryInfo(Path.Combine(localDirectory, updateDirectoryName));
             if (!IsSubdirectoryOf(allowedUpdateDirectory, installDirectory))
             {
                 throw new InvalidOperationException("InstallDirectory " + installDirectory.FullName + " is not a subdirectory of " + allowedUpdateDirectory.FullName + ". Make sure the InstallDirectory is a subdirectory of " + allowedUpdateDirectory.FullName);
             }
-            var updateBackupDirectory = new DirectoryInfo(updateDirectoryName + "/" + "backup");
+            var updateBackupDirectory = new DirectoryInfo(Path.Combine(localDirectory, updateDirectoryName, "backup"));
             if (IsSubdirectoryOf(updateBackupDirectory, installDirectory))
             {
                 throw new InvalidOperationException("InstallDirectory " + installDirectory.FullName + " is a subdirectory of " + updateBackupDirectory.FullName + ", which is not allowed. Make sure the InstallDirectory is a subdirectory of " + allowedUpdateDirectory.FullName + ", but not a subdirectory of " + updateBackupDirectory.FullName);
