@@ -54,6 +54,7 @@ namespace OtaClientService.Tests
                 Task("FileSystem.CopyFileTask", "copy-file", ", \"SourcePath\": \"$(LunaAppDataPath)a/f.txt\", \"TargetPath\": \"$(LunaAppDataPath)a/b/g.txt\""),
                 Task("FileSystem.CopyDirectoryTask", "copy-dir", ", \"SourcePath\": \"$(LunaAppDataPath)a\", \"TargetPath\": \"$(LunaAppDataPath)c\""),
                 Task("FileSystem.ListDirectoryContentTask", "list", ", \"Path\": \"$(LunaAppDataPath)c\", \"Depth\": 1"),
+                Task("FileSystem.CopyDirectoryTask", "copy-into", ", \"SourcePath\": \"$(LunaAppDataPath)a\", \"TargetPath\": \"$(LunaAppDataPath)a/bak\""),
                 Task("FileSystem.RemoveFileTask", "remove-file", ", \"Path\": \"$(LunaAppDataPath)a/f.txt\""),
                 Task("FileSystem.RemoveDirectoryTask", "remove-dir", ", \"Path\": \"$(LunaAppDataPath)c\""),
                 Task("FileSystem.ReadFileTask", "runtime", ", \"Path\": \"$(RuntimePath)Taltalin.Agent.dll\", \"Bytes\": 2"),
@@ -68,6 +69,7 @@ namespace OtaClientService.Tests
             Assert.True((bool)listed["Directories"][0]["CanBeExpanded"]);
             Assert.Equal("f.txt", (string)listed["Files"][0]["Name"]);
             Assert.Equal("hello", File.ReadAllText(Path.Combine(run.Dir, "a", "b", "g.txt")));
+            Assert.Equal("hello", File.ReadAllText(Path.Combine(run.Dir, "a", "bak", "b", "g.txt")));
             Assert.False(File.Exists(Path.Combine(run.Dir, "a", "f.txt")));
             Assert.False(Directory.Exists(Path.Combine(run.Dir, "c")));
             Assert.Equal("MZ", Encoding.ASCII.GetString((byte[])Result(results, "runtime")["Content"]));

@@ -54,7 +54,7 @@ namespace OtaClientService.Extensions
             {
                 // The enumeration also returns subdirectories which contain the directory structure
                 // we are copying to. This prevents us from recursively copying the same directory
-                if (!target.FullName.Contains(directoryInfo.FullName))
+                if (!(target.FullName + Path.DirectorySeparatorChar).StartsWith(directoryInfo.FullName + Path.DirectorySeparatorChar))
                 {
                     // CreateSubdirectory does nothing when the folder already exists, so merging
                     // into an existing tree works.
