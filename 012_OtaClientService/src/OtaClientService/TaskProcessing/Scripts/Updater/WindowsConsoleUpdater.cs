@@ -99,7 +99,7 @@ namespace OtaClientService.TaskProcessing.Scripts.Updater
             yield return PrintStep("check if luna stopped", null, ref step);
             yield return "TIMEOUT " + startDelay.ToString() + " /NOBREAK";
 
-            yield return @"tasklist /FI %ProcessId% 2>NUL | find /I /N %ProcessId%>NUL";
+            yield return $"tasklist /FI \"PID eq {updateSettings.ProcessId}\" 2>NUL | find /I /N %ProcessId%>NUL";
             yield return @"IF %errorlevel% NEQ 1 exit /b 1";
 
             yield return PrintComplete(ref step);
@@ -160,7 +160,7 @@ namespace OtaClientService.TaskProcessing.Scripts.Updater
             yield return "XCOPY %BackupDirectory% . /S /E /H /Y /Q /C";
 
             yield return PrintComplete(ref step);
-            yield return "CALL :errorStartOld";
+            yield return "GOTO errorStartOld";
 
 
             //Erro: start old only    
