@@ -32,6 +32,7 @@ namespace Taltalin.Agent.Application.Core
         private ILogger<OtaManager> logger;
         private readonly Serilog.Core.Logger serilogger;
         private ServiceProvider serviceProvider;
+        private readonly System.Threading.CancellationTokenSource otaClientCancellation = new System.Threading.CancellationTokenSource();
         private bool isDisposed;
         private Configuration.AppSettings.AgentConfiguration configuration;
 
@@ -91,7 +92,7 @@ namespace Taltalin.Agent.Application.Core
 
             // Start Luna OTA Client if available
             if (OtaClientOptions != null && OtaClientOptions.IsActive)
-                serviceProvider.GetRequiredService<IOtaLunaUpstream>().RunAsync(new System.Threading.CancellationTokenSource().Token);
+                serviceProvider.GetRequiredService<IOtaLunaUpstream>().RunAsync(otaClientCancellation.Token);
         }
 
         public IOtaClientOptions OtaClientOptions { get; }
@@ -143,7 +144,7 @@ namespace Taltalin.Agent.Application.Core
         public async System.Threading.Tasks.Task StopAgentManager() => await agentManager.StopAsync();
 
         /// <summary>
-        /// Guarded so repeated calls release the logger and provider only once.
+        /// Guarded so repeated calls stop the OTA client and release the logger and provider only once.
         /// </summary>
         public void Dispose()
         {
@@ -152,6 +153,7 @@ namespace Taltalin.Agent.Application.Core
 
             logger?.LogInformation("Disposed :)");
             logger?.LogInformation("-- ");
+            this.otaClientCancellation.Cancel();
             this.serilogger?.Dispose();
             this.serviceProvider?.Dispose();
             this.isDisposed = true;

@@ -111,7 +111,8 @@ namespace OtaClientService
             // its events routed to an older connection.
             currentConnection.Closed += exception => ConnectionOnClosed(exception, currentConnection, cancellation);
             currentConnection.On<Vehicle<Request>>("DeliverRequest",
-                request => { OnRequest(request, currentConnection, cancellation); });
+                request => { OnRequest(request, currentConnection, cancellation).ContinueWith(task => _logger.LogError(
+                    $"Could not answer the request {request.Id} from {_otaClientOptions.ServerUrl}. Exception {task.Exception}"), TaskContinuationOptions.OnlyOnFaulted); });
 
             // Cancelling the token disposes the connection, which stops the reconnect loop and any
             // pending StartAsync.
@@ -203,8 +204,8 @@ namespace OtaClientService
             {
                 await Connection.SendAsync("AgentManagerInitialized", message);
                 // Cleared only after a successful send, so the message is retried on the next
-                // connect if sending fails.
-                _agentManagerInitializedMessage = null;
+                // connect if sending fails; a newer message submitted meanwhile stays.
+                Interlocked.CompareExchange(ref _agentManagerInitializedMessage, null, message);
             }
             catch (Exception ex)
             {

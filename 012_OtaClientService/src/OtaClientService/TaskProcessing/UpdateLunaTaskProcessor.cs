@@ -45,7 +45,8 @@ namespace OtaClientService.TaskProcessing
             //Start chmod for linux
             if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux))
             {
-                System.Diagnostics.Process.Start("chmod", $"+x \"{updateFilePath}\"").WaitForExit();
+                using var chmod = System.Diagnostics.Process.Start("chmod", $"+x \"{updateFilePath}\"");
+                chmod.WaitForExit();
             }
 
             //Start Updater with Script inside another Process
@@ -62,7 +63,8 @@ namespace OtaClientService.TaskProcessing
             if (IsWindowsService())
             {
                 //Allow executions of powershell files
-                System.Diagnostics.Process.Start("powershell", "Set-ExecutionPolicy -Scope CurrentUser RemoteSigned")?.WaitForExit();
+                using var executionPolicy = System.Diagnostics.Process.Start("powershell", "Set-ExecutionPolicy -Scope CurrentUser RemoteSigned");
+                executionPolicy?.WaitForExit();
 
                 //Pass all arguments to the powershell file
                 updaterProcessInfo.FileName = "powershell";
@@ -76,7 +78,7 @@ namespace OtaClientService.TaskProcessing
 
             updaterProcessInfo.WorkingDirectory = updaterSettings.BaseDirectory;
 
-            var updaterProcess = System.Diagnostics.Process.Start(updaterProcessInfo);
+            using var updaterProcess = System.Diagnostics.Process.Start(updaterProcessInfo);
 
             //Updater should not shutdown the core. If so something is wrong
             var terminated = updaterProcess.WaitForExit(task.LunaCheckUpdaterTimeoutInSeconds * 1000);
