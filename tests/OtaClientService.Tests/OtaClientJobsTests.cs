@@ -54,6 +54,7 @@ namespace OtaClientService.Tests
                 Task("FileSystem.CopyFileTask", "copy-file", ", \"SourcePath\": \"$(LunaAppDataPath)a/f.txt\", \"TargetPath\": \"$(LunaAppDataPath)a/b/g.txt\""),
                 Task("FileSystem.CopyDirectoryTask", "copy-dir", ", \"SourcePath\": \"$(LunaAppDataPath)a\", \"TargetPath\": \"$(LunaAppDataPath)c\""),
                 Task("FileSystem.ListDirectoryContentTask", "list", ", \"Path\": \"$(LunaAppDataPath)c\", \"Depth\": 1"),
+                Task("FileSystem.CopyDirectoryTask", "copy-into", ", \"SourcePath\": \"$(LunaAppDataPath)a\", \"TargetPath\": \"$(LunaAppDataPath)a/bak\""),
                 Task("FileSystem.RemoveFileTask", "remove-file", ", \"Path\": \"$(LunaAppDataPath)a/f.txt\""),
                 Task("FileSystem.RemoveDirectoryTask", "remove-dir", ", \"Path\": \"$(LunaAppDataPath)c\""),
                 Task("FileSystem.ReadFileTask", "runtime", ", \"Path\": \"$(RuntimePath)Taltalin.Agent.dll\", \"Bytes\": 2"),
@@ -68,6 +69,7 @@ namespace OtaClientService.Tests
             Assert.True((bool)listed["Directories"][0]["CanBeExpanded"]);
             Assert.Equal("f.txt", (string)listed["Files"][0]["Name"]);
             Assert.Equal("hello", File.ReadAllText(Path.Combine(run.Dir, "a", "b", "g.txt")));
+            Assert.Equal("hello", File.ReadAllText(Path.Combine(run.Dir, "a", "bak", "b", "g.txt")));
             Assert.False(File.Exists(Path.Combine(run.Dir, "a", "f.txt")));
             Assert.False(Directory.Exists(Path.Combine(run.Dir, "c")));
             Assert.Equal("MZ", Encoding.ASCII.GetString((byte[])Result(results, "runtime")["Content"]));
@@ -124,12 +126,20 @@ namespace OtaClientService.Tests
         }
 
         [Fact]
-        public void Update_RefusesAnInstallFolderOutsideTheUpdateFolder()
+        public void Update_TakesTheInstallFolderBelowTheProgramFolderOnly()
         {
-            using var run = new OtaRun(Tasks(Task("Luna.UpdateLunaTask", "update", ", \"InstallDirectory\": \"" + Path.GetTempPath().Replace("\\", "\\\\") + "\", \"UseSameSettings\": true")));
+            var install = Directory.CreateDirectory(Path.Combine(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location), "update", "install")).FullName;
+            using var run = new OtaRun(Tasks(Task("Luna.UpdateLunaTask", "update", ", \"InstallDirectory\": \"" + Path.GetTempPath().Replace("\\", "\\\\") + "\", \"UseSameSettings\": true"),
+                Task("Luna.UpdateLunaTask", "relative", ", \"InstallDirectory\": \"update/install\", \"NewStartFile\": \"missing.dll\"")));
+            // A working directory other than the program folder, as for a service.
+            var workingDirectory = Directory.GetCurrentDirectory();
+            Directory.SetCurrentDirectory(run.Dir);
             run.Connect();
+            var results = run.Results();
+            Directory.SetCurrentDirectory(workingDirectory);
 
-            Assert.Contains("is not a subdirectory of", (string)Result(run.Results(), "update")["Exception"]);
+            Assert.Contains("is not a subdirectory of", (string)Result(results, "update")["Exception"]);
+            Assert.Contains(Path.Combine(install, "missing.dll") + " does not exist", (string)Result(results, "relative")["Exception"]);
         }
 
         [Fact]
@@ -166,6 +176,44 @@ namespace OtaClientService.Tests
             Assert.Equal("new", File.ReadAllText(Path.Combine(baseDirectory, "new.txt")));
             Assert.False(File.Exists(Path.Combine(baseDirectory, "old.txt")));
             Assert.Equal("old", File.ReadAllText(Path.Combine(baseDirectory, "update", "backup", "old.txt")));
+            Directory.Delete(baseDirectory, true);
+        }
+
+        [Fact]
+        public void LinuxUpdater_RestoresTheBackupAndStartsTheOldProgramWhenTheCopyFails()
+        {
+            if (!RuntimeInformation.IsOSPlatform(OSPlatform.Linux))
+                return;
+            var baseDirectory = Directory.CreateTempSubdirectory("ota-base").FullName;
+            var update = Directory.CreateDirectory(Path.Combine(baseDirectory, "update")).FullName;
+            File.WriteAllText(Path.Combine(baseDirectory, "old.txt"), "old");
+            // Stands in for dotnet: prints what it would start.
+            File.WriteAllText(Path.Combine(update, "dotnet"), "#!/bin/bash\necho \"started $1\"\n");
+            File.SetUnixFileMode(Path.Combine(update, "dotnet"), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+            var settings = new UpdateSettings
+            {
+                BaseDirectory = baseDirectory,
+                UpdateDirectory = update,
+                BackupDirectory = Path.Combine(update, "backup"),
+                InstallDirectory = Path.Combine(update, "install"),
+                ExcludedDirectories = new List<string> { "update" },
+                Clean = true,
+                NewStartFile = "new.dll"
+            };
+            var script = Path.Combine(update, "updater.sh");
+            File.WriteAllLines(script, new LinuxConsoleUpdater().GetBatchCommands(settings, null));
+            var start = new ProcessStartInfo("bash", script) { RedirectStandardOutput = true };
+            start.Environment["PATH"] = update + ":" + start.Environment["PATH"];
+            string output;
+            using (var bash = Process.Start(start))
+            {
+                output = bash.StandardOutput.ReadToEnd();
+                bash.WaitForExit();
+            }
+
+            Assert.Equal("old", File.ReadAllText(Path.Combine(baseDirectory, "old.txt")));
+            Assert.Contains("started " + Environment.GetCommandLineArgs()[0], output);
+            Assert.DoesNotContain("started new.dll", output);
             Directory.Delete(baseDirectory, true);
         }
 

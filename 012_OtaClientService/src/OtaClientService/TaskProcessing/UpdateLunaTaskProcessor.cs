@@ -45,7 +45,8 @@ namespace OtaClientService.TaskProcessing
             //Start chmod for linux
             if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux))
             {
-                System.Diagnostics.Process.Start("chmod", $"+x \"{updateFilePath}\"").WaitForExit();
+                using var chmod = System.Diagnostics.Process.Start("chmod", $"+x \"{updateFilePath}\"");
+                chmod.WaitForExit();
             }
 
             //Start Updater with Script inside another Process
@@ -62,7 +63,8 @@ namespace OtaClientService.TaskProcessing
             if (IsWindowsService())
             {
                 //Allow executions of powershell files
-                System.Diagnostics.Process.Start("powershell", "Set-ExecutionPolicy -Scope CurrentUser RemoteSigned")?.WaitForExit();
+                using var executionPolicy = System.Diagnostics.Process.Start("powershell", "Set-ExecutionPolicy -Scope CurrentUser RemoteSigned");
+                executionPolicy?.WaitForExit();
 
                 //Pass all arguments to the powershell file
                 updaterProcessInfo.FileName = "powershell";
@@ -76,7 +78,7 @@ namespace OtaClientService.TaskProcessing
 
             updaterProcessInfo.WorkingDirectory = updaterSettings.BaseDirectory;
 
-            var updaterProcess = System.Diagnostics.Process.Start(updaterProcessInfo);
+            using var updaterProcess = System.Diagnostics.Process.Start(updaterProcessInfo);
 
             //Updater should not shutdown the core. If so something is wrong
             var terminated = updaterProcess.WaitForExit(task.LunaCheckUpdaterTimeoutInSeconds * 1000);
@@ -133,7 +135,7 @@ namespace OtaClientService.TaskProcessing
                 NewStartFile = task.NewStartFile,
                 StartDelay = task.UpdaterStartupDelay,
                 ProcessId = System.Diagnostics.Process.GetCurrentProcess().Id,
-                InstallDirectory = task.InstallDirectory,
+                InstallDirectory = Path.Combine(localDirectory, task.InstallDirectory),
                 UseSameSettings = task.UseSameSettings
             };
 
@@ -231,18 +233,20 @@ namespace OtaClientService.TaskProcessing
                 throw new ArgumentNullException(nameof(task.InstallDirectory));
             }
 
-            var installDirectory = new DirectoryInfo(task.InstallDirectory);
+            // Relative paths are taken from the program folder, as the updater resolves them.
+            var localDirectory = new FileInfo(Assembly.GetEntryAssembly().Location).DirectoryName;
+            var installDirectory = new DirectoryInfo(Path.Combine(localDirectory, task.InstallDirectory));
             if(!installDirectory.Exists)
             {
                 throw new DirectoryNotFoundException("InstallDirectory " + installDirectory.FullName + " does not exist. Make sure the directory exists or change the path to the " + installDirectory.FullName);
             }
 
-            var allowedUpdateDirectory = new DirectoryInfo(updateDirectoryName);
+            var allowedUpdateDirectory = new DirectoryInfo(Path.Combine(localDirectory, updateDirectoryName));
             if (!IsSubdirectoryOf(allowedUpdateDirectory, installDirectory))
             {
                 throw new InvalidOperationException("InstallDirectory " + installDirectory.FullName + " is not a subdirectory of " + allowedUpdateDirectory.FullName + ". Make sure the InstallDirectory is a subdirectory of " + allowedUpdateDirectory.FullName);
             }
-            var updateBackupDirectory = new DirectoryInfo(updateDirectoryName + "/" + "backup");
+            var updateBackupDirectory = new DirectoryInfo(Path.Combine(localDirectory, updateDirectoryName, "backup"));
             if (IsSubdirectoryOf(updateBackupDirectory, installDirectory))
             {
                 throw new InvalidOperationException("InstallDirectory " + installDirectory.FullName + " is a subdirectory of " + updateBackupDirectory.FullName + ", which is not allowed. Make sure the InstallDirectory is a subdirectory of " + allowedUpdateDirectory.FullName + ", but not a subdirectory of " + updateBackupDirectory.FullName);
