@@ -14,6 +14,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net.Security;
 using System.Security.Authentication;
 using System.Security.Cryptography.X509Certificates;
 using System.CodeDom;
@@ -312,6 +313,12 @@ namespace Taltalin.Agent.Extensibility.Egress.Plugins.MqttNet
                             if (!this.mqttConfiguration.EnableServerCertAuth)
                             {
                                 return true;
+                            }
+
+                            // The chain is checked against the configured CA below; any other policy error refuses the broker.
+                            if ((sslPolicyErrors & ~SslPolicyErrors.RemoteCertificateChainErrors) != SslPolicyErrors.None)
+                            {
+                                return false;
                             }
 
                             var ch = new X509Chain();

@@ -48,13 +48,16 @@ namespace MqttNet.Tests
 
         /// <summary>
         /// An in-process broker on 127.0.0.1 that records what is published and accepts only the
-        /// password "secret" when a user name is given.
+        /// password "secret" when a user name is given; with a certificate it speaks TLS only.
         /// </summary>
-        private async Task StartBroker()
+        private async Task StartBroker(X509Certificate2 certificate = null)
         {
-            var server = new Server.MqttServerFactory().CreateMqttServer(new Server.MqttServerOptionsBuilder()
-                .WithDefaultEndpoint().WithDefaultEndpointBoundIPAddress(IPAddress.Loopback)
-                .WithDefaultEndpointBoundIPV6Address(IPAddress.IPv6Loopback).WithDefaultEndpointPort(port).Build());
+            var server = new Server.MqttServerFactory().CreateMqttServer(certificate == null
+                ? new Server.MqttServerOptionsBuilder().WithDefaultEndpoint().WithDefaultEndpointBoundIPAddress(IPAddress.Loopback)
+                    .WithDefaultEndpointBoundIPV6Address(IPAddress.IPv6Loopback).WithDefaultEndpointPort(port).Build()
+                : new Server.MqttServerOptionsBuilder().WithoutDefaultEndpoint().WithEncryptedEndpoint().WithEncryptionCertificate(certificate)
+                    .WithEncryptedEndpointBoundIPAddress(IPAddress.Loopback).WithEncryptedEndpointBoundIPV6Address(IPAddress.IPv6Loopback)
+                    .WithEncryptedEndpointPort(port).Build());
             server.ValidatingConnectionAsync += e =>
             {
                 if (e.UserName != null && e.Password != "secret")
@@ -225,6 +228,34 @@ namespace MqttNet.Tests
             // 0x16 opens a TLS handshake record.
             Assert.Equal(0x16, (await FirstBytes(listener))[0]);
             listener.Stop();
+        }
+
+        /// <summary>
+        /// With server certificate checking the broker's certificate must come from the configured CA
+        /// and name the host that the plugin connects to.
+        /// </summary>
+        [Theory]
+        [InlineData("127.0.0.1", PluginStates.Operational)]
+        [InlineData("other.example", PluginStates.Error)]
+        public async Task ServerCertificateCheckingAcceptsACertificateOfTheCaOnlyForTheBrokerHost(string certificateHost, PluginStates state)
+        {
+            using var caKey = RSA.Create(2048);
+            var caRequest = new CertificateRequest("CN=agent-ca", caKey, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            caRequest.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
+            using var ca = caRequest.CreateSelfSigned(DateTimeOffset.Now.AddDays(-2), DateTimeOffset.Now.AddDays(2));
+            using var key = RSA.Create(2048);
+            var request = new CertificateRequest("CN=" + certificateHost, key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            var names = new SubjectAlternativeNameBuilder();
+            if (IPAddress.TryParse(certificateHost, out var address)) names.AddIpAddress(address); else names.AddDnsName(certificateHost);
+            request.CertificateExtensions.Add(names.Build());
+            using var brokerCert = request.Create(ca, DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1), new byte[] { 1, 2, 3, 4 }).CopyWithPrivateKey(key);
+            File.WriteAllBytes(Path.Combine(dir, "ca.crt"), ca.Export(X509ContentType.Cert));
+            await StartBroker(brokerCert);
+
+            Start($"<Host>127.0.0.1</Host><Port>{port}</Port><AllowAnonymous>true</AllowAnonymous><Secure>true</Secure>",
+                "<EnableServerCertAuth>true</EnableServerCertAuth><CaFilePath>$(LunaAppDataPath)ca.crt</CaFilePath>");
+
+            WaitFor(state);
         }
 
         [Fact]
