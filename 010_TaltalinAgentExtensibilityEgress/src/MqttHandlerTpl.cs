@@ -84,6 +84,7 @@ namespace Taltalin.Agent.Extensibility.Egress.Plugins.MqttNet
         private BatchBlock<JObject> batchMessagesBlock;
         private volatile MqttPluginStatus pluginStatus = MqttPluginStatus.PendingInitialisation;
         private ServiceProvider serviceProvider;
+        private EventHandler<MqttNetLogMessagePublishedEventArgs> globalLogMessageHandler;
         private volatile bool stopped;
         private bool disposed;
 
@@ -357,7 +358,7 @@ namespace Taltalin.Agent.Extensibility.Egress.Plugins.MqttNet
 
                 if (this.mqttConfiguration.Logger.LogLevel == LogLevel.Trace)
                 {
-                    MqttNetGlobalLogger.LogMessagePublished += (s, e) =>
+                    this.globalLogMessageHandler = (s, e) =>
                     {
                         var trace = $">> [{e.TraceMessage.ThreadId}] [{e.TraceMessage.Source}] [{e.TraceMessage.Level}]: {e.TraceMessage.Message}";
                         if (e.TraceMessage.Exception != null)
@@ -366,6 +367,7 @@ namespace Taltalin.Agent.Extensibility.Egress.Plugins.MqttNet
                         }
                         logger.LogTrace(trace);
                     };
+                    MqttNetGlobalLogger.LogMessagePublished += this.globalLogMessageHandler;
                 }
 
                 logger.LogInformation($"New Client instance Host: {brokerHost} Port: {brokerPort} Id: {clientId}");
@@ -583,8 +585,6 @@ namespace Taltalin.Agent.Extensibility.Egress.Plugins.MqttNet
 
             StateChanged?.Invoke(PluginStates.Initializing);
 
-            await this.client.StartAsync(this.mqttClientOptions);
-           
             await Task.Run(() =>
             {
                 this.client.UseDisconnectedHandler(args => { MqttClientConnectionClosed(args); });
@@ -597,6 +597,8 @@ namespace Taltalin.Agent.Extensibility.Egress.Plugins.MqttNet
                 this.client.ConnectingFailedHandler =
                     new ConnectingFailedHandlerDelegate(args => { MqttClientConnectionFailed(args); });
             }, this.internalCancellationToken);
+
+            await this.client.StartAsync(this.mqttClientOptions);
        }
 
         public async Task StopAsync()
@@ -743,6 +745,7 @@ namespace Taltalin.Agent.Extensibility.Egress.Plugins.MqttNet
             if (disposing)
             {
                 Stop();
+                MqttNetGlobalLogger.LogMessagePublished -= this.globalLogMessageHandler;
                 this.triggerBatchTimer.Dispose();
                 this.internalCancellationTokenSource.Dispose();
             }
@@ -801,7 +804,7 @@ namespace Taltalin.Agent.Extensibility.Egress.Plugins.MqttNet
                             .WithAtLeastOnceQoS()
                             .Build();
 
-                    Task.Run(async () => await this.client.PublishAsync(applicationMessage, this.internalCancellationToken), this.internalCancellationToken);
+                    this.client.PublishAsync(applicationMessage, this.internalCancellationToken).Wait();
                     
                 }
                 
