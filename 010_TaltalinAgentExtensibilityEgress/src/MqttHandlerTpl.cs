@@ -14,6 +14,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net.Security;
 using System.Security.Authentication;
 using System.Security.Cryptography.X509Certificates;
 using System.CodeDom;
@@ -83,6 +84,7 @@ namespace Taltalin.Agent.Extensibility.Egress.Plugins.MqttNet
         private BatchBlock<JObject> batchMessagesBlock;
         private volatile MqttPluginStatus pluginStatus = MqttPluginStatus.PendingInitialisation;
         private ServiceProvider serviceProvider;
+        private EventHandler<MqttNetLogMessagePublishedEventArgs> globalLogMessageHandler;
         private volatile bool stopped;
         private bool disposed;
 
@@ -314,6 +316,12 @@ namespace Taltalin.Agent.Extensibility.Egress.Plugins.MqttNet
                                 return true;
                             }
 
+                            // The chain is checked against the configured CA below; any other policy error refuses the broker.
+                            if ((sslPolicyErrors & ~SslPolicyErrors.RemoteCertificateChainErrors) != SslPolicyErrors.None)
+                            {
+                                return false;
+                            }
+
                             var ch = new X509Chain();
                             ch.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
                             ch.ChainPolicy.ExtraStore.Add(cert);
@@ -350,7 +358,7 @@ namespace Taltalin.Agent.Extensibility.Egress.Plugins.MqttNet
 
                 if (this.mqttConfiguration.Logger.LogLevel == LogLevel.Trace)
                 {
-                    MqttNetGlobalLogger.LogMessagePublished += (s, e) =>
+                    this.globalLogMessageHandler = (s, e) =>
                     {
                         var trace = $">> [{e.TraceMessage.ThreadId}] [{e.TraceMessage.Source}] [{e.TraceMessage.Level}]: {e.TraceMessage.Message}";
                         if (e.TraceMessage.Exception != null)
@@ -359,6 +367,7 @@ namespace Taltalin.Agent.Extensibility.Egress.Plugins.MqttNet
                         }
                         logger.LogTrace(trace);
                     };
+                    MqttNetGlobalLogger.LogMessagePublished += this.globalLogMessageHandler;
                 }
 
                 logger.LogInformation($"New Client instance Host: {brokerHost} Port: {brokerPort} Id: {clientId}");
@@ -576,8 +585,6 @@ namespace Taltalin.Agent.Extensibility.Egress.Plugins.MqttNet
 
             StateChanged?.Invoke(PluginStates.Initializing);
 
-            await this.client.StartAsync(this.mqttClientOptions);
-           
             await Task.Run(() =>
             {
                 this.client.UseDisconnectedHandler(args => { MqttClientConnectionClosed(args); });
@@ -590,6 +597,8 @@ namespace Taltalin.Agent.Extensibility.Egress.Plugins.MqttNet
                 this.client.ConnectingFailedHandler =
                     new ConnectingFailedHandlerDelegate(args => { MqttClientConnectionFailed(args); });
             }, this.internalCancellationToken);
+
+            await this.client.StartAsync(this.mqttClientOptions);
        }
 
         public async Task StopAsync()
@@ -736,6 +745,7 @@ namespace Taltalin.Agent.Extensibility.Egress.Plugins.MqttNet
             if (disposing)
             {
                 Stop();
+                MqttNetGlobalLogger.LogMessagePublished -= this.globalLogMessageHandler;
                 this.triggerBatchTimer.Dispose();
                 this.internalCancellationTokenSource.Dispose();
             }
@@ -794,7 +804,7 @@ namespace Taltalin.Agent.Extensibility.Egress.Plugins.MqttNet
                             .WithAtLeastOnceQoS()
                             .Build();
 
-                    Task.Run(async () => await this.client.PublishAsync(applicationMessage, this.internalCancellationToken), this.internalCancellationToken);
+                    this.client.PublishAsync(applicationMessage, this.internalCancellationToken).Wait();
                     
                 }
                 
