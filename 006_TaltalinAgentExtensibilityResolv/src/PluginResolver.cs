@@ -109,11 +109,14 @@ namespace Taltalin.Agent.Extensibility.Resolver
     [UsedImplicitly]
     private Assembly OnResolving(AssemblyLoadContext context, AssemblyName name)
     {
+      // An asset or resolved file carries the requested assembly when its file name is that name.
+      bool IsRequested(string path) => Path.GetFileNameWithoutExtension(path).Equals(name.Name, StringComparison.OrdinalIgnoreCase);
+
       // The first library with a runtime asset of the requested name is taken.
       RuntimeLibrary runtime = dependencyContext.RuntimeLibraries.FirstOrDefault
       (runtime => runtime.RuntimeAssemblyGroups.Any(asset =>
         // Find the assembly within the common library path ../lib/
-        asset.AssetPaths.FirstOrDefault(x => Path.GetFileNameWithoutExtension(x).Equals(name.Name, StringComparison.OrdinalIgnoreCase)) != null));
+        asset.AssetPaths.FirstOrDefault(IsRequested) != null));
 
       // OR
       runtime ??= dependencyContext.RuntimeLibraries.FirstOrDefault(
@@ -139,8 +142,7 @@ namespace Taltalin.Agent.Extensibility.Resolver
         {
           // Picks the resolved path of the requested name; a library can resolve to several
           // assemblies, and none of them may carry it.
-          var assemblyPath = assemblies
-            .FirstOrDefault(asm => Path.GetFileNameWithoutExtension(asm).Equals(name.Name, StringComparison.OrdinalIgnoreCase));
+          var assemblyPath = assemblies.FirstOrDefault(IsRequested);
           return assemblyPath == null ? null : loadContext.LoadFromAssemblyPath(assemblyPath);
         }
 
