@@ -166,26 +166,24 @@ namespace OtaClientService
         public async Task RunAsync(CancellationToken token)
         {
             // Double-checked lock: the outer test skips locking once processors exist, the inner
-            // test stops a second caller from adding them again. A caller that finds the list
-            // already filled inside the lock returns without running the connection.
+            // test stops a second caller from adding them again. Every caller then runs the
+            // connection.
             if (this.OtaClientConnection.Processors.Count == 0)
             {
                 lock (this._sync)
                 {
-                    if (this.OtaClientConnection.Processors.Count != 0)
+                    if (this.OtaClientConnection.Processors.Count == 0)
                     {
-                        return;
+                        // GetService returns null for a type that is not registered in the container,
+                        // and that null is added to the list as it is.
+                        this.OtaClientConnection.Processors.Add(this.Provider.GetService<FileSystemTaskProcessor>());
+                        this.OtaClientConnection.Processors.Add(this.Provider.GetService<LunaPluginTaskProcessor>());
+                        this.OtaClientConnection.Processors.Add(this.Provider.GetService<OsInformationTaskProcessor>());
+                        this.OtaClientConnection.Processors.Add(this.Provider.GetService<LunaAgentTaskProcessor>());
+                        this.OtaClientConnection.Processors.Add(this.Provider.GetService<UpdateLunaTaskProcessor>());
+                        this.OtaClientConnection.Processors.Add(this.Provider.GetService<UtilitiesTaskProcessor>());
+                        this.OtaClientConnection.Processors.Add(this.Provider.GetService<ReadLunaLogsAndPluginConfigurationsTaskProcessor>());
                     }
-
-                    // GetService returns null for a type that is not registered in the container,
-                    // and that null is added to the list as it is.
-                    this.OtaClientConnection.Processors.Add(this.Provider.GetService<FileSystemTaskProcessor>());
-                    this.OtaClientConnection.Processors.Add(this.Provider.GetService<LunaPluginTaskProcessor>());
-                    this.OtaClientConnection.Processors.Add(this.Provider.GetService<OsInformationTaskProcessor>());
-                    this.OtaClientConnection.Processors.Add(this.Provider.GetService<LunaAgentTaskProcessor>());
-                    this.OtaClientConnection.Processors.Add(this.Provider.GetService<UpdateLunaTaskProcessor>());
-                    this.OtaClientConnection.Processors.Add(this.Provider.GetService<UtilitiesTaskProcessor>());
-                    this.OtaClientConnection.Processors.Add(this.Provider.GetService<ReadLunaLogsAndPluginConfigurationsTaskProcessor>());
                 }
             }
 
