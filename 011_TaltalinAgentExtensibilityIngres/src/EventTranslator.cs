@@ -117,11 +117,12 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.OpcUa
                                 case BuiltInType.UInt64:
                                     // UInt64 fields are copied up to Int64.MaxValue, as a named
                                     // field is; larger values are logged and left out.
+                                    finalValue = variant.Value;
                                     if (Convert.ToUInt64(variant.Value) > Int64.MaxValue)
                                     {
                                         logger.LogInformation("Unsupported UInt64 conversion detected for {0}", propertyName);
+                                        finalValue = null;
                                     }
-                                    finalValue = Convert.ToUInt64(variant.Value) > Int64.MaxValue ? null : variant.Value;
                                     break;
                                 case BuiltInType.DateTime:
                                     if (long.TryParse(variant.Value.ToString(), out long result))
