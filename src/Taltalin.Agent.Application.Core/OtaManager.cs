@@ -209,19 +209,19 @@ namespace Taltalin.Agent.Application.Core
         /// </summary>
         private class OtaPluginWrapper : IOtaPlugin
         {
-            private readonly AgentManager agentMangager;
+            private readonly AgentManager agentManager;
             private readonly Func<System.Threading.Tasks.Task> startAsync;
             private readonly Func<System.Threading.Tasks.Task> stopAsync;
             private readonly object pluginInstance;
             private string version;
 
-            public OtaPluginWrapper(AgentManager agentMangager, IIngressPlugin pluginInstance, IngressPlugin pluginConfiguration)
+            public OtaPluginWrapper(AgentManager agentManager, IIngressPlugin pluginInstance, IngressPlugin pluginConfiguration)
             {
-                this.agentMangager = agentMangager;
+                this.agentManager = agentManager;
                 this.pluginInstance = pluginInstance;
                 this.Name = pluginConfiguration.Name;
-                this.FilePath = new System.IO.FileInfo(agentMangager.SubstituteSpecialPath(pluginConfiguration.FilePath));
-                this.ConfigurationFile = new System.IO.FileInfo(agentMangager.SubstituteSpecialPath(pluginConfiguration.ConfigurationFile));
+                this.FilePath = new System.IO.FileInfo(agentManager.SubstituteSpecialPath(pluginConfiguration.FilePath));
+                this.ConfigurationFile = new System.IO.FileInfo(agentManager.SubstituteSpecialPath(pluginConfiguration.ConfigurationFile));
                 this.startAsync = pluginInstance.StartAsync;
                 this.stopAsync = pluginInstance.StopAsync;
                 this.Type = Enums.PluginType.Ingress;
@@ -230,13 +230,13 @@ namespace Taltalin.Agent.Application.Core
                 pluginInstance.StateChanged += (state, message) => this.StateChanged?.Invoke(this, state.ToString(), message);
             }
 
-            public OtaPluginWrapper(AgentManager agentMangager, IEgressPluginTpl pluginInstance, EgressPlugin pluginConfiguration)
+            public OtaPluginWrapper(AgentManager agentManager, IEgressPluginTpl pluginInstance, EgressPlugin pluginConfiguration)
             {
-                this.agentMangager = agentMangager;
+                this.agentManager = agentManager;
                 this.pluginInstance = pluginInstance;
                 this.Name = pluginConfiguration.Name;
-                this.FilePath = new System.IO.FileInfo(agentMangager.SubstituteSpecialPath(pluginConfiguration.FilePath));
-                this.ConfigurationFile = new System.IO.FileInfo(agentMangager.SubstituteSpecialPath(pluginConfiguration.ConfigurationFile));
+                this.FilePath = new System.IO.FileInfo(agentManager.SubstituteSpecialPath(pluginConfiguration.FilePath));
+                this.ConfigurationFile = new System.IO.FileInfo(agentManager.SubstituteSpecialPath(pluginConfiguration.ConfigurationFile));
                 this.startAsync = pluginInstance.StartAsync;
                 this.stopAsync = pluginInstance.StopAsync;
                 this.Type = Enums.PluginType.Egress;
@@ -265,7 +265,7 @@ namespace Taltalin.Agent.Application.Core
                     try
                     {
                         var configuration = XDocument.Parse(System.IO.File.ReadAllText(ConfigurationFile.FullName));
-                        var mappingFilePath = agentMangager.SubstituteSpecialPath(configuration.XPathSelectElement("/*/Mappings/FilePath")?.Value);
+                        var mappingFilePath = agentManager.SubstituteSpecialPath(configuration.XPathSelectElement("/*/Mappings/FilePath")?.Value);
                         var mappingFileName = configuration.XPathSelectElement("/*/Mappings/FileName")?.Value;
                         if (string.IsNullOrEmpty(mappingFilePath) || string.IsNullOrEmpty(mappingFileName))
                             return null;
