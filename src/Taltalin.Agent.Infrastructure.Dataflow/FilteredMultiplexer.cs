@@ -135,10 +135,10 @@ namespace Taltalin.Agent.Infrastructure.Dataflow
                     Task<bool[]> sendCompleted = Task.WhenAll(sendTasks);
                     try
                     {
-                        // Despite its name, the flag is true when at least one target declined or
-                        // returned false. The message is not retried in that case.
-                        bool allSucceeded = (await sendCompleted).Any(success => success == false);
-                        if (allSucceeded)
+                        // The flag is true when at least one target declined or returned false.
+                        // The message is not retried in that case.
+                        bool anyDeclined = (await sendCompleted).Any(success => success == false);
+                        if (anyDeclined)
                         {
                             this.logger.LogWarning("Could not send message to a target from a multiplexer: target declined.");
                             return;
@@ -184,10 +184,10 @@ namespace Taltalin.Agent.Infrastructure.Dataflow
             this.multiplex.Completion.ContinueWith(
                 task =>
                 {
-                    int localValue = Interlocked.Increment(ref continuationCount);
-                    if (localValue > 1)
+                    int timesRun = Interlocked.Increment(ref continuationCount);
+                    if (timesRun > 1)
                     {
-                        this.logger.LogError("Completion is running multiple times: {NumberOfTimes}", localValue);
+                        this.logger.LogError("Completion is running multiple times: {NumberOfTimes}", timesRun);
                     }
 
                     this.logger.LogInformation(
@@ -354,8 +354,7 @@ namespace Taltalin.Agent.Infrastructure.Dataflow
                     return DataflowMessageStatus.DecliningPermanently;
                 }
 
-                DataflowMessageStatus status = this.TargetBlock.OfferMessage(messageHeader, messageValue, source, consumeToAccept);
-                return status;
+                return this.TargetBlock.OfferMessage(messageHeader, messageValue, source, consumeToAccept);
             }
 
         }
