@@ -72,14 +72,14 @@ namespace Taltalin.Agent.Infrastructure.Dataflow.MessageBuilder
             ((IDataflowBlock) this.messageTranslator).Fault(exception);
         }
 
-        public TOutput ConsumeMessage(DataflowMessageHeader messageHeader, ITargetBlock<TOutput> targetLocal, out bool messageConsumed)
+        public TOutput ConsumeMessage(DataflowMessageHeader messageHeader, ITargetBlock<TOutput> target, out bool messageConsumed)
         {
-            return ((ISourceBlock<TOutput>) this.messageTranslator).ConsumeMessage(messageHeader, targetLocal, out messageConsumed);
+            return ((ISourceBlock<TOutput>) this.messageTranslator).ConsumeMessage(messageHeader, target, out messageConsumed);
         }
 
-        public IDisposable LinkTo(ITargetBlock<TOutput> targetLocal, DataflowLinkOptions linkOptions)
+        public IDisposable LinkTo(ITargetBlock<TOutput> target, DataflowLinkOptions linkOptions)
         {
-            return this.messageTranslator.LinkTo(targetLocal, linkOptions);
+            return this.messageTranslator.LinkTo(target, linkOptions);
         }
 
         public DataflowMessageStatus OfferMessage(DataflowMessageHeader messageHeader, TInput messageValue, ISourceBlock<TInput> source, bool consumeToAccept)
@@ -92,9 +92,9 @@ namespace Taltalin.Agent.Infrastructure.Dataflow.MessageBuilder
             ((ISourceBlock<TOutput>) this.messageTranslator).ReleaseReservation(messageHeader, target);
         }
 
-        public bool ReserveMessage(DataflowMessageHeader messageHeader, ITargetBlock<TOutput> targetLocal)
+        public bool ReserveMessage(DataflowMessageHeader messageHeader, ITargetBlock<TOutput> target)
         {
-            return ((ISourceBlock<TOutput>) this.messageTranslator).ReserveMessage(messageHeader, targetLocal);
+            return ((ISourceBlock<TOutput>) this.messageTranslator).ReserveMessage(messageHeader, target);
         }
     }
 }
