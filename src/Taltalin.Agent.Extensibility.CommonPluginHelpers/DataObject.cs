@@ -78,10 +78,9 @@ namespace Taltalin.Agent.Extensibility.CommonPluginHelpers
 
             set
             {
-                var isNumericCast = true;
                 // Numeric detection works on the text form of the incoming value, so the string
                 // "5" counts as numeric and is parsed with the current culture.
-                isNumericCast &= double.TryParse(value?.ToString(), out var newValue);
+                var isNumericCast = double.TryParse(value?.ToString(), out var newValue);
 
                 if (isNumericCast && aggregator != null)
                 {
@@ -110,7 +109,7 @@ namespace Taltalin.Agent.Extensibility.CommonPluginHelpers
                     value = newValue = CommonPluginHelper.ApplyOperationToNumeric(newValue, MathOperations, logger);
                 }
 
-                var lastValueIsNumericCast = double.TryParse(LastValue?.ToString(), out var tmpLastValue);
+                var lastValueIsNumericCast = double.TryParse(LastValue?.ToString(), out var lastNumericValue);
 
                 // The delta check is used only when the new and last values are both numeric and
                 // OnlySendChanges is set; every other case goes through this branch.
@@ -156,7 +155,7 @@ namespace Taltalin.Agent.Extensibility.CommonPluginHelpers
                     // Passes only when the change exceeds DeltaToIgnore and the filter holds. For
                     // example, with last 10 and delta 0.5, a new value of 10.5 is dropped and 10.6
                     // passes.
-                    if (Math.Abs(tmpLastValue - newValue) - DeltaToIgnore >= double.Epsilon && CheckConditionItem(value, Filter) || LastValue == null)
+                    if (Math.Abs(lastNumericValue - newValue) - DeltaToIgnore >= double.Epsilon && CheckConditionItem(value, Filter) || LastValue == null)
                     {
                         LastValue = value;
                         this.value = value;
