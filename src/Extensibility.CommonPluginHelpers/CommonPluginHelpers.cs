@@ -254,34 +254,34 @@ namespace Taltalin.Agent.Extensibility.CommonPluginHelpers
             var backup = value;
 
             // Iterate over all math operations defined:
-            foreach (var mo in mathOperations)
+            foreach (var mathOperation in mathOperations)
             {
                 // Operations apply in list order. For example, 10 with Add 2 then Multiply 3 gives
                 // 36, and in the reverse order gives 32.
                 try
                 {
-                    switch (mo.Operation)
+                    switch (mathOperation.Operation)
                     {
                         case MathOperation.OperationEnum.Add:
-                            value = value + mo.Value;
+                            value = value + mathOperation.Value;
                             break;
 
                         case MathOperation.OperationEnum.Subtract:
-                            value = value - mo.Value;
+                            value = value - mathOperation.Value;
                             break;
 
                         case MathOperation.OperationEnum.Divide:
                             // Double division does not throw; dividing by 0 yields infinity or
                             // NaN, which is passed on.
-                            value = value / mo.Value;
+                            value = value / mathOperation.Value;
                             break;
 
                         case MathOperation.OperationEnum.Multiply:
-                            value = value * mo.Value;
+                            value = value * mathOperation.Value;
                             break;
 
                         case MathOperation.OperationEnum.Power:
-                            value = Math.Pow(value, mo.Value);
+                            value = Math.Pow(value, mathOperation.Value);
                             break;
                     }
                 }
