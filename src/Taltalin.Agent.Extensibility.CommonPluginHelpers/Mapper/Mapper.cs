@@ -64,10 +64,10 @@ namespace Taltalin.Agent.Extensibility.CommonPluginHelpers.Mapper
                     var actualTimestamp = 0L;
                     try
                     {
-                        var firstOrDefault = item.FirstOrDefault(it => it.Timestamp > 0);
+                        var firstTimestamped = item.FirstOrDefault(it => it.Timestamp > 0);
                         // The first data object with a positive timestamp sets the timestamp for
                         // all messages in the group.
-                        actualTimestamp = Convert.ToInt64(firstOrDefault?.Timestamp);
+                        actualTimestamp = Convert.ToInt64(firstTimestamped?.Timestamp);
                     }
                     catch (Exception)
                     {
