@@ -61,20 +61,20 @@ namespace Taltalin.Agent.Application.Core
 
             logger.LogDebug("Creating ingress multiplexer");
             var ingressMux = this.ingressFilteredMultiplexerFactory.CreateMultiplexer(
-                o =>
+                message =>
                 {
                     // A message with a missing or empty IngressKey is routed under the empty key,
                     // which no mapping registers, because mappings with a null key are skipped
                     // below.
-                    if (string.IsNullOrEmpty(o["IngressKey"]?.ToString()))
+                    if (string.IsNullOrEmpty(message["IngressKey"]?.ToString()))
                     {
                         logger.LogError(
                             "No ingressKey defined for message. Message is thrown away. Message = {Message}",
-                            o);
+                            message);
                         return string.Empty;
                     }
 
-                    return o["IngressKey"]?.ToString();
+                    return message["IngressKey"]?.ToString();
                 },
                 (JObject original) =>
                 {
@@ -137,7 +137,7 @@ namespace Taltalin.Agent.Application.Core
                 // linked egress plugin receives every translated message of the mapping.
                 var eventTypeId = 0x11;
                 var egressMux = this.egressFilteredMultiplexerFactory.CreateMultiplexer(
-                    o =>
+                    message =>
                     {
                         return eventTypeId;
                     },
