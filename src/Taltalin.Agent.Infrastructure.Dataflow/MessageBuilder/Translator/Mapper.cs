@@ -215,17 +215,17 @@ namespace Taltalin.Agent.Infrastructure.Dataflow.MessageBuilder.Translator
                     return result;
                 }
                 var metas = mapping.Event.Datas.FindAll(d => d.IsMetaData == true);
-                foreach (var metaD in metas)
+                foreach (var metaData in metas)
                 {
                     try
                     {
                         // Merge lets later entries overwrite earlier values with the same name, so
                         // meta data can replace regular data fields.
-                        dataContent.Merge(GetJsonData(metaD, message));
+                        dataContent.Merge(GetJsonData(metaData, message));
                     }
                     catch (Exception e)
                     {
-                        logger.LogWarning(e, "Could not add data {0}", metaD.Name);
+                        logger.LogWarning(e, "Could not add data {0}", metaData.Name);
                     }
                 }
                 result.Add(new JProperty(Variables.PropertyData, dataContent));
