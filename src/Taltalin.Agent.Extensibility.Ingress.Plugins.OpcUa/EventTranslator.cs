@@ -20,11 +20,11 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.OpcUa
             IList<EventFieldList> dequeueEvents =  item.DequeueEvents;
             // Each mapping is applied to every event, so two mappings yield two messages per
             // event.
-            foreach (var message in mappingConfig.Mappings)
+            foreach (var mapping in mappingConfig.Mappings)
             {
                 if (dequeueEvents != null)
                 {
-                    HandleDequedEvents(item, dequeueEvents, ref messageList, message, pluginName, logger);
+                    HandleDequeuedEvents(item, dequeueEvents, ref messageList, mapping, pluginName, logger);
                 }
             }
             return messageList;
@@ -47,7 +47,7 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.OpcUa
             public const string Wildcard = "$(*)";
         }
 
-        private static void HandleDequedEvents(OpcUaDataItem item, IList<EventFieldList> dequeueEvents, ref IList<JObject> messages, Mapping mapping, string pluginName, ILogger logger)
+        private static void HandleDequeuedEvents(OpcUaDataItem item, IList<EventFieldList> dequeueEvents, ref IList<JObject> messages, Mapping mapping, string pluginName, ILogger logger)
         {
             foreach (var dequeueEvent in dequeueEvents)
             {
@@ -61,9 +61,9 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.OpcUa
             }
         }
 
-        private static JObject CreateMessage(OpcUaDataItem item, EventFieldList value, Mapping mapping, string pluginName, ILogger logger)
+        private static JObject CreateMessage(OpcUaDataItem item, EventFieldList dequeueEvent, Mapping mapping, string pluginName, ILogger logger)
         {
-            var relatedAlert = new JObject();
+            var message = new JObject();
             foreach (var mappingItem in mapping.MessageItems)
             {
                 // A "$(*)" item for both name and value copies the start node id (as a data
@@ -71,11 +71,11 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.OpcUa
                 // message; mapping items after it are ignored.
                 if (mappingItem.Name == Variables.Wildcard && mappingItem.Value == Variables.Wildcard) 
                 {
-                    relatedAlert["StartNodeId"] = item.StartNodeId;
-                    for (int i = 0; i < value.EventFields.Count; i++)
+                    message["StartNodeId"] = item.StartNodeId;
+                    for (int i = 0; i < dequeueEvent.EventFields.Count; i++)
                     {
                         string propertyName = string.Empty;
-                        var variant = value.EventFields[i];
+                        var variant = dequeueEvent.EventFields[i];
                         try
                         {
                             // Field i is named from select clause i, so EventFields and
@@ -166,29 +166,29 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.OpcUa
                             // Fields without a name or value are left out; a duplicate name makes
                             // JObject.Add throw, which skips that field.
                             if (!string.IsNullOrEmpty(propertyName) && finalValue != null)
-                                relatedAlert.Add(new JProperty(propertyName, finalValue));
+                                message.Add(new JProperty(propertyName, finalValue));
                         }
-                        catch (Exception E)
+                        catch (Exception ex)
                         {
                             logger.LogInformation(
-                                $"Exception occurred during message creation: Exception: {E}");
+                                $"Exception occurred during message creation: Exception: {ex}");
                         }
                     }
 
-                    return relatedAlert;
+                    return message;
                 }
 
                 // A failing item is logged and skipped so the rest of the message is still built.
                 try
                 {
-                    var messageItem = GetMapping(mappingItem.Name, item, value, pluginName);
-                    var messageValue = GetMapping(mappingItem.Value, item, value, pluginName);
+                    var messageName = GetMapping(mappingItem.Name, item, dequeueEvent, pluginName);
+                    var messageValue = GetMapping(mappingItem.Value, item, dequeueEvent, pluginName);
 
                     // A name or value resolving to null drops the property.
-                    if (messageItem == null || messageValue == null)
+                    if (messageName == null || messageValue == null)
                         continue;
 
-                    relatedAlert.Add(new JProperty(messageItem.ToString(), messageValue));
+                    message.Add(new JProperty(messageName.ToString(), messageValue));
                 }
                 catch (Exception ex)
                 {
@@ -196,14 +196,14 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.OpcUa
                         $"Could not map message item {mappingItem.Name}; Exception: {ex}");
                 }
             }
-            return relatedAlert;
+            return message;
         }
         
         /// <summary>
         /// Resolves a fixed placeholder, passes through literal text, or looks up "$(Name)" among
         /// the event fields by browse path name.
         /// </summary>
-        private static object GetMapping(string mappingValue, OpcUaDataItem item, EventFieldList value, string pluginName)
+        private static object GetMapping(string mappingValue, OpcUaDataItem item, EventFieldList dequeueEvent, string pluginName)
         {
             switch (mappingValue)
             {
@@ -240,7 +240,7 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.OpcUa
 
             if (i < item.SelectClauses.Count)
             {
-                var variant = value.EventFields[i];
+                var variant = dequeueEvent.EventFields[i];
                 if (variant.TypeInfo == null)
                 {
                     throw new ArgumentNullException("TypeInfo is null");
@@ -298,7 +298,7 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.OpcUa
                     case BuiltInType.Enumeration:
                         throw new NotImplementedException();
                     default:
-                        return value.EventFields[i].Value.ToString();
+                        return dequeueEvent.EventFields[i].Value.ToString();
                 }
             }
             
