@@ -52,8 +52,7 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.OpcUa
             foreach (var dequeueEvent in dequeueEvents)
             {
                 var message = CreateMessage(item, dequeueEvent, mapping, pluginName, logger);
-                // CreateMessage never returns null in the shown code, so empty objects are also
-                // added.
+                // CreateMessage never returns null, so empty objects are also added.
                 if (message != null)
                 {
                     messages.Add(message);
