@@ -22,7 +22,7 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.OpcUa
         /// looked up and added under ReferenceLock, but the entries themselves are mutated outside
         /// the lock.
         /// </summary>
-        public static List<List<DataObject>> TranslateToDataObjects(OpcUaMonitoredItem item, Regex regex, ref List<DataObject> dataObjectReference, IAggregationConfig aggregationConfiguration, Regex nodeIdRegex)
+        public static List<List<DataObject>> TranslateToDataObjects(OpcUaMonitoredItem item, Regex variableNameRegex, ref List<DataObject> dataObjectReference, IAggregationConfig aggregationConfiguration, Regex nodeIdRegex)
         {
             var dataObjects = new List<List<DataObject>>();
             if (dataObjectReference == null)
@@ -45,12 +45,11 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.OpcUa
                 if (dataValue.Value.GetType().IsArray)
                 {
                     var arrayDataValue = new DataValue(dataValue);
-                    var ident = item.DisplayName;
-                    var count = 0;
-                    foreach (var dv in arrayDataValue.WrappedValue.Value as Array)
+                    var index = 0;
+                    foreach (var element in arrayDataValue.WrappedValue.Value as Array)
                     {
-                        valueCollection.Add($"{ident}_{count}", dv);
-                        count++;
+                        valueCollection.Add($"{item.DisplayName}_{index}", element);
+                        index++;
                     }
                 }
                 else
@@ -65,13 +64,13 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.OpcUa
                     // The list is recreated per variable, so each array element produces its own
                     // group rather than one group per data value.
                     dataObjectList = new List<DataObject>();
-                    DataObject dataObjectUntyped = null;
+                    DataObject existingDataObject = null;
                     DataObject dataObject = null;
-                    var displayName = GetDisplayName(variable.Key, item.ClientHandle, item.NodeIdIdentifier, regex);
+                    var displayName = GetDisplayName(variable.Key, item.ClientHandle, item.NodeIdIdentifier, variableNameRegex);
 
                     lock (ReferenceLock)
                     {
-                        dataObjectUntyped = dataObjectReference.FirstOrDefault(it => it.Name == displayName);
+                        existingDataObject = dataObjectReference.FirstOrDefault(it => it.Name == displayName);
                     }
 
                     dataObject = null;
@@ -94,9 +93,9 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.OpcUa
                                 var name = displayName + aggregationType;
                                 lock (ReferenceLock)
                                 {
-                                    dataObjectUntyped = dataObjectReference.FirstOrDefault(it => it.Name == name);
+                                    existingDataObject = dataObjectReference.FirstOrDefault(it => it.Name == name);
                                 }
-                                if (dataObjectUntyped == null)
+                                if (existingDataObject == null)
                                 {
                                     dataObject = new DataObject();
 
@@ -117,13 +116,13 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.OpcUa
                                 {
                                     // Existing entries keep their aggregation state; only name,
                                     // type, timestamp and value are overwritten.
-                                    dataObjectUntyped.Name = name;
-                                    dataObjectUntyped.ResolveType = DynamicTypes.Default;
-                                    dataObjectUntyped.Timestamp =
+                                    existingDataObject.Name = name;
+                                    existingDataObject.ResolveType = DynamicTypes.Default;
+                                    existingDataObject.Timestamp =
                                         (long) (dataValue.SourceTimestamp - new DateTime(1970, 1, 1, 0, 0, 0))
                                         .TotalMilliseconds;
-                                    dataObjectUntyped.Value = variable.Value;
-                                    dataObject = dataObjectUntyped;
+                                    existingDataObject.Value = variable.Value;
+                                    dataObject = existingDataObject;
                                 }
                                 if (dataObject?.Value != null)
                                 {
@@ -139,7 +138,7 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.OpcUa
                     // by the first lookup.
                     if (aggregationForDataPoint == null)
                     {
-                        if (dataObjectUntyped == null)
+                        if (existingDataObject == null)
                         {
                             dataObject = new DataObject
                             {
@@ -155,12 +154,12 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.OpcUa
                         }
                         else
                         {
-                            dataObjectUntyped.Name = displayName;
-                            dataObjectUntyped.ResolveType = DynamicTypes.Default;
-                            dataObjectUntyped.Timestamp =
+                            existingDataObject.Name = displayName;
+                            existingDataObject.ResolveType = DynamicTypes.Default;
+                            existingDataObject.Timestamp =
                                 (long)(dataValue.SourceTimestamp - new DateTime(1970, 1, 1, 0, 0, 0)).TotalMilliseconds;
-                            dataObjectUntyped.Value = variable.Value;
-                            dataObject = dataObjectUntyped;
+                            existingDataObject.Value = variable.Value;
+                            dataObject = existingDataObject;
                         }
 
                         if (dataObject?.Value != null)
