@@ -182,7 +182,7 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.OpcUa
                                 // All timestamps here are milliseconds since 1970-01-01 taken from
                                 // the source timestamp, including the one on ServerTimestamp; the
                                 // DateTime kind is not checked.
-                                Name = "DisplayName",
+                                Name = Variables.DisplayName,
                                 ResolveType = DynamicTypes.Default,
                                 Timestamp = (long) (dataValue.SourceTimestamp - new DateTime(1970, 1, 1, 0, 0, 0))
                                     .TotalMilliseconds,
@@ -190,7 +190,7 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.OpcUa
                             },
                             new DataObject()
                             {
-                                Name = "StatusCode",
+                                Name = Variables.StatusCode,
                                 ResolveType = DynamicTypes.Default,
                                 Timestamp = (long)(dataValue.SourceTimestamp - new DateTime(1970, 1, 1, 0, 0, 0))
                                     .TotalMilliseconds,
@@ -198,7 +198,7 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.OpcUa
                             },
                             new DataObject()
                             {
-                                Name = "Data",
+                                Name = Variables.Data,
                                 ResolveType = dataType,
                                 Timestamp = (long) (dataValue.SourceTimestamp - new DateTime(1970, 1, 1, 0, 0, 0))
                                     .TotalMilliseconds,
@@ -206,14 +206,14 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.OpcUa
                             },
                             new DataObject
                             {
-                                Name = "DataType",
+                                Name = Variables.DataType,
                                 ResolveType = DynamicTypes.Default,
                                 Timestamp = (long)(dataValue.SourceTimestamp - new DateTime(1970, 1, 1, 0, 0, 0)).TotalMilliseconds,
                                 Value = dataType
                             },
                             new DataObject
                             {
-                                Name = "SourceTimestamp",
+                                Name = Variables.SourceTimestamp,
                                 ResolveType = DynamicTypes.DateTimeMilliseconds,
                                 Timestamp = (long) (dataValue.SourceTimestamp - new DateTime(1970, 1, 1, 0, 0, 0))
                                     .TotalMilliseconds,
@@ -222,7 +222,7 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.OpcUa
                             },
                             new DataObject
                             {
-                                Name = "ServerTimestamp",
+                                Name = Variables.ServerTimestamp,
                                 ResolveType = DynamicTypes.DateTimeMilliseconds,
                                 Timestamp = (long)(dataValue.SourceTimestamp - new DateTime(1970, 1, 1, 0, 0, 0))
                                     .TotalMilliseconds,
@@ -244,7 +244,7 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.OpcUa
 
                         dataObjectList.Add(new DataObject()
                         {
-                            Name = "StartNodeId",
+                            Name = Variables.StartNodeId,
                             ResolveType = DynamicTypes.Default,
                             Timestamp = (long)(dataValue.SourceTimestamp - new DateTime(1970, 1, 1, 0, 0, 0)).TotalMilliseconds,
                             Value = startNodeId
