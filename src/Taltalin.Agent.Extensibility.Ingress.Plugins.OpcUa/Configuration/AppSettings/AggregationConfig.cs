@@ -20,8 +20,7 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.OpcUa.Configuration.AppSe
             {
                 var serializer = new XmlSerializer(typeof(AggregationConfig));
                 // Throws on a missing file or malformed XML.
-                var conf = serializer.Deserialize(fileStream);
-                return conf as AggregationConfig;
+                return serializer.Deserialize(fileStream) as AggregationConfig;
             }
         }
     }

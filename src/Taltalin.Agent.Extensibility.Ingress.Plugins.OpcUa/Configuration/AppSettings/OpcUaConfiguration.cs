@@ -72,8 +72,7 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.OpcUa.Configuration.AppSe
                 var serializer = new XmlSerializer(typeof(OpcUaConfiguration));
                 // Throws if the file is missing or the XML does not match; an empty root gives
                 // null members.
-                var conf = serializer.Deserialize(fileStream);
-                return conf as OpcUaConfiguration;
+                return serializer.Deserialize(fileStream) as OpcUaConfiguration;
             }
         }
     }

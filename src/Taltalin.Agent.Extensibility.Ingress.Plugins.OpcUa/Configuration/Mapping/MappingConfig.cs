@@ -19,8 +19,7 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.OpcUa.Configuration.Mappi
             {
                 var serializer = new XmlSerializer(typeof(MappingConfig));
                 // Throws if the file is missing or the XML does not match the schema.
-                var conf = serializer.Deserialize(fileStream);
-                return conf as MappingConfig;
+                return serializer.Deserialize(fileStream) as MappingConfig;
             }
         }
     }
