@@ -8,6 +8,6 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.S7Net.Translator
         /// <summary>
         /// Decides whether a block and mapping meet the configured conditions for the named plugin.
         /// </summary>
-        bool CheckConditions(Block item, Mapping mapping, string pluginName);
+        bool CheckConditions(Block block, Mapping mapping, string pluginName);
     }
 }

@@ -26,10 +26,9 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.S7Net.Translator
         /// Every Condition must match, and an empty list matches everything. Only PluginName and
         /// DisplayName are compared; Timestamp, Data and DataType are not checked.
         /// </summary>
-        public bool CheckConditions(Block item, Configuration.Mapping.Mapping mapping, string pluginName)
+        public bool CheckConditions(Block block, Configuration.Mapping.Mapping mapping, string pluginName)
         {
-            bool result = mapping.Conditions.All(condition => CheckConditionItem(pluginName, condition.PluginName) && CheckConditionItem(item.DisplayName, condition.DisplayName));
-            return result;
+            return mapping.Conditions.All(condition => CheckConditionItem(pluginName, condition.PluginName) && CheckConditionItem(block.DisplayName, condition.DisplayName));
         }
 
         private bool CheckConditionItem(object value, ConditionItem conditionItem)
@@ -46,9 +45,9 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.S7Net.Translator
                 {
                     // The config text must match yyyy-MM-ddTHH:mm:ss exactly. The value is
                     // truncated to whole seconds in UTC before comparing.
-                    var parse = DateTime.ParseExact(conditionItem.Value, "yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal);
-                    var mgmtDateTime = new DateTime(time.ToUniversalTime().Year, time.ToUniversalTime().Month, time.ToUniversalTime().Day, time.ToUniversalTime().Hour, time.ToUniversalTime().Minute, time.ToUniversalTime().Second, DateTimeKind.Utc);
-                    return CheckConditionValue(mgmtDateTime, conditionItem.Condition, parse);
+                    var configDateTime = DateTime.ParseExact(conditionItem.Value, "yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal);
+                    var dateTime = new DateTime(time.ToUniversalTime().Year, time.ToUniversalTime().Month, time.ToUniversalTime().Day, time.ToUniversalTime().Hour, time.ToUniversalTime().Minute, time.ToUniversalTime().Second, DateTimeKind.Utc);
+                    return CheckConditionValue(dateTime, conditionItem.Condition, configDateTime);
                 }
 
                 if (value is IComparable)
