@@ -9,14 +9,14 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.S7Net.Translator
         void LoadConfig(string pathMappings);
 
         /// <summary>
-        /// Creates PAYLOADs based on the content (item) read from a PLC
+        /// Creates PAYLOADs based on the content (bytes) read from a PLC
         /// </summary>
-        /// <param name="item"></param>
+        /// <param name="bytes"></param>
         /// <param name="block"></param>
         /// <param name="timestamp"></param>
         /// <param name="pluginName"></param>
         /// <param name="lastSentMessages">List of last sent messages</param>
         /// <returns></returns>
-        IList<JObject> Translate(IReadOnlyCollection<byte> item, Block block, long timestamp, string pluginName, ref List<JObject> lastSentMessages);
+        IList<JObject> Translate(IReadOnlyCollection<byte> bytes, Block block, long timestamp, string pluginName, ref List<JObject> lastSentMessages);
     }
 }

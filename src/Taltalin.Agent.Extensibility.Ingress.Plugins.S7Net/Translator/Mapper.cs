@@ -43,14 +43,14 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.S7Net.Translator
         /// lastSentMessages is change-tracking state the caller keeps between calls; it is created
         /// here when null and the block sets OnlySendChanges.
         /// </summary>
-        public IList<JObject> Translate(IReadOnlyCollection<byte> item, Block block, long timestamp, string pluginName,
+        public IList<JObject> Translate(IReadOnlyCollection<byte> bytes, Block block, long timestamp, string pluginName,
             ref List<JObject> lastSentMessages)
         {
 
             IList<JObject> msgList = new List<JObject>();
             // Runs once per call, before any mapping, because message building reads the values it
             // sets.
-            DemuxByteArray(item, block);
+            DemuxByteArray(bytes, block);
             foreach (var mapping in mappingConfig.Mappings)
             {
                 if (messageFilter.CheckConditions(block, mapping, pluginName))
@@ -66,13 +66,13 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.S7Net.Translator
                         long useTimestamp = 0;
                         // The first variable flagged IsTimestamp replaces the passed timestamp
                         // when its value converts to a non-zero long.
-                        var timestampVar = (from var in block.Variables where @var.IsTimestamp select @var)
+                        var timestampValue = (from variable in block.Variables where variable.IsTimestamp select variable)
                             .FirstOrDefault()?.Value;
-                        if (timestampVar != null)
+                        if (timestampValue != null)
                         {
                             try
                             {
-                                useTimestamp = Convert.ToInt64(timestampVar);
+                                useTimestamp = Convert.ToInt64(timestampValue);
                             }
                             catch (Exception)
                             {
@@ -397,11 +397,11 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.S7Net.Translator
                 if (messageItem.Name == Variables.Wildcard && messageItem.Value == Variables.Wildcard)
                 {
                     // Add all variables without mapping
-                    foreach (var item in block.Variables)
+                    foreach (var variable in block.Variables)
                     {
-                        if (item.Value !=null)
+                        if (variable.Value !=null)
                         {
-                            jObj.Add(new JProperty(item.Name, item.Value));
+                            jObj.Add(new JProperty(variable.Name, variable.Value));
                         }
                     }
                 }
@@ -436,11 +436,11 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.S7Net.Translator
                     return block.DisplayName;
                 case Variables.Timestamp:
                     {
-                        var var = (from vars in block.Variables where vars.IsTimestamp select vars).FirstOrDefault();
+                        var timestampVariable = (from variable in block.Variables where variable.IsTimestamp select variable).FirstOrDefault();
                         // Unlike the Dynamic branch, the raw variable value is used without
                         // conversion, and 0 is kept. Only a missing variable or a null value falls
                         // back.
-                        return var == null ? timestamp : var.Value ?? timestamp;
+                        return timestampVariable == null ? timestamp : timestampVariable.Value ?? timestamp;
                     }
                 default:
                     //dynamic type
