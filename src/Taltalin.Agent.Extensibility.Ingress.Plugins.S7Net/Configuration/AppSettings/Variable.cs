@@ -60,11 +60,11 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.S7Net.Configuration.AppSe
                 {
                     if (MathOperations.Any())
                     {
-                        double tmpValue;
+                        double numericValue;
                         // A null value does not parse and stays null.
-                        if (double.TryParse(value?.ToString(), out tmpValue))
+                        if (double.TryParse(value?.ToString(), out numericValue))
                         {
-                            value = CommonPluginHelper.ApplyOperationToNumeric(tmpValue, MathOperations, logger);
+                            value = CommonPluginHelper.ApplyOperationToNumeric(numericValue, MathOperations, logger);
                         }
                     }
                 }
@@ -91,19 +91,19 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.S7Net.Configuration.AppSe
 
                 // Stays null for types other than bool and string, so those pass only when
                 // LastValue is null or OnlySendChanges is false.
-                bool? lastValueTypeNotEqual = null;
+                bool? valueChanged = null;
 
                 if (value is bool)
-                    lastValueTypeNotEqual = LastValue == null ||
-                                            !((bool)LastValue).Equals((bool)value);
+                    valueChanged = LastValue == null ||
+                                   !((bool)LastValue).Equals((bool)value);
 
                 // A string equal to the last one gives false; a null LastValue gives true.
                 if (value is string)
-                    lastValueTypeNotEqual = !LastValue?.Equals((string)value) ?? true;
+                    valueChanged = !LastValue?.Equals((string)value) ?? true;
 
                 //changes not required, or value new or different
                 if (OnlySendChanges == false ||
-                    (lastValueTypeNotEqual == true || LastValue == null))
+                    (valueChanged == true || LastValue == null))
                 {
                     if (CheckConditionItem(value, this.Filter))
                     {
