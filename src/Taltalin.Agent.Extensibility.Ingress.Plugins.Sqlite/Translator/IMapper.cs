@@ -11,5 +11,5 @@ public interface IMapper
     /// The lastSentMessages list is passed by reference, so the implementation may replace it with
     /// a new list that the caller then sees.
     /// </summary>
-    IList<JObject> Translate(IReadOnlyCollection<SqliteDataItems> item, Table table, long timestamp, string pluginName, ref List<JObject> lastSentMessages);
+    IList<JObject> Translate(IReadOnlyCollection<SqliteDataItems> columns, Table table, long timestamp, string pluginName, ref List<JObject> lastSentMessages);
 }

@@ -38,7 +38,7 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.Sqlite.Translator
         /// lastSentMessages is change-tracking state the caller keeps between calls; it is created
         /// here when null and the table sets OnlySendChanges.
         /// </summary>
-        public IList<JObject> Translate(IReadOnlyCollection<SqliteDataItems> item, Table table, long timestamp, string pluginName,
+        public IList<JObject> Translate(IReadOnlyCollection<SqliteDataItems> columns, Table table, long timestamp, string pluginName,
             ref List<JObject> lastSentMessages)
         {
             IList<JObject> msgList = new List<JObject>();
@@ -55,7 +55,7 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.Sqlite.Translator
                     if (dynMsgItem != null)
                     {
                         //Create Message for each column
-                        foreach (var column in item)
+                        foreach (var column in columns)
                         {
                             // SQL NULL produces no message.
                             if (column.Value != null)
@@ -97,7 +97,7 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.Sqlite.Translator
                     }
                     else
                     {
-                        var message = CreateMessage(item, mapping, timestamp, pluginName);
+                        var message = CreateMessage(columns, mapping, timestamp, pluginName);
                         if (logger.IsEnabled(LogLevel.Trace))
                         {
                             logger.LogTrace("Created message from table " + table.Name + ": " + message.ToString());
@@ -142,14 +142,14 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.Sqlite.Translator
         /// Builds one object from the mapping's items in order. "$(*)" as name and text adds every
         /// column that is not NULL.
         /// </summary>
-        private JObject CreateMessage(IReadOnlyCollection<SqliteDataItems> item, Configuration.Mapping.Mapping mapping, long timestamp, string pluginName)
+        private JObject CreateMessage(IReadOnlyCollection<SqliteDataItems> columns, Configuration.Mapping.Mapping mapping, long timestamp, string pluginName)
         {
             var jObj = new JObject();
             foreach (var messageItem in mapping.MessageItems)
             {
                 if (messageItem.Name == Variables.Wildcard && messageItem.Value == Variables.Wildcard)
                 {
-                    foreach (var column in item)
+                    foreach (var column in columns)
                     {
                         if (column.Value != null)
                         {
@@ -160,11 +160,11 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.Sqlite.Translator
                 else
                 {
                     // Names resolve like values, so a property name can itself be a placeholder.
-                    var key = GetMapping(messageItem.Name, item, timestamp, pluginName);
+                    var key = GetMapping(messageItem.Name, columns, timestamp, pluginName);
                     // column not found and not a valid string -> continue
                     if (null == key) continue;
 
-                    var val = GetMapping(messageItem.Value, item, timestamp, pluginName);
+                    var val = GetMapping(messageItem.Value, columns, timestamp, pluginName);
                     jObj.Add(new JProperty(key.ToString(), val));
                 }
             }
@@ -177,7 +177,7 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.Sqlite.Translator
         /// of the column with exactly that name; a "$(...)" naming no column gives null. Any other
         /// text is returned as a literal.
         /// </summary>
-        private static object GetMapping(string mappingValue, IReadOnlyCollection<SqliteDataItems> item, long timestamp, string pluginName)
+        private static object GetMapping(string mappingValue, IReadOnlyCollection<SqliteDataItems> columns, long timestamp, string pluginName)
         {
             switch (mappingValue)
             {
@@ -189,7 +189,7 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.Sqlite.Translator
 
             if (mappingValue != null && mappingValue.StartsWith("$(") && mappingValue.EndsWith(")"))
             {
-                return item.FirstOrDefault(column => mappingValue == "$(" + column.Name + ")")?.Value;
+                return columns.FirstOrDefault(column => mappingValue == "$(" + column.Name + ")")?.Value;
             }
             return mappingValue;
         }
