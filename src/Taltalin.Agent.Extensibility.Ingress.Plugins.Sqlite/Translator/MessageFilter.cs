@@ -44,8 +44,7 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.Sqlite.Translator
                     var dateTime = new DateTime(((DateTime)value).ToUniversalTime().Year, ((DateTime)value).ToUniversalTime().Month, ((DateTime)value).ToUniversalTime().Day, ((DateTime)value).ToUniversalTime().Hour, ((DateTime)value).ToUniversalTime().Minute, ((DateTime)value).ToUniversalTime().Second, DateTimeKind.Utc);
                     return CheckConditionValue(dateTime, conditionItem.Condition, configDateTime);
                 }
-                else
-                if (value is IComparable)
+                else if (value is IComparable)
                 {
                     // Converts the configured string to the runtime type of the value, so a string
                     // value compares ordinally via string.CompareTo and a number compares
@@ -76,17 +75,17 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.Sqlite.Translator
                 switch (condition)
                 {
                     case ConditionItem.FilterCondition.Less:
-                        return value.CompareTo((object)configValue) < 0;
+                        return value.CompareTo(configValue) < 0;
                     case ConditionItem.FilterCondition.Greater:
-                        return value.CompareTo((object)configValue) > 0;
+                        return value.CompareTo(configValue) > 0;
                     case ConditionItem.FilterCondition.LessOrEqual:
-                        return value.CompareTo((object)configValue) <= 0;
+                        return value.CompareTo(configValue) <= 0;
                     case ConditionItem.FilterCondition.GreaterOrEqual:
-                        return value.CompareTo((object)configValue) >= 0;
+                        return value.CompareTo(configValue) >= 0;
                     case ConditionItem.FilterCondition.NotEqual:
-                        return value.CompareTo((object)configValue) != 0;
+                        return value.CompareTo(configValue) != 0;
                     case ConditionItem.FilterCondition.Equal:
-                        return value.CompareTo((object)configValue) == 0;
+                        return value.CompareTo(configValue) == 0;
                     default:
                         throw new ArgumentException(string.Format("No IComparable CheckConditionValue found: Value: '{0}'; Condition: '{1}'; ConfigValue: '{2}'", value.ToString(), condition, configValue));
                 }
