@@ -256,9 +256,9 @@ namespace Taltalin.Agent.Extensibility.Egress.Plugins.MqttNet
                     break;
             }
 
-            var certHandler = new ClientRetainedMessageHandler();
+            var retainedMessageHandler = new ClientRetainedMessageHandler();
 
-            certHandler.SetupRetainedMessageHandler(CommonPluginHelper.SubstituteSpecialPath(Path.Combine(this.mqttConfiguration.PersistencePath, clientId.Replace('/', '_')), applicationConfigurationPath), "msg.json", logger);
+            retainedMessageHandler.SetupRetainedMessageHandler(CommonPluginHelper.SubstituteSpecialPath(Path.Combine(this.mqttConfiguration.PersistencePath, clientId.Replace('/', '_')), applicationConfigurationPath), "msg.json", logger);
 
             var cert = System.IO.File.Exists(certPath)
                 ? new X509Certificate2(certPath, String.Empty, X509KeyStorageFlags.Exportable)
@@ -346,7 +346,7 @@ namespace Taltalin.Agent.Extensibility.Egress.Plugins.MqttNet
 
             if (this.mqttConfiguration.PersistMessagesOnFileSystem)
             {
-                mqttBuilder.WithStorage(certHandler);
+                mqttBuilder.WithStorage(retainedMessageHandler);
             }
 
             this.mqttClientOptions = mqttBuilder.Build();
