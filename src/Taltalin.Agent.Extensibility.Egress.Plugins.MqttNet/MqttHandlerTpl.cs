@@ -309,7 +309,7 @@ namespace Taltalin.Agent.Extensibility.Egress.Plugins.MqttNet
                                 exportedCert
                             }
                             : new List<byte[]>(),
-                        CertificateValidationCallback = (certificate, chain, sslPolicyErrors, arg4) =>
+                        CertificateValidationCallback = (certificate, chain, sslPolicyErrors, options) =>
                         {
                             if (!this.mqttConfiguration.EnableServerCertAuth)
                             {
@@ -322,13 +322,13 @@ namespace Taltalin.Agent.Extensibility.Egress.Plugins.MqttNet
                                 return false;
                             }
 
-                            var ch = new X509Chain();
-                            ch.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
-                            ch.ChainPolicy.ExtraStore.Add(cert);
-                            ch.ChainPolicy.VerificationFlags = X509VerificationFlags.AllowUnknownCertificateAuthority;
-                            var build = ch.Build(new X509Certificate2(certificate));
-                            var chainCert = ch.ChainElements[ch.ChainElements.Count - 1].Certificate;
-                            return build && chainCert.RawData.SequenceEqual(cert.RawData);
+                            var caChain = new X509Chain();
+                            caChain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
+                            caChain.ChainPolicy.ExtraStore.Add(cert);
+                            caChain.ChainPolicy.VerificationFlags = X509VerificationFlags.AllowUnknownCertificateAuthority;
+                            var chainBuilt = caChain.Build(new X509Certificate2(certificate));
+                            var chainCert = caChain.ChainElements[caChain.ChainElements.Count - 1].Certificate;
+                            return chainBuilt && chainCert.RawData.SequenceEqual(cert.RawData);
                         }
                     })
                     .WithProtocolVersion(mqttProtocol)
