@@ -420,7 +420,7 @@ namespace Taltalin.Agent.Extensibility.Egress.Plugins.MqttNet
                     this.isBatchTimerRunning = false;
                     this.batchMessagesBlock.TriggerBatch();
                 }
-            }, null, -1, -1);
+            }, null, Timeout.Infinite, Timeout.Infinite);
 
             this.batchMessagesBlock = new BatchBlock<JObject>(this.mqttConfiguration.NumberOfMessagesToCombine,
                 new GroupingDataflowBlockOptions
@@ -456,7 +456,7 @@ namespace Taltalin.Agent.Extensibility.Egress.Plugins.MqttNet
                                 return;
                             }
 
-                            StartBatchTimer(this.mqttConfiguration.MessageCombineCounterMs, -1);
+                            StartBatchTimer(this.mqttConfiguration.MessageCombineCounterMs, Timeout.Infinite);
                         }
 
                         if (mqttMessagesJson["events"] != null && mqttMessagesJson["events"].HasValues)
@@ -635,7 +635,7 @@ namespace Taltalin.Agent.Extensibility.Egress.Plugins.MqttNet
                     lock (this.timerLock)
                     {
                         this.stoppedTimer = true;
-                        this.triggerBatchTimer.Change(-1, -1);
+                        this.triggerBatchTimer.Change(Timeout.Infinite, Timeout.Infinite);
                     }
                 }
                 catch (Exception ex)
@@ -721,7 +721,7 @@ namespace Taltalin.Agent.Extensibility.Egress.Plugins.MqttNet
 
                 if (!this.isBatchTimerRunning)
                 {
-                    StartBatchTimer(this.mqttConfiguration.MessageCombineCounterMs, -1);
+                    StartBatchTimer(this.mqttConfiguration.MessageCombineCounterMs, Timeout.Infinite);
                 }
             }
 
