@@ -110,7 +110,7 @@ namespace Taltalin.Agent.Extensibility.Ingress.Plugins.SiemensPlc
             {
                 // In DATA_RW40 the code 0 means a bit and gives Bool; every other code is Float or
                 // Int, chosen only by isReal.
-                if (dataType == 0)
+                if ((AppSettings.AGL4_OpType)dataType == AppSettings.AGL4_OpType.TYP_BIT)
                     return DynamicTypes.Bool;
                 else if (isReal)
                     return DynamicTypes.Float;
