@@ -256,9 +256,9 @@ namespace Taltalin.Agent.Extensibility.Egress.Plugins.MqttNet
                     break;
             }
 
-            var certHandler = new ClientRetainedMessageHandler();
+            var retainedMessageHandler = new ClientRetainedMessageHandler();
 
-            certHandler.SetupRetainedMessageHandler(CommonPluginHelper.SubstituteSpecialPath(Path.Combine(this.mqttConfiguration.PersistencePath, clientId.Replace('/', '_')), applicationConfigurationPath), "msg.json", logger);
+            retainedMessageHandler.SetupRetainedMessageHandler(CommonPluginHelper.SubstituteSpecialPath(Path.Combine(this.mqttConfiguration.PersistencePath, clientId.Replace('/', '_')), applicationConfigurationPath), "msg.json", logger);
 
             var cert = System.IO.File.Exists(certPath)
                 ? new X509Certificate2(certPath, String.Empty, X509KeyStorageFlags.Exportable)
@@ -309,7 +309,7 @@ namespace Taltalin.Agent.Extensibility.Egress.Plugins.MqttNet
                                 exportedCert
                             }
                             : new List<byte[]>(),
-                        CertificateValidationCallback = (certificate, chain, sslPolicyErrors, arg4) =>
+                        CertificateValidationCallback = (certificate, chain, sslPolicyErrors, options) =>
                         {
                             if (!this.mqttConfiguration.EnableServerCertAuth)
                             {
@@ -322,13 +322,13 @@ namespace Taltalin.Agent.Extensibility.Egress.Plugins.MqttNet
                                 return false;
                             }
 
-                            var ch = new X509Chain();
-                            ch.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
-                            ch.ChainPolicy.ExtraStore.Add(cert);
-                            ch.ChainPolicy.VerificationFlags = X509VerificationFlags.AllowUnknownCertificateAuthority;
-                            var build = ch.Build(new X509Certificate2(certificate));
-                            var chainCert = ch.ChainElements[ch.ChainElements.Count - 1].Certificate;
-                            return build && chainCert.RawData.SequenceEqual(cert.RawData);
+                            var caChain = new X509Chain();
+                            caChain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
+                            caChain.ChainPolicy.ExtraStore.Add(cert);
+                            caChain.ChainPolicy.VerificationFlags = X509VerificationFlags.AllowUnknownCertificateAuthority;
+                            var chainBuilt = caChain.Build(new X509Certificate2(certificate));
+                            var chainCert = caChain.ChainElements[caChain.ChainElements.Count - 1].Certificate;
+                            return chainBuilt && chainCert.RawData.SequenceEqual(cert.RawData);
                         }
                     })
                     .WithProtocolVersion(mqttProtocol)
@@ -346,7 +346,7 @@ namespace Taltalin.Agent.Extensibility.Egress.Plugins.MqttNet
 
             if (this.mqttConfiguration.PersistMessagesOnFileSystem)
             {
-                mqttBuilder.WithStorage(certHandler);
+                mqttBuilder.WithStorage(retainedMessageHandler);
             }
 
             this.mqttClientOptions = mqttBuilder.Build();
@@ -420,7 +420,7 @@ namespace Taltalin.Agent.Extensibility.Egress.Plugins.MqttNet
                     this.isBatchTimerRunning = false;
                     this.batchMessagesBlock.TriggerBatch();
                 }
-            }, null, -1, -1);
+            }, null, Timeout.Infinite, Timeout.Infinite);
 
             this.batchMessagesBlock = new BatchBlock<JObject>(this.mqttConfiguration.NumberOfMessagesToCombine,
                 new GroupingDataflowBlockOptions
@@ -456,7 +456,7 @@ namespace Taltalin.Agent.Extensibility.Egress.Plugins.MqttNet
                                 return;
                             }
 
-                            StartBatchTimer(this.mqttConfiguration.MessageCombineCounterMs, -1);
+                            StartBatchTimer(this.mqttConfiguration.MessageCombineCounterMs, Timeout.Infinite);
                         }
 
                         if (mqttMessagesJson["events"] != null && mqttMessagesJson["events"].HasValues)
@@ -635,7 +635,7 @@ namespace Taltalin.Agent.Extensibility.Egress.Plugins.MqttNet
                     lock (this.timerLock)
                     {
                         this.stoppedTimer = true;
-                        this.triggerBatchTimer.Change(-1, -1);
+                        this.triggerBatchTimer.Change(Timeout.Infinite, Timeout.Infinite);
                     }
                 }
                 catch (Exception ex)
@@ -721,7 +721,7 @@ namespace Taltalin.Agent.Extensibility.Egress.Plugins.MqttNet
 
                 if (!this.isBatchTimerRunning)
                 {
-                    StartBatchTimer(this.mqttConfiguration.MessageCombineCounterMs, -1);
+                    StartBatchTimer(this.mqttConfiguration.MessageCombineCounterMs, Timeout.Infinite);
                 }
             }
 
