@@ -8,14 +8,11 @@ namespace OtaClientService.TaskProcessing
 {
     public class LunaAgentTaskProcessor : ITaskProcessor
     {
-        /// <summary>
-        /// Named upstream, but holds the downstream that performs each command.
-        /// </summary>
-        private readonly IOtaLunaDownstream _upstream;
+        private readonly IOtaLunaDownstream _downstream;
 
-        public LunaAgentTaskProcessor(IOtaLunaDownstream upstream )
+        public LunaAgentTaskProcessor(IOtaLunaDownstream downstream )
         {
-            _upstream = upstream;
+            _downstream = downstream;
         }
         /// <summary>
         /// The task argument is not inspected; only the supplied type decides.
@@ -47,7 +44,7 @@ namespace OtaClientService.TaskProcessing
         }
         private async  Task<StartLunaAgentTask.Result> StartLunaAgent(StartLunaAgentTask task)
         {
-            await _upstream.StartAgentManager();
+            await _downstream.StartAgentManager();
             // The result carries only the request's Id, so the sender can match it to its request;
             // it is built only after the downstream call completes, and an exception from that
             // call propagates instead.
@@ -59,7 +56,7 @@ namespace OtaClientService.TaskProcessing
 
         private async Task<StopLunaAgentTask.Result> StopLunaAgent(StopLunaAgentTask task)
         {
-            await _upstream.StopAgentManager();
+            await _downstream.StopAgentManager();
             return new StopLunaAgentTask.Result()
             {
                 Id = task.Id,
@@ -68,7 +65,7 @@ namespace OtaClientService.TaskProcessing
 
         private async Task<ShutdownLunaTask.Result> ShutdownLuna(ShutdownLunaTask task)
         {
-            await _upstream.Shutdown();
+            await _downstream.Shutdown();
             return new ShutdownLunaTask.Result()
             {
                 Id = task.Id,
