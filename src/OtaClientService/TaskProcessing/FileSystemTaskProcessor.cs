@@ -15,14 +15,14 @@ namespace OtaClientService.TaskProcessing
     public class FileSystemTaskProcessor : ITaskProcessor
     {
         private readonly DirectoryPermissionValidator _directoryPermissionValidator;
-        private string appSettingsPath = null;
+        private string appSettingsDirectoryPath = null;
 
         public FileSystemTaskProcessor(DirectoryPermissionValidator directoryPermissionValidator, string appSettingsPath)
         {
             _directoryPermissionValidator = directoryPermissionValidator;
             // Keeps only the folder that holds the settings file, not the file path itself; this
             // folder is what special path prefixes resolve against.
-            this.appSettingsPath = Path.GetDirectoryName(appSettingsPath);
+            this.appSettingsDirectoryPath = Path.GetDirectoryName(appSettingsPath);
         }
 
         public bool CanProcess(Type taskType, OtaTask task)
@@ -45,39 +45,39 @@ namespace OtaClientService.TaskProcessing
             {
                 case ListDirectoryContentTask listDirectoryContentTask:
                     listDirectoryContentTask.Path =
-                        CommonPluginHelper.SubstituteSpecialPath(listDirectoryContentTask.Path, appSettingsPath);
+                        CommonPluginHelper.SubstituteSpecialPath(listDirectoryContentTask.Path, appSettingsDirectoryPath);
                     return ListDirectoryContent(listDirectoryContentTask);
 
                 case ReadFileTask readFileTask:
-                    readFileTask.Path = CommonPluginHelper.SubstituteSpecialPath(readFileTask.Path, appSettingsPath);
+                    readFileTask.Path = CommonPluginHelper.SubstituteSpecialPath(readFileTask.Path, appSettingsDirectoryPath);
                     return await ReadFile(readFileTask);
 
                 case WriteFileTask writeFileTask:
-                    writeFileTask.Path = CommonPluginHelper.SubstituteSpecialPath(writeFileTask.Path, appSettingsPath);
+                    writeFileTask.Path = CommonPluginHelper.SubstituteSpecialPath(writeFileTask.Path, appSettingsDirectoryPath);
                     return await WriteFile(writeFileTask);
 
                 case CopyFileTask copyFileTask:
                     copyFileTask.SourcePath =
-                        CommonPluginHelper.SubstituteSpecialPath(copyFileTask.SourcePath, appSettingsPath);
+                        CommonPluginHelper.SubstituteSpecialPath(copyFileTask.SourcePath, appSettingsDirectoryPath);
                     copyFileTask.TargetPath =
-                        CommonPluginHelper.SubstituteSpecialPath(copyFileTask.TargetPath, appSettingsPath);
+                        CommonPluginHelper.SubstituteSpecialPath(copyFileTask.TargetPath, appSettingsDirectoryPath);
                     return CopyFile(copyFileTask);
 
                 case CopyDirectoryTask copyDirectoryTask:
                     copyDirectoryTask.SourcePath =
-                        CommonPluginHelper.SubstituteSpecialPath(copyDirectoryTask.SourcePath, appSettingsPath);
+                        CommonPluginHelper.SubstituteSpecialPath(copyDirectoryTask.SourcePath, appSettingsDirectoryPath);
                     copyDirectoryTask.TargetPath =
-                        CommonPluginHelper.SubstituteSpecialPath(copyDirectoryTask.TargetPath, appSettingsPath);
+                        CommonPluginHelper.SubstituteSpecialPath(copyDirectoryTask.TargetPath, appSettingsDirectoryPath);
                     return CopyDirectory(copyDirectoryTask);
                 
                 case RemoveFileTask removeFileTask:
                     removeFileTask.Path =
-                        CommonPluginHelper.SubstituteSpecialPath(removeFileTask.Path, appSettingsPath);
+                        CommonPluginHelper.SubstituteSpecialPath(removeFileTask.Path, appSettingsDirectoryPath);
                     return RemoveFile(removeFileTask);
 
                 case RemoveDirectoryTask removeDirectoryTask:
                     removeDirectoryTask.Path =
-                        CommonPluginHelper.SubstituteSpecialPath(removeDirectoryTask.Path, appSettingsPath);
+                        CommonPluginHelper.SubstituteSpecialPath(removeDirectoryTask.Path, appSettingsDirectoryPath);
                     return RemoveDirectory(removeDirectoryTask);
                 
                 default:

@@ -17,13 +17,13 @@ namespace OtaClientService.TaskProcessing
     {
         private readonly DirectoryPermissionValidator _directoryPermissionValidator;
         private readonly IOtaClientOptions clientOptions;
-        private string appSettingsPath;
+        private string appSettingsDirectoryPath;
 
         public UtilitiesTaskProcessor(DirectoryPermissionValidator directoryPermissionValidator, IOtaLunaDownstream downstream, string appSettingsPath)
         {
             _directoryPermissionValidator = directoryPermissionValidator;
             clientOptions = downstream.OtaClientOptions;
-            this.appSettingsPath = Path.GetDirectoryName(appSettingsPath);
+            this.appSettingsDirectoryPath = Path.GetDirectoryName(appSettingsPath);
         }
 
         public bool CanProcess(Type taskType, OtaTask task)
@@ -38,11 +38,11 @@ namespace OtaClientService.TaskProcessing
                 case ConsoleBeepTask consoleBeep:
                     return ConsoleBeep(consoleBeep);
                 case UnzipFileTask unzip:
-                    unzip.SourceZipFilePath = unzip.SourceZipFilePath.SubstituteSpecialPath(appSettingsPath);
-                    unzip.TargetDirectoryPath = unzip.TargetDirectoryPath.SubstituteSpecialPath(appSettingsPath);
+                    unzip.SourceZipFilePath = unzip.SourceZipFilePath.SubstituteSpecialPath(appSettingsDirectoryPath);
+                    unzip.TargetDirectoryPath = unzip.TargetDirectoryPath.SubstituteSpecialPath(appSettingsDirectoryPath);
                     return UnzipFile(unzip);
                 case DownloadFileTask dlf:
-                    dlf.TargetPath = dlf.TargetPath.SubstituteSpecialPath(appSettingsPath);
+                    dlf.TargetPath = dlf.TargetPath.SubstituteSpecialPath(appSettingsDirectoryPath);
                     return await DownloadFile(dlf);
             };
             throw new InvalidOperationException();
