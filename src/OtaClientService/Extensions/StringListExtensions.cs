@@ -5,10 +5,10 @@ namespace OtaClientService.Extensions
     public static class StringListExtensions
     {
         /// <summary>
-        /// Despite the name, this wraps each entry in double quotes in place, adding only the
+        /// Wraps each entry in double quotes in place, adding only the
         /// missing side: a"b becomes "a"b". Null entries throw.
         /// </summary>
-        public static void AppendCommas(this List<string> data)
+        public static void WrapInQuotes(this List<string> data)
         {
             if (data == null || data.Count == 0)
             {

@@ -37,8 +37,8 @@ namespace OtaClientService.TaskProcessing.Scripts.Updater
             AddNoInputIfNotExists(oldStartArguments);
             AddNoInputIfNotExists(updateSettings.NewStartArguments);
 
-            oldStartArguments.AppendCommas();
-            updateSettings.NewStartArguments.AppendCommas();
+            oldStartArguments.WrapInQuotes();
+            updateSettings.NewStartArguments.WrapInQuotes();
 
             string oldStartArgumentsStr = string.Join(" ", oldStartArguments);
             string newStartArgumentsStr = string.Join(" ", updateSettings.NewStartArguments);

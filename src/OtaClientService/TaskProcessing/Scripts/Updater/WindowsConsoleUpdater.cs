@@ -45,8 +45,8 @@ namespace OtaClientService.TaskProcessing.Scripts.Updater
                 updateSettings.NewStartFile = oldStartFile;
             }
 
-            oldStartArguments.AppendCommas();
-            updateSettings.NewStartArguments.AppendCommas();
+            oldStartArguments.WrapInQuotes();
+            updateSettings.NewStartArguments.WrapInQuotes();
 
             string oldStartArgumentsStr = string.Join(" ", oldStartArguments);
             string newStartArgumentsStr = string.Join(" ", updateSettings.NewStartArguments);
