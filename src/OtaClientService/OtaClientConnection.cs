@@ -169,7 +169,7 @@ namespace OtaClientService
             // Each entry is taken out with TryRemove before sending, so an update added
             // concurrently stays pending instead of being lost or sent twice.
             List<StateUpdate> updatesToTransmit = PendingStateUpdates
-                .Select(x => new Tuple<bool, StateUpdate>(PendingStateUpdates.TryRemove(x.Key, out StateUpdate by), by))
+                .Select(x => new Tuple<bool, StateUpdate>(PendingStateUpdates.TryRemove(x.Key, out StateUpdate removed), removed))
                 .Where(tuple => tuple.Item1)
                 .Select(tuple => tuple.Item2)
                 .ToList();

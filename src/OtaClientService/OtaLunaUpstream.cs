@@ -133,8 +133,8 @@ namespace OtaClientService
             // clears the same plugin twice.
             foreach (var p in this.RegisteredPlugins.Select(x =>
                 {
-                    var wasRemoved = this.RegisteredPlugins.TryRemove(x.Key, out var d);
-                    return new { wasRemoved, p = d };
+                    var wasRemoved = this.RegisteredPlugins.TryRemove(x.Key, out var removed);
+                    return new { wasRemoved, p = removed };
                 })
                 .Where(x => x.wasRemoved)
                 .Select(x => x.p))
