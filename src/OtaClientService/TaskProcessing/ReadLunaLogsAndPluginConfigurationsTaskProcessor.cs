@@ -87,7 +87,7 @@ namespace OtaClientService.TaskProcessing
         }
 
 
-        private static IEnumerable<FileInfo> TakeWhileAccumulatedSizeBellow(IEnumerable<FileInfo> files,
+        private static IEnumerable<FileInfo> TakeWhileAccumulatedSizeBelow(IEnumerable<FileInfo> files,
             double limitInBytes)
         {
             long currentAccumulatedSizeInBytes = 0;
@@ -153,8 +153,8 @@ namespace OtaClientService.TaskProcessing
             // Newest first, so the size cap keeps the most recent logs. With a 50 MB cap and files
             // of 30, 15 and 10 MB, only the first two are taken, and any smaller older file after
             // them is dropped too.
-            var files2 = files.OrderByDescending(f => f.LastWriteTimeUtc);
-            var filteredLogsFiles = TakeWhileAccumulatedSizeBellow(files2, limitInBytes).ToList();
+            var newestFirst = files.OrderByDescending(f => f.LastWriteTimeUtc);
+            var filteredLogsFiles = TakeWhileAccumulatedSizeBelow(newestFirst, limitInBytes).ToList();
 
             foreach (var logFileInfo in filteredLogsFiles)
             {
