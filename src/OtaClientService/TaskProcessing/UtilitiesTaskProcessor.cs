@@ -99,10 +99,10 @@ namespace OtaClientService.TaskProcessing
                     }
 
                     //create directory if not exists
-                    var dFileInfo = Path.GetDirectoryName(destinationPath);
-                    if (!Directory.Exists(dFileInfo))
+                    var destinationDirectory = Path.GetDirectoryName(destinationPath);
+                    if (!Directory.Exists(destinationDirectory))
                     {
-                        Directory.CreateDirectory(dFileInfo);
+                        Directory.CreateDirectory(destinationDirectory);
                     }
 
                     if (!IsDirectory(entry))
