@@ -21,10 +21,10 @@ namespace OtaClientService.Extensions
             {
                 throw new ArgumentNullException(nameof(content));
             }
-            using (FileStream sourceStream = new FileStream(file.FullName,
+            using (FileStream targetStream = new FileStream(file.FullName,
                 FileMode.Create, FileAccess.Write, FileShare.Read))
             {
-                await sourceStream.WriteAsync(content, 0, content.Length);
+                await targetStream.WriteAsync(content, 0, content.Length);
             }
         }
 
@@ -60,12 +60,12 @@ namespace OtaClientService.Extensions
                 // OverflowException here.
                 byte[] content = new byte[length ?? checked((int)stream.Length)];
                 stream.Seek(offset ?? 0, SeekOrigin.Begin);
-                int tmp;
+                int read;
                 // Reads repeat until the buffer is full or the stream ends; the returned array is
                 // cut to the bytes read, e.g. a read past the end returns only the file's rest.
-                while ((tmp = await stream.ReadAsync(content, bytesRead, (content.Length - bytesRead))) > 0)
+                while ((read = await stream.ReadAsync(content, bytesRead, (content.Length - bytesRead))) > 0)
                 {
-                    bytesRead += tmp;
+                    bytesRead += read;
                 }
                 Array.Resize(ref content, bytesRead);
                 return content;
