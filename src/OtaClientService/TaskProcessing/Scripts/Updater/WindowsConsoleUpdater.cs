@@ -111,11 +111,11 @@ namespace OtaClientService.TaskProcessing.Scripts.Updater
 
 
             //Copy to BackupDirectory
-            var excludedDirectoriesTask = new List<string>(new string[] {
+            var backupExcludedDirectories = new List<string>(new string[] {
                 new DirectoryInfo(updateSettings.UpdateDirectory).Name });
 
 
-            foreach (var line in Copy(updateSettings.BaseDirectory, updateSettings.BackupDirectory, "errorStartOld", excludedDirectoriesTask))
+            foreach (var line in Copy(updateSettings.BaseDirectory, updateSettings.BackupDirectory, "errorStartOld", backupExcludedDirectories))
                 yield return line;
             yield return PrintComplete(ref step);
 
