@@ -26,11 +26,11 @@ namespace OtaClientService.TaskProcessing
         public async Task<OtaTask.Result> Process(OtaTask task)
         {
             // Any other task type is rejected, matching CanProcess.
-            if (task is GetPerformanceIndicatorTask getPerformanceTask) return await GetPerformanceInidicator(getPerformanceTask);
+            if (task is GetPerformanceIndicatorTask getPerformanceTask) return await GetPerformanceIndicator(getPerformanceTask);
             throw new InvalidOperationException();
         }
 
-        private async Task<GetPerformanceIndicatorTask.Result> GetPerformanceInidicator(GetPerformanceIndicatorTask task)
+        private async Task<GetPerformanceIndicatorTask.Result> GetPerformanceIndicator(GetPerformanceIndicatorTask task)
         {
             var coreDirectory = this._downstream.CoreDirectory;
             if(coreDirectory == null)
