@@ -156,14 +156,14 @@ namespace OtaClientService.TaskProcessing.Scripts.Updater
             {
                 return string.Empty;
             }
-            string afterTextFirst = "--exclude={";
-            string afterTextSecond = "} ";
+            string excludeStart = "--exclude={";
+            string excludeEnd = "} ";
             string directoryText = string.Empty;
             foreach (string excludeDirectory in excludeDirectories)
             {
                 directoryText += "\"" + excludeDirectory + "\",";
             }
-            return afterTextFirst + directoryText + afterTextSecond;
+            return excludeStart + directoryText + excludeEnd;
         }
 
         private string CreateExcludeDeletionText(List<string> excludeDirectories)
