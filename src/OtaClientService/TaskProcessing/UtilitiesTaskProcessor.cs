@@ -41,9 +41,9 @@ namespace OtaClientService.TaskProcessing
                     unzip.SourceZipFilePath = unzip.SourceZipFilePath.SubstituteSpecialPath(appSettingsDirectoryPath);
                     unzip.TargetDirectoryPath = unzip.TargetDirectoryPath.SubstituteSpecialPath(appSettingsDirectoryPath);
                     return UnzipFile(unzip);
-                case DownloadFileTask dlf:
-                    dlf.TargetPath = dlf.TargetPath.SubstituteSpecialPath(appSettingsDirectoryPath);
-                    return await DownloadFile(dlf);
+                case DownloadFileTask download:
+                    download.TargetPath = download.TargetPath.SubstituteSpecialPath(appSettingsDirectoryPath);
+                    return await DownloadFile(download);
             };
             throw new InvalidOperationException();
         }
