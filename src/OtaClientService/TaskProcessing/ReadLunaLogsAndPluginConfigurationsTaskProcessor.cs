@@ -16,7 +16,7 @@ namespace OtaClientService.TaskProcessing
     {
         private const double ZipArchiveLimitInMB = 1;
         private const double LogFilesTotalLimitInMB = 50;
-        private const char PathSeparatorChar = '/';
+        private const char ZipEntrySeparatorChar = '/';
         private readonly IOtaLunaUpstream upstream;
         private readonly IOtaLunaDownstream downstream;
         private readonly ILogger<ReadLunaLogsAndPluginConfigurationsTaskProcessor> logger;
@@ -102,7 +102,7 @@ namespace OtaClientService.TaskProcessing
         {
             // Zip entry names use '/', so Windows separators are rewritten to keep folders intact
             // when the archive is extracted on any platform.
-            entryName = entryName.Replace(Path.DirectorySeparatorChar, PathSeparatorChar);
+            entryName = entryName.Replace(Path.DirectorySeparatorChar, ZipEntrySeparatorChar);
 
             try
             {
