@@ -16,7 +16,7 @@ namespace OtaClientService.TaskProcessing
     {
         private const double ZipArchiveLimitInMB = 1;
         private const double LogFilesTotalLimitInMB = 50;
-        private const char PathSeparatorChar = '/';
+        private const char ZipEntrySeparatorChar = '/';
         private readonly IOtaLunaUpstream upstream;
         private readonly IOtaLunaDownstream downstream;
         private readonly ILogger<ReadLunaLogsAndPluginConfigurationsTaskProcessor> logger;
@@ -87,7 +87,7 @@ namespace OtaClientService.TaskProcessing
         }
 
 
-        private static IEnumerable<FileInfo> TakeWhileAccumulatedSizeBellow(IEnumerable<FileInfo> files,
+        private static IEnumerable<FileInfo> TakeWhileAccumulatedSizeBelow(IEnumerable<FileInfo> files,
             double limitInBytes)
         {
             long currentAccumulatedSizeInBytes = 0;
@@ -102,7 +102,7 @@ namespace OtaClientService.TaskProcessing
         {
             // Zip entry names use '/', so Windows separators are rewritten to keep folders intact
             // when the archive is extracted on any platform.
-            entryName = entryName.Replace(Path.DirectorySeparatorChar, PathSeparatorChar);
+            entryName = entryName.Replace(Path.DirectorySeparatorChar, ZipEntrySeparatorChar);
 
             try
             {
@@ -153,8 +153,8 @@ namespace OtaClientService.TaskProcessing
             // Newest first, so the size cap keeps the most recent logs. With a 50 MB cap and files
             // of 30, 15 and 10 MB, only the first two are taken, and any smaller older file after
             // them is dropped too.
-            var files2 = files.OrderByDescending(f => f.LastWriteTimeUtc);
-            var filteredLogsFiles = TakeWhileAccumulatedSizeBellow(files2, limitInBytes).ToList();
+            var newestFirst = files.OrderByDescending(f => f.LastWriteTimeUtc);
+            var filteredLogsFiles = TakeWhileAccumulatedSizeBelow(newestFirst, limitInBytes).ToList();
 
             foreach (var logFileInfo in filteredLogsFiles)
             {

@@ -17,13 +17,13 @@ namespace OtaClientService.TaskProcessing
     {
         private readonly DirectoryPermissionValidator _directoryPermissionValidator;
         private readonly IOtaClientOptions clientOptions;
-        private string appSettingsPath;
+        private string appSettingsDirectoryPath;
 
         public UtilitiesTaskProcessor(DirectoryPermissionValidator directoryPermissionValidator, IOtaLunaDownstream downstream, string appSettingsPath)
         {
             _directoryPermissionValidator = directoryPermissionValidator;
             clientOptions = downstream.OtaClientOptions;
-            this.appSettingsPath = Path.GetDirectoryName(appSettingsPath);
+            this.appSettingsDirectoryPath = Path.GetDirectoryName(appSettingsPath);
         }
 
         public bool CanProcess(Type taskType, OtaTask task)
@@ -38,12 +38,12 @@ namespace OtaClientService.TaskProcessing
                 case ConsoleBeepTask consoleBeep:
                     return ConsoleBeep(consoleBeep);
                 case UnzipFileTask unzip:
-                    unzip.SourceZipFilePath = unzip.SourceZipFilePath.SubstituteSpecialPath(appSettingsPath);
-                    unzip.TargetDirectoryPath = unzip.TargetDirectoryPath.SubstituteSpecialPath(appSettingsPath);
+                    unzip.SourceZipFilePath = unzip.SourceZipFilePath.SubstituteSpecialPath(appSettingsDirectoryPath);
+                    unzip.TargetDirectoryPath = unzip.TargetDirectoryPath.SubstituteSpecialPath(appSettingsDirectoryPath);
                     return UnzipFile(unzip);
-                case DownloadFileTask dlf:
-                    dlf.TargetPath = dlf.TargetPath.SubstituteSpecialPath(appSettingsPath);
-                    return await DownloadFile(dlf);
+                case DownloadFileTask download:
+                    download.TargetPath = download.TargetPath.SubstituteSpecialPath(appSettingsDirectoryPath);
+                    return await DownloadFile(download);
             };
             throw new InvalidOperationException();
         }
@@ -99,10 +99,10 @@ namespace OtaClientService.TaskProcessing
                     }
 
                     //create directory if not exists
-                    var dFileInfo = Path.GetDirectoryName(destinationPath);
-                    if (!Directory.Exists(dFileInfo))
+                    var destinationDirectory = Path.GetDirectoryName(destinationPath);
+                    if (!Directory.Exists(destinationDirectory))
                     {
-                        Directory.CreateDirectory(dFileInfo);
+                        Directory.CreateDirectory(destinationDirectory);
                     }
 
                     if (!IsDirectory(entry))

@@ -37,8 +37,8 @@ namespace OtaClientService.TaskProcessing.Scripts.Updater
             AddNoInputIfNotExists(oldStartArguments);
             AddNoInputIfNotExists(updateSettings.NewStartArguments);
 
-            oldStartArguments.AppendCommas();
-            updateSettings.NewStartArguments.AppendCommas();
+            oldStartArguments.WrapInQuotes();
+            updateSettings.NewStartArguments.WrapInQuotes();
 
             string oldStartArgumentsStr = string.Join(" ", oldStartArguments);
             string newStartArgumentsStr = string.Join(" ", updateSettings.NewStartArguments);
@@ -156,14 +156,14 @@ namespace OtaClientService.TaskProcessing.Scripts.Updater
             {
                 return string.Empty;
             }
-            string afterTextFirst = "--exclude={";
-            string afterTextSecond = "} ";
+            string excludeStart = "--exclude={";
+            string excludeEnd = "} ";
             string directoryText = string.Empty;
             foreach (string excludeDirectory in excludeDirectories)
             {
                 directoryText += "\"" + excludeDirectory + "\",";
             }
-            return afterTextFirst + directoryText + afterTextSecond;
+            return excludeStart + directoryText + excludeEnd;
         }
 
         private string CreateExcludeDeletionText(List<string> excludeDirectories)
